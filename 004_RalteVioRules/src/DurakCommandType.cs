@@ -1,0 +1,10 @@
+namespace RalteVio.Rules {
+    public enum DurakCommandType {
+        Attack,
+        ThrowIn,
+        Defend,
+        Take,
+        Done,
+        Leave
+    }
+}

@@ -1,0 +1,7 @@
+namespace RalteVio.Rules {
+    public enum DurakFinishReason {
+        None,
+        OutOfCards,
+        Leave
+    }
+}

@@ -1,0 +1,6 @@
+namespace RalteVio.Rules {
+    public enum DurakPhase {
+        Playing,
+        Finished
+    }
+}

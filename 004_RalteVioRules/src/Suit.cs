@@ -1,0 +1,8 @@
+namespace RalteVio.Rules {
+    public enum Suit {
+        Spades,
+        Hearts,
+        Diamonds,
+        Clubs
+    }
+}
