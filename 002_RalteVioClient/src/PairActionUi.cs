@@ -204,7 +204,7 @@ public sealed class PairActionUi : MonoBehaviour
 
     private void OnStatus(PairStatus status, PairKind kind, string otherName)
     {
-        if (status == PairStatus.Waiting)
+        if (status == PairStatus.Pending)
         {
             waiting = true;
             waitingSince = Time.unscaledTime;

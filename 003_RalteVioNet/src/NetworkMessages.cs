@@ -64,7 +64,7 @@ namespace RalteVio.Net
     /// </summary>
     public enum PairKind : int { None = 0, Hug = 1, HighFive = 2, Handshake = 3 }
     public enum PairRole : int { None = 0, A = 1, B = 2 }
-    public enum PairStatus : int { None = 0, Sent = 1, Started = 2, Finished = 3 }
+    public enum PairStatus : int { None = 0, Pending = 1, Starting = 2, Ended = 3 }
 }
 
 namespace RalteVio.Net.Interactables

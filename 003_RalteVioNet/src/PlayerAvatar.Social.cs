@@ -372,7 +372,7 @@ namespace RalteVio.Net
                 return false;
             }
             // Uses the clip's length from the table, or 1.8 s when the table has none.
-            getUpEndTime = Time.time + RalteVio.Shared.SocialClipTable.Seconds("AN_Bed_GetUp", BedGetUpFallbackSeconds);
+            getUpEndTime = Time.time + SocialClipTable.Seconds("AN_Bed_GetUp", BedGetUpFallbackSeconds);
             ModifySocial(delegate(SocialNetState v) { v.GettingUp = true; return v; });
             return true;
         }

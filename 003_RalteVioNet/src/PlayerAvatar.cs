@@ -146,11 +146,11 @@ namespace RalteVio.Net
             // The line is built only when something is listening.
             if (ChatLineReceived != null)
             {
-                // A kind byte above Room is shown as Room rather than cast to an undefined enum
+                // A kind byte above Local is shown as Local rather than cast to an undefined enum
                 // value.
                 var line = new ChatLine
                 {
-                    Kind = kind > (byte)ChatLineKind.Room ? ChatLineKind.Room : (ChatLineKind)kind,
+                    Kind = kind > (byte)ChatLineKind.Local ? ChatLineKind.Local : (ChatLineKind)kind,
                     SenderClientId = sender,
                     Name = name ?? string.Empty,
                     Color = color,

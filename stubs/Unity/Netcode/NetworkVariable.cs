@@ -1,0 +1,117 @@
+// Stand-in for Netcode for GameObjects: NetworkVariable and NetworkList. Spawned objects are shared in this process, so
+// each holds one value per object and raises OnValueChanged / OnListChanged, where it is written, when it changes.
+// Writing without the write permission (a client writing a server variable of a spawned object) throws.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace Unity.Netcode
+{
+    public enum NetworkVariableReadPermission { Everyone, Owner }
+    public enum NetworkVariableWritePermission { Server, Owner }
+
+    [Serializable]
+    public abstract partial class NetworkVariableBase
+    {
+        [SerializeField] internal NetworkVariableReadPermission ReadPerm;
+        [SerializeField] internal NetworkVariableWritePermission WritePerm;
+        internal NetworkBehaviour behaviour;
+
+        protected NetworkVariableBase(NetworkVariableReadPermission readPerm, NetworkVariableWritePermission writePerm)
+        {
+            ReadPerm = readPerm;
+            WritePerm = writePerm;
+        }
+
+        internal void CheckWrite()
+        {
+            if (behaviour == null || !behaviour.IsSpawned) return;
+            var side = NetSide.Current;
+            bool allowed = WritePerm == NetworkVariableWritePermission.Server
+                ? side.Server != null
+                : side.Client != null && side.LocalClientId == behaviour.OwnerClientId;
+            if (!allowed) throw new InvalidOperationException("Client is not allowed to write to this NetworkVariable");
+        }
+    }
+
+    [Serializable]
+    public partial class NetworkVariable<T> : NetworkVariableBase
+    {
+        public delegate void OnValueChangedDelegate(T previousValue, T newValue);
+
+        /// <summary>A property (not a field) so that Instantiate does not hand a clone the original's handlers.</summary>
+        public OnValueChangedDelegate OnValueChanged { get; set; }
+
+        [SerializeField] T m_InternalValue;
+
+        public NetworkVariable() : base(NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Server) { }
+
+        public NetworkVariable(T value = default,
+            NetworkVariableReadPermission readPerm = NetworkVariableReadPermission.Everyone,
+            NetworkVariableWritePermission writePerm = NetworkVariableWritePermission.Server) : base(readPerm, writePerm)
+        {
+            m_InternalValue = value;
+        }
+
+        public T Value
+        {
+            get => m_InternalValue;
+            set
+            {
+                CheckWrite();
+                if (EqualityComparer<T>.Default.Equals(m_InternalValue, value)) return;
+                var previous = m_InternalValue;
+                m_InternalValue = value;
+                OnValueChanged?.Invoke(previous, value);
+            }
+        }
+    }
+
+    public partial struct NetworkListEvent<T>
+    {
+        public enum EventType : byte { Add, Insert, Remove, RemoveAt, Value, Clear, Full }
+        public EventType Type;
+        public T Value;
+        public T PreviousValue;
+        public int Index;
+    }
+
+    public partial class NetworkList<T> : NetworkVariableBase where T : unmanaged, IEquatable<T>
+    {
+        public delegate void OnListChangedDelegate(NetworkListEvent<T> changeEvent);
+        public event OnListChangedDelegate OnListChanged;
+
+        readonly List<T> list = new List<T>();
+
+        public NetworkList() : base(NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Server) { }
+
+        public int Count => list.Count;
+
+        public T this[int index]
+        {
+            get => list[index];
+            set
+            {
+                CheckWrite();
+                var previous = list[index];
+                list[index] = value;
+                OnListChanged?.Invoke(new NetworkListEvent<T> { Type = NetworkListEvent<T>.EventType.Value, Index = index, Value = value, PreviousValue = previous });
+            }
+        }
+
+        public void Add(T item)
+        {
+            CheckWrite();
+            list.Add(item);
+            OnListChanged?.Invoke(new NetworkListEvent<T> { Type = NetworkListEvent<T>.EventType.Add, Index = list.Count - 1, Value = item });
+        }
+
+        public void RemoveAt(int index)
+        {
+            CheckWrite();
+            var removed = list[index];
+            list.RemoveAt(index);
+            OnListChanged?.Invoke(new NetworkListEvent<T> { Type = NetworkListEvent<T>.EventType.RemoveAt, Index = index, Value = removed });
+        }
+    }
+}
