@@ -53,11 +53,11 @@ namespace RalteVio.Client
                         it.gameObject.AddComponent<DoorLeafView>().Init(door);
                     break;
                 }
-                case InteractAction.WaterPour:
+                case InteractAction.Water:
                     if (it.GetComponent<WaterStreamView>() == null)
                         it.gameObject.AddComponent<WaterStreamView>().Init(it);
                     break;
-                case InteractAction.LightSwitch:
+                case InteractAction.Light:
                     // Switches with a marker get the animated view; others only click.
                     if (it.GetComponent<LightSwitchMarker>() != null)
                     {

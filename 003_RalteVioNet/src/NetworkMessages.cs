@@ -13,12 +13,12 @@ namespace RalteVio.Net
 
     // ===== Общий авторитетный стол =====
 
-    public enum DurakTablePhase : byte { Waiting = 0, Playing = 1, Finished = 2 }
+    public enum DurakTablePhase : byte { Lobby = 0, Playing = 1, Ended = 2 }
     /// <summary>
     /// Aborted is 4 in both Finish and Result, but they are separate enums and are not
     /// interchangeable.
     /// </summary>
-    public enum DurakTableFinish : byte { None = 0, OutOfCards = 1, Leave = 2, Disconnect = 3, Aborted = 4 }
+    public enum DurakTableFinish : byte { None = 0, OutOfCards = 1, Left = 2, Disconnected = 3, Aborted = 4 }
     public enum DurakTableResult : byte { None = 0, Seat0Won = 1, Seat1Won = 2, Draw = 3, Aborted = 4 }
 
     public struct DurakMatchEvent

@@ -122,6 +122,7 @@ namespace RalteVio.Player
                 return 2;
             }
             var host = PlayerHost.Start(args[0], args.Skip(1).ToArray());
+            ConsoleInput.Attach();
             using var cts = new CancellationTokenSource();
             Console.CancelKeyPress += (_, e) => { e.Cancel = true; cts.Cancel(); };
             return host.Run(cts.Token);

@@ -557,7 +557,7 @@ namespace UnityEngine.StandIn
                 }
         }
 
-        static bool Serialized(FieldInfo f) => !f.IsInitOnly && !f.IsNotSerialized && (f.IsPublic || f.IsDefined(typeof(SerializeField), true));
+        static bool Serialized(FieldInfo f) => !f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute), false) && (f.IsPublic || f.IsDefined(typeof(SerializeField), true));
 
         static object CopyValue(object v, Dictionary<Object, Object> map, int depth)
         {

@@ -70,22 +70,19 @@ namespace RalteVio.Tests.Net
 
         static void AsServer(Action a) { using (NetworkManager.As(server)) a(); }
 
-        static List<string> Denials()
+        /// <summary>Collects "action:reason" of this client's denials until disposed.</summary>
+        sealed class Denials : List<string>, IDisposable
         {
-            var list = new List<string>();
-            PlayerAvatar.LocalActionDenied += (action, reason) => list.Add(action + ":" + reason);
-            return list;
+            readonly Action<string, string> handler;
+            public Denials() { handler = (action, reason) => Add(action + ":" + reason); PlayerAvatar.LocalActionDenied += handler; }
+            public void Dispose() => PlayerAvatar.LocalActionDenied -= handler;
         }
-
-        static void Undeny() => typeof(PlayerAvatar).GetField("LocalActionDenied",
-            System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)?.SetValue(null, null);
 
         [Fact]
         public void Appearance_InitialFreeThenOwnerAtWardrobe()
         {
             PlayerAvatar me = Connected();
-            var denied = Denials();
-            try
+            using (var denied = new Denials())
             {
                 AppearanceState first = AppearanceState.FromDto(AppearanceCatalog.Default());
                 me.RequestAppearanceRpc(first);
@@ -116,22 +113,22 @@ namespace RalteVio.Tests.Net
                 Assert.Equal(3, denied.Count);
 
                 // At a wardrobe the change goes to the listener, with the locked fields kept.
-                Spawned<PlacedFurniture>("Wardrobe", new Vector3(1f, 0f, 0f)).ServerInitialize("wardrobe_01", "w1");
+                var wardrobe = Spawned<PlacedFurniture>("Wardrobe", new Vector3(1f, 0f, 0f));
+                AsServer(() => wardrobe.ServerInitialize("wardrobe_01", "w1"));
                 AppearanceState? asked = null;
                 Action<PlayerAvatar, AppearanceState> listener = (a, s) => asked = s;
-                typeof(PlayerAvatar).GetEvent("ServerAppearanceRequested").AddEventHandler(null, listener);
+                PlayerAvatar.ServerAppearanceRequested += listener;
                 try
                 {
                     me.RequestAppearanceRpc(next);
                     Engine.StepFrames(2, Frame);
                 }
-                finally { typeof(PlayerAvatar).GetEvent("ServerAppearanceRequested").RemoveEventHandler(null, listener); }
+                finally { PlayerAvatar.ServerAppearanceRequested -= listener; }
                 Assert.True(me.Appearance.Value == first);                 // the listener applies it, not the RPC
                 Assert.Equal("top_hoodie_01", asked.Value.Top.ToString());
                 Assert.Equal(first.Body.ToString(), asked.Value.Body.ToString());
                 Assert.Equal(3, denied.Count);
             }
-            finally { Undeny(); }
         }
 
         [Fact]
@@ -163,14 +160,12 @@ namespace RalteVio.Tests.Net
             Assert.Equal(new Vector3(1f, 0.45f, 0.8f), me.transform.position);   // 0.8 m ahead of a seat without an exit
             Assert.True(near.ServerIsFree);
 
-            var denied = Denials();
-            try
+            using (var denied = new Denials())
             {
                 me.RequestStandRpc();
                 Engine.StepFrames(2, Frame);
                 Assert.Equal(new[] { "stand:not_seated" }, denied);
             }
-            finally { Undeny(); }
         }
 
         [Fact]
@@ -316,15 +311,13 @@ namespace RalteVio.Tests.Net
             HomeTimeOfDay home = Spawned<HomeTimeOfDay>("TimeOfDay", Vector3.zero);
             Assert.Same(home, HomeTimeOfDay.Instance);
             Assert.False(HomeTimeOfDay.ClientDriven);
-            var denied = Denials();
-            try
+            using (var denied = new Denials())
             {
                 home.RequestMode(TimeOfDayMath.Evening);
                 Engine.StepFrames(2, Frame);
                 Assert.Equal(TimeOfDayMath.Auto, home.Mode.Value);
                 Assert.Equal(new[] { "time:not_owner" }, denied);
             }
-            finally { Undeny(); }
 
             AsServer(() => me.ServerApplySession("Хозяин", me.Appearance.Value, true));
             CozyTime.Set(0f);

@@ -1,0 +1,115 @@
+// Stand-in for the Unity player's window input: a person types lines on standard input and the Player turns them into
+// mouse and keyboard input on the Input System devices, one line a frame (so a click goes through the EventSystem as
+// a real one would). Lines:
+//   ui                    print the texts shown now (active Text components), with the buttons they label
+//   click <label>         move the mouse to the middle of the button labelled <label> and click it
+//   click <x> <y>         click at a screen point (pixels, origin bottom left)
+//   key <Key>             press and release a key (names of UnityEngine.InputSystem.Key, e.g. E, Escape, Digit1)
+//   wait <frames>         let frames pass before the next line
+//   quit                  Application.Quit
+using System;
+using System.Collections.Concurrent;
+using System.Globalization;
+using System.Text;
+using System.Threading;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.StandIn;
+using UnityEngine.UI;
+
+namespace RalteVio.Player
+{
+    public static class ConsoleInput
+    {
+        static readonly ConcurrentQueue<string> lines = new ConcurrentQueue<string>();
+        static Action release;
+        static int waitFrames;
+
+        /// <summary>Reads standard input on a background thread and applies its lines at the start of frames.</summary>
+        public static void Attach()
+        {
+            var reader = new Thread(() =>
+            {
+                string line;
+                while ((line = Console.In.ReadLine()) != null) lines.Enqueue(line.Trim());
+            }) { IsBackground = true, Name = "Player input" };
+            reader.Start();
+            Engine.EarlyUpdate += Frame;
+        }
+
+        static void Frame()
+        {
+            if (release != null) { release(); release = null; return; }
+            if (waitFrames > 0) { waitFrames--; return; }
+            if (!lines.TryDequeue(out var line) || line.Length == 0) return;
+            try { Apply(line); }
+            catch (Exception e) { Console.WriteLine("[Player] " + line + ": " + e.Message); }
+        }
+
+        static void Apply(string line)
+        {
+            int space = line.IndexOf(' ');
+            string verb = space < 0 ? line : line.Substring(0, space), rest = space < 0 ? "" : line.Substring(space + 1).Trim();
+            switch (verb)
+            {
+                case "ui": PrintUi(); break;
+                case "quit": Application.Quit(); break;
+                case "wait": waitFrames = int.Parse(rest, CultureInfo.InvariantCulture); break;
+                case "key":
+                    var key = Enum.Parse<Key>(rest, true);
+                    Keyboard.current.Press(key);
+                    release = () => Keyboard.current.Release(key);
+                    break;
+                case "click":
+                    var xy = rest.Split(' ');
+                    Click(xy.Length == 2 && float.TryParse(xy[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var x)
+                                         && float.TryParse(xy[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var y)
+                        ? new Vector2(x, y) : CentreOf(rest));
+                    break;
+                default: Console.WriteLine("[Player] unknown input line: " + line); break;
+            }
+        }
+
+        static void Click(Vector2 at)
+        {
+            Mouse.current.MoveTo(at);
+            Mouse.current.leftButton.Queue(true);
+            release = () => Mouse.current.leftButton.Queue(false);
+        }
+
+        static Vector2 CentreOf(string label)
+        {
+            foreach (var text in UnityEngine.Object.FindObjectsByType<Text>(FindObjectsSortMode.None))
+            {
+                if (!text.isActiveAndEnabled || text.text != label) continue;
+                var button = text.GetComponentInParent<Button>();
+                if (button == null || !button.isActiveAndEnabled) continue;
+                return ScreenCentre(button.GetComponent<RectTransform>());
+            }
+            throw new ArgumentException("no active button labelled '" + label + "'");
+        }
+
+        static Vector2 ScreenCentre(RectTransform rt)
+        {
+            var corners = new Vector3[4];
+            rt.GetWorldCorners(corners);
+            var centre = (corners[0] + corners[2]) * 0.5f;
+            var canvas = rt.GetComponentInParent<Canvas>();
+            var root = canvas != null ? canvas.rootCanvas : null;
+            if (root != null && root.renderMode != RenderMode.ScreenSpaceOverlay && root.worldCamera != null)
+                centre = root.worldCamera.WorldToScreenPoint(centre);
+            return new Vector2(centre.x, centre.y);
+        }
+
+        static void PrintUi()
+        {
+            var sb = new StringBuilder("[Player] ui:");
+            foreach (var text in UnityEngine.Object.FindObjectsByType<Text>(FindObjectsSortMode.None))
+            {
+                if (!text.isActiveAndEnabled || string.IsNullOrEmpty(text.text)) continue;
+                sb.Append("\n  ").Append(text.GetComponentInParent<Button>() != null ? "[button] " : "").Append(text.text.Replace("\n", " / "));
+            }
+            Console.WriteLine(sb.ToString());
+        }
+    }
+}
