@@ -19,7 +19,6 @@ namespace Unity.Netcode
         public ulong NetworkObjectId { get { var o = NetworkObject; return o != null ? o.NetworkObjectId : 0; } }
         public bool IsServer => NetSide.Current.Server != null;
         public bool IsClient => NetSide.Current.Client != null;
-        public bool IsHost => IsServer && IsClient;
         public bool IsOwner { get { var o = NetworkObject; return o != null && o.IsOwner; } }
         public bool IsLocalPlayer { get { var o = NetworkObject; return o != null && o.IsLocalPlayer; } }
 

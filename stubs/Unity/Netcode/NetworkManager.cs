@@ -28,11 +28,9 @@ namespace Unity.Netcode
         public Action<ConnectionApprovalRequest, ConnectionApprovalResponse> ConnectionApprovalCallback;
         public event Action<ulong> OnClientConnectedCallback;
         public event Action<ulong> OnClientDisconnectCallback;
-        public event Action OnServerStarted;
 
         public bool IsServer { get; private set; }
         public bool IsClient { get; private set; }
-        public bool IsHost => IsServer && IsClient;
         public bool IsListening { get; private set; }
         public bool IsConnectedClient { get; private set; }
         public bool ShutdownInProgress => false;
@@ -40,7 +38,7 @@ namespace Unity.Netcode
         public string DisconnectReason { get; private set; } = string.Empty;
 
         internal readonly SceneSide side;
-        internal NetworkManager connectedServer;                 // a client's server (a host: itself)
+        internal NetworkManager connectedServer;                 // a client's server
         internal readonly NetworkSpawnManager spawnManager = new NetworkSpawnManager();
         internal readonly Dictionary<ulong, NetworkClient> clients = new Dictionary<ulong, NetworkClient>();
         internal readonly List<ulong> clientIds = new List<ulong>();
@@ -74,11 +72,6 @@ namespace Unity.Netcode
             get { if (!IsServer) throw new NotServerException("ConnectedClients should only be accessed on server."); return clients; }
         }
 
-        public IReadOnlyList<ulong> ConnectedClientsIds
-        {
-            get { if (!IsServer) throw new NotServerException("ConnectedClientIds should only be accessed on server."); return clientIds; }
-        }
-
         public NetworkTime ServerTime
         {
             get
@@ -90,12 +83,9 @@ namespace Unity.Netcode
 
         // ---------------------------------------------------------------- start
 
-        public bool StartServer() => StartAsServer(false);
-        public bool StartHost() => StartAsServer(true);
-
-        bool StartAsServer(bool host)
+        public bool StartServer()
         {
-            if (IsListening) { Debug.LogWarning("[Netcode] Cannot start " + (host ? "host" : "server") + " while an instance is already running"); return false; }
+            if (IsListening) { Debug.LogWarning("[Netcode] Cannot start server while an instance is already running"); return false; }
             var transport = Transport;
             if (transport == null) { Debug.LogError("[Netcode] No transport has been selected!"); return false; }
             foreach (var other in all)
@@ -105,22 +95,12 @@ namespace Unity.Netcode
                     return false;
                 }
             IsServer = IsListening = true;
-            IsClient = IsConnectedClient = host;
             LocalClientId = ServerClientId;
-            connectedServer = host ? this : null;
             DisconnectReason = string.Empty;
             startedAt = Time.realtimeSinceStartupAsDouble;
-            using (NetSide.Enter(FixedSide.AsServer(this)))
-            {
+            using (NetSide.Enter(new FixedSide(this, null)))
                 foreach (var obj in FindObjectsByType<NetworkObject>(FindObjectsSortMode.None))
                     if (obj.netSide == side && !obj.IsSpawned) { obj.IsSceneObject = true; obj.SpawnInternal(this, ServerClientId, false); }
-            }
-            using (As(this)) OnServerStarted?.Invoke();
-            if (host)
-            {
-                var response = Approve(ServerClientId, NetworkConfig.ConnectionData);
-                if (response != null && response.Approved) Accept(this, ServerClientId, response);
-            }
             return true;
         }
 
@@ -199,28 +179,28 @@ namespace Unity.Netcode
         /// <summary>Server: the client is in. A local client first sees what is already spawned, then its player spawns.</summary>
         void Accept(NetworkManager client, ulong id, ConnectionApprovalResponse response)
         {
-            clients[id] = new NetworkClient { ClientId = id };
+            clients[id] = new NetworkClient();
             clientIds.Add(id);
             client.IsConnectedClient = true;
             client.LocalClientId = id;
             client.connectedServer = this;
-            if (client != this && Loopback.LocalClientOf(this) == client)
+            if (Loopback.LocalClientOf(this) == client)
                 foreach (var obj in spawnManager.Ordered())
                     if (obj.viewer == null) obj.ShowTo(client);
             if (response.CreatePlayerObject)
             {
                 if (NetworkConfig.PlayerPrefab == null) Debug.LogError("[Netcode] CreatePlayerObject is set but NetworkConfig.PlayerPrefab is null");
                 else
-                    using (NetSide.Enter(FixedSide.AsServer(this)))
+                    using (NetSide.Enter(new FixedSide(this, null)))
                     {
-                        var go = Instantiate(NetworkConfig.PlayerPrefab, response.Position ?? Vector3.zero, response.Rotation ?? Quaternion.identity);
+                        var go = Instantiate(NetworkConfig.PlayerPrefab);
                         var obj = go.GetComponent<NetworkObject>();
                         if (obj == null) Debug.LogError("[Netcode] The player prefab has no NetworkObject");
                         else obj.SpawnAsPlayerObject(id);
                     }
             }
             using (As(this)) OnClientConnectedCallback?.Invoke(id);
-            if (client != this) using (As(client)) client.OnClientConnectedCallback?.Invoke(id);
+            using (As(client)) client.OnClientConnectedCallback?.Invoke(id);
         }
 
         // ---------------------------------------------------------------- leaving
@@ -235,8 +215,7 @@ namespace Unity.Netcode
                 foreach (var obj in spawnManager.Ordered()) obj.DespawnInternal(!obj.IsSceneObject);
                 clients.Clear();
                 clientIds.Clear();
-                IsServer = IsClient = IsListening = IsConnectedClient = false;
-                connectedServer = null;
+                IsServer = IsListening = false;
             }
             else Drop(connectedServer, string.Empty, true);
         }
@@ -268,7 +247,7 @@ namespace Unity.Netcode
             if (wasConnected)
             {
                 foreach (var obj in server.spawnManager.Ordered())
-                    if (obj.OwnerClientId == id) using (NetSide.Enter(FixedSide.AsServer(server))) obj.Despawn(true);
+                    if (obj.OwnerClientId == id) using (NetSide.Enter(new FixedSide(server, null))) obj.Despawn(true);
                 if (serverCallback) using (As(server)) server.OnClientDisconnectCallback?.Invoke(id);
             }
             using (As(this)) OnClientDisconnectCallback?.Invoke(id);
@@ -287,7 +266,11 @@ namespace Unity.Netcode
         internal static void PumpAll()
         {
             foreach (var m in all.ToArray())
-                if (m && m.IsClient && !m.IsConnectedClient && m.IsListening) m.PumpConnect();
+                if (m && m.IsClient && !m.IsConnectedClient && m.IsListening)
+                {
+                    try { m.PumpConnect(); }
+                    catch (Exception e) { Debug.LogException(e); }
+                }
         }
 
         internal static void ResetAll()
@@ -308,7 +291,6 @@ namespace Unity.Netcode
 
     public partial class NetworkClient
     {
-        public ulong ClientId { get; internal set; }
         public NetworkObject PlayerObject { get; internal set; }
     }
 
@@ -340,8 +322,6 @@ namespace Unity.Netcode
     {
         public bool Approved;
         public bool CreatePlayerObject;
-        public Vector3? Position;
-        public Quaternion? Rotation;
         public bool Pending;
         public string Reason;
     }
@@ -364,11 +344,10 @@ namespace Unity.Netcode
             Engine.Resetting += () => { NetworkManager.ResetAll(); Rpcs.Clear(); NetSide.Reset(); };
         }
 
-        /// <summary>The local client (the default side's manager) when it is connected to this server; a host is its own.</summary>
+        /// <summary>The local client (the default side's manager) when it is connected to this server.</summary>
         internal static NetworkManager LocalClientOf(NetworkManager server)
         {
             if (server == null) return null;
-            if (server.IsHost) return server;
             var m = NetSide.Default.manager;
             return m != null && m.IsConnectedClient && m.connectedServer == server ? m : null;
         }

@@ -12,7 +12,7 @@ namespace Unity.Netcode
     public sealed partial class NetworkObject : MonoBehaviour
     {
         internal NetworkManager server;      // the server that spawned it
-        internal NetworkManager viewer;      // the client that sees it: the local client, or a host itself
+        internal NetworkManager viewer;      // the local client, while it sees the object
         ulong objectId, ownerId;
         bool playerObject;
         internal bool IsSceneObject;         // spawned by StartServer with its scene: despawned, not destroyed, at shutdown
@@ -26,7 +26,6 @@ namespace Unity.Netcode
         public NetworkManager NetworkManager => NetSide.Current.Manager ?? server;
 
         public void Spawn(bool destroyWithScene = false) => SpawnChecked(NetworkManager.ServerClientId, false);
-        public void SpawnWithOwnership(ulong clientId, bool destroyWithScene = false) => SpawnChecked(clientId, false);
         public void SpawnAsPlayerObject(ulong clientId, bool destroyWithScene = false) => SpawnChecked(clientId, true);
 
         public void Despawn(bool destroy = true)
@@ -76,13 +75,13 @@ namespace Unity.Netcode
         internal void ShowTo(NetworkManager client)
         {
             viewer = client;
-            Notify(Behaviours(), FixedSide.AsClient(client), true);
+            Notify(Behaviours(), new FixedSide(null, client), true);
         }
 
         /// <summary>The local client stops seeing this object (it left).</summary>
         internal void HideFrom(NetworkManager client)
         {
-            Notify(Behaviours(), FixedSide.AsClient(client), false);
+            Notify(Behaviours(), new FixedSide(null, client), false);
             viewer = null;
         }
 

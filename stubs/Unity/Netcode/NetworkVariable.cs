@@ -1,36 +1,23 @@
 // Stand-in for Netcode for GameObjects: NetworkVariable and NetworkList. Spawned objects are shared in this process, so
 // each holds one value per object and raises OnValueChanged / OnListChanged, where it is written, when it changes.
-// Writing without the write permission (a client writing a server variable of a spawned object) throws.
+// Only the server may write a spawned object's variable (the one permission the callers use): a client writing throws.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
 
 namespace Unity.Netcode
 {
-    public enum NetworkVariableReadPermission { Everyone, Owner }
-    public enum NetworkVariableWritePermission { Server, Owner }
+    public enum NetworkVariableReadPermission { Everyone }
+    public enum NetworkVariableWritePermission { Server }
 
     [Serializable]
     public abstract partial class NetworkVariableBase
     {
-        [SerializeField] internal NetworkVariableReadPermission ReadPerm;
-        [SerializeField] internal NetworkVariableWritePermission WritePerm;
         internal NetworkBehaviour behaviour;
-
-        protected NetworkVariableBase(NetworkVariableReadPermission readPerm, NetworkVariableWritePermission writePerm)
-        {
-            ReadPerm = readPerm;
-            WritePerm = writePerm;
-        }
 
         internal void CheckWrite()
         {
-            if (behaviour == null || !behaviour.IsSpawned) return;
-            var side = NetSide.Current;
-            bool allowed = WritePerm == NetworkVariableWritePermission.Server
-                ? side.Server != null
-                : side.Client != null && side.LocalClientId == behaviour.OwnerClientId;
-            if (!allowed) throw new InvalidOperationException("Client is not allowed to write to this NetworkVariable");
+            if (behaviour != null && behaviour.IsSpawned && NetSide.Current.Server == null) throw new InvalidOperationException("Client is not allowed to write to this NetworkVariable");
         }
     }
 
@@ -44,11 +31,11 @@ namespace Unity.Netcode
 
         [SerializeField] T m_InternalValue;
 
-        public NetworkVariable() : base(NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Server) { }
+        public NetworkVariable() { }
 
         public NetworkVariable(T value = default,
             NetworkVariableReadPermission readPerm = NetworkVariableReadPermission.Everyone,
-            NetworkVariableWritePermission writePerm = NetworkVariableWritePermission.Server) : base(readPerm, writePerm)
+            NetworkVariableWritePermission writePerm = NetworkVariableWritePermission.Server)
         {
             m_InternalValue = value;
         }
@@ -82,8 +69,6 @@ namespace Unity.Netcode
         public event OnListChangedDelegate OnListChanged;
 
         readonly List<T> list = new List<T>();
-
-        public NetworkList() : base(NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Server) { }
 
         public int Count => list.Count;
 

@@ -12,8 +12,8 @@ using UnityEngine;
 namespace Unity.Netcode
 {
     public enum SendTo { Owner, NotOwner, Server, NotServer, ClientsAndHost, Me, NotMe, Everyone, SpecifiedInParams }
-    public enum RpcDelivery { Reliable, Unreliable }
-    public enum RpcTargetUse { Temp, Persistent }
+    public enum RpcDelivery { Reliable }
+    public enum RpcTargetUse { Temp }
 
     [AttributeUsage(AttributeTargets.Method)]
     public partial class RpcAttribute : Attribute
@@ -159,7 +159,7 @@ namespace Unity.Netcode
                     p.Receive = new RpcReceiveParams { SenderClientId = call.Sender };
                     call.Args[pi] = p;
                 }
-                using (NetSide.Enter(receiver != null ? FixedSide.AsClient(receiver) : FixedSide.AsServer(call.Server)))
+                using (NetSide.Enter(receiver != null ? new FixedSide(null, receiver) : new FixedSide(call.Server, null)))
                 {
                     runningOn = b;
                     runningMethod = call.Info.Method.MethodHandle.Value;

@@ -7,8 +7,6 @@ namespace Unity.Netcode
 {
     public partial interface IReaderWriter
     {
-        bool IsReader { get; }
-        bool IsWriter { get; }
         void SerializeValue<T>(ref T value) where T : unmanaged;
         void SerializeValue(ref FixedString32Bytes value);
         void SerializeValue(ref FixedString64Bytes value);
@@ -26,8 +24,6 @@ namespace Unity.Netcode
 
         public BufferSerializer(TReaderWriter implementation) { this.implementation = implementation; }
 
-        public bool IsReader => implementation.IsReader;
-        public bool IsWriter => implementation.IsWriter;
         public void SerializeValue<T>(ref T value) where T : unmanaged => implementation.SerializeValue(ref value);
         public void SerializeValue(ref FixedString32Bytes value) => implementation.SerializeValue(ref value);
         public void SerializeValue(ref FixedString64Bytes value) => implementation.SerializeValue(ref value);

@@ -17,7 +17,7 @@ namespace Unity.Netcode
     {
         /// <summary>The server this code runs as, or null.</summary>
         internal abstract NetworkManager Server { get; }
-        /// <summary>The client this code runs as, or null (for a host manager, the host itself).</summary>
+        /// <summary>The client this code runs as, or null.</summary>
         internal abstract NetworkManager Client { get; }
         /// <summary>What NetworkManager.Singleton gives here.</summary>
         internal virtual NetworkManager Manager => Server ?? Client;
@@ -65,9 +65,6 @@ namespace Unity.Netcode
         internal FixedSide(NetworkManager server, NetworkManager client) { this.server = server; this.client = client; }
         internal override NetworkManager Server => server;
         internal override NetworkManager Client => client;
-
-        internal static FixedSide AsServer(NetworkManager server) => new FixedSide(server, server.IsHost ? server : null);
-        internal static FixedSide AsClient(NetworkManager client) => new FixedSide(client.IsHost ? client : null, client);
     }
 
     /// <summary>A spawned object, shared by the server and the local client: host (server, plus the local client while it sees the object).</summary>

@@ -216,10 +216,11 @@ namespace RalteVio.Tests.Net
             PlayerAvatar me = Connected();
             ulong id = client.LocalClientId;
             InteractablesNet net = Spawned<InteractablesNet>("Interactables", Vector3.zero);
-            var tap = Point("Tap", InteractAction.Water, new Vector3(0.6f, 1f, 0f), InteractKey.Furniture(50, InteractAction.Water, 0));
-            var flush = Point("Flush", InteractAction.Flush, new Vector3(-0.6f, 0.8f, 0f), InteractKey.Furniture(50, InteractAction.Flush, 0));
-            var lamp = Point("Lamp", InteractAction.Light, new Vector3(0f, 1f, 0.6f), InteractKey.Furniture(51, InteractAction.Light, 0));
-            var far = Point("FarTap", InteractAction.Water, new Vector3(2.3f, 1f, 0f), InteractKey.Furniture(52, InteractAction.Water, 0));
+            ulong item = Spawned<PlacedFurniture>("Bathroom", Vector3.zero).NetworkObjectId;   // states of despawned items are purged
+            var tap = Point("Tap", InteractAction.Water, new Vector3(0.6f, 1f, 0f), InteractKey.Furniture(item, InteractAction.Water, 0));
+            var flush = Point("Flush", InteractAction.Flush, new Vector3(-0.6f, 0.8f, 0f), InteractKey.Furniture(item, InteractAction.Flush, 0));
+            var lamp = Point("Lamp", InteractAction.Light, new Vector3(0f, 1f, 0.6f), InteractKey.Furniture(item, InteractAction.Light, 0));
+            var far = Point("FarTap", InteractAction.Water, new Vector3(2.3f, 1f, 0f), InteractKey.Furniture(item, InteractAction.Water, 1));
             var door = Point("Door", InteractAction.Door, new Vector3(0f, 1f, -0.6f), InteractKey.Door(3));
             door.ServerValidate = (sender, next) => next == 0 ? "door_blocked" : null;
             string Try(ulong sender, InteractKey key) { string r = null; AsServer(() => r = net.ServerTryApply(sender, key)); return r; }
@@ -229,14 +230,14 @@ namespace RalteVio.Tests.Net
             try
             {
                 Assert.Equal("bad_input", Try(id, default));
-                Assert.Equal("bad_input", Try(id, InteractKey.Furniture(50, InteractAction.Local, 0)));
+                Assert.Equal("bad_input", Try(id, InteractKey.Furniture(item, InteractAction.Local, 0)));
                 Assert.Equal("no_such_player", Try(99, tap.Key));
                 AsServer(() => me.SeatId.Value = 4);
                 Assert.Equal("interact_seated", Try(id, tap.Key));
                 AsServer(() => { me.SeatId.Value = -1; me.Social.Value = new SocialNetState { PairPlay = 11 }; });
                 Assert.Equal("busy_now", Try(id, tap.Key));
                 AsServer(() => me.Social.Value = default);
-                Assert.Equal("no_target", Try(id, InteractKey.Furniture(50, InteractAction.Water, 1)));
+                Assert.Equal("no_target", Try(id, InteractKey.Furniture(item, InteractAction.Water, 5)));
                 Assert.Equal("not_owner", Try(id, lamp.Key));             // light is the owner's
                 Assert.Equal("too_far", Try(id, far.Key));                // 2.3 m > 1.6 + 0.6
                 var wall = new GameObject("Wall").AddComponent<BoxCollider>();
@@ -268,11 +269,46 @@ namespace RalteVio.Tests.Net
         }
 
         [Fact]
+        public void Door_ClosingRefusedWhileSomeoneIsInTheDoorway()
+        {
+            PlayerAvatar me = Connected();
+            ulong id = client.LocalClientId;
+            InteractablesNet net = Spawned<InteractablesNet>("Interactables", Vector3.zero);
+            var wall = new GameObject("Wall").transform;
+            wall.position = new Vector3(0f, 0f, 0.5f);
+            var door = new GameObject("Door").AddComponent<DoorInteractable>();
+            door.transform.SetParent(wall, false);
+            door.Setup(new InteractPlan.DoorSpec { Index = 1, Mid = 0f, Height = 2.1f, U0 = -0.45f, U1 = 0.45f, Half = 0.06f, Swing = 0.9f },
+                wall, null, 0f);
+            InteractKey key = door.Interactable.Key;
+            string Try() { string r = null; AsServer(() => r = net.ServerTryApply(id, key)); return r; }
+            Assert.True(door.BlockerEnabled);                              // closed from the start
+            Assert.Equal(95f, door.OpenAngle);
+
+            Assert.Null(Try());
+            Assert.False(door.BlockerEnabled);                             // open: the blocker goes at once
+            AsServer(() => me.ServerTeleport(new Vector3(0.2f, 0f, 0.5f), Quaternion.identity));
+            Engine.StepSeconds(0.5f, Frame);
+            Assert.Equal("door_blocked", Try());                           // standing in the opening
+            AsServer(() => me.ServerTeleport(new Vector3(0.2f, 0f, -0.7f), Quaternion.identity));
+            Engine.StepSeconds(0.5f, Frame);
+            Assert.Equal("door_blocked", Try());                           // within the leaf's swing
+            AsServer(() => me.ServerTeleport(new Vector3(0.2f, 0f, -0.9f), Quaternion.identity));
+            Engine.StepSeconds(0.5f, Frame);
+            Assert.Null(Try());                                            // 1.4 m out: closes
+            Assert.False(door.Interactable.IsOn);
+            Assert.False(door.BlockerEnabled);                             // the blocker waits for the swing...
+            Engine.StepSeconds(0.7f, Frame);
+            Assert.True(door.BlockerEnabled);                              // ...0.6 s
+        }
+
+        [Fact]
         public void Interact_RequestFromClient_RateLimitAndDenialToSender()
         {
             PlayerAvatar me = Connected();
-            var tap = Point("Tap", InteractAction.Water, new Vector3(0.6f, 1f, 0f), InteractKey.Furniture(60, InteractAction.Water, 0));
-            var lamp = Point("Lamp", InteractAction.Light, new Vector3(0f, 1f, 0.6f), InteractKey.Furniture(61, InteractAction.Light, 0));
+            ulong item = Spawned<PlacedFurniture>("Kitchen", Vector3.zero).NetworkObjectId;
+            var tap = Point("Tap", InteractAction.Water, new Vector3(0.6f, 1f, 0f), InteractKey.Furniture(item, InteractAction.Water, 0));
+            var lamp = Point("Lamp", InteractAction.Light, new Vector3(0f, 1f, 0.6f), InteractKey.Furniture(item, InteractAction.Light, 0));
             Assert.Equal("interact_not_ready", InteractablesNet.Request(tap));
             Spawned<InteractablesNet>("Interactables", Vector3.zero);
             int used = 0;
