@@ -24,6 +24,8 @@ namespace RalteVio.Player
         static readonly ConcurrentQueue<string> lines = new ConcurrentQueue<string>();
         static Action release;
         static int waitFrames;
+        static string pending;                 // a click whose button is not shown yet: tried again for up to 2 s
+        static int pendingFrames;
 
         /// <summary>Reads standard input on a background thread and applies its lines at the start of frames.</summary>
         public static void Attach()
@@ -39,11 +41,15 @@ namespace RalteVio.Player
 
         static void Frame()
         {
-            if (release != null) { release(); release = null; return; }
+            // After a release the next line waits a few frames, so that what the input started (a scene load) is done.
+            if (release != null) { release(); release = null; waitFrames = 3; return; }
             if (waitFrames > 0) { waitFrames--; return; }
-            if (!lines.TryDequeue(out var line) || line.Length == 0) return;
-            try { Apply(line); }
-            catch (Exception e) { Console.WriteLine("[Player] " + line + ": " + e.Message); }
+            string line = pending;
+            if (line == null && (!lines.TryDequeue(out line) || line.Length == 0)) return;
+            try { Apply(line); pending = null; }
+            catch (ArgumentException e) when (e.ParamName == "label" && ++pendingFrames < 120) { pending = line; }
+            catch (Exception e) { Console.WriteLine("[Player] " + line + ": " + e.Message); pending = null; pendingFrames = 0; }
+            if (pending == null) pendingFrames = 0;
         }
 
         static void Apply(string line)
@@ -86,7 +92,7 @@ namespace RalteVio.Player
                 if (button == null || !button.isActiveAndEnabled) continue;
                 return ScreenCentre(button.GetComponent<RectTransform>());
             }
-            throw new ArgumentException("no active button labelled '" + label + "'");
+            throw new ArgumentException("no active button labelled '" + label + "'", nameof(label));
         }
 
         static Vector2 ScreenCentre(RectTransform rt)

@@ -1,7 +1,6 @@
 // Stand-in for Unity's engine: Resources.Load and TextAsset. Text files under the folder Resources/ next to the running
-// assembly (the parts copy their Resources/ there) come back as TextAsset; placeholders registered in code come first.
+// assembly (the parts copy their Resources/ there) come back as TextAsset.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Text;
 
@@ -11,7 +10,6 @@ namespace UnityEngine
     {
         readonly byte[] content;
 
-        public TextAsset(string text) { content = Encoding.UTF8.GetBytes(text ?? ""); }
         internal TextAsset(string name, byte[] bytes) { this.name = name; content = bytes; }
 
         public byte[] bytes => (byte[])content.Clone();
@@ -29,20 +27,12 @@ namespace UnityEngine
 
     public static partial class Resources
     {
-        // Placeholder assets by Resources path (without extension); consulted before the files.
-        internal static readonly Dictionary<string, Object> registered = new Dictionary<string, Object>();
-
         public static T Load<T>(string path) where T : Object => Load(path) as T;
 
         public static Object Load(string path)
         {
             if (string.IsNullOrEmpty(path)) return null;
             path = path.Replace('\\', '/').Trim('/');
-            lock (registered)
-            {
-                if (registered.TryGetValue(path, out var asset) && asset) return asset;
-            }
-
             string full = Path.Combine(AppContext.BaseDirectory, "Resources", path.Replace('/', Path.DirectorySeparatorChar));
             string dir = Path.GetDirectoryName(full), file = Path.GetFileName(full);
             if (!Directory.Exists(dir)) return null;

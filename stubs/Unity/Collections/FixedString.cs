@@ -1,5 +1,5 @@
 // Stand-in for Unity.Collections: the fixed-size strings the network code stores and sends. Each keeps a string within
-// its UTF-8 byte limit (FixedString32Bytes 29, FixedString64Bytes 61, FixedString128Bytes 125); a longer string
+// its UTF-8 byte limit (FixedString64Bytes 61, FixedString128Bytes 125); a longer string
 // throws, as Unity's constructor does with collection checks on.
 using System;
 using System.Text;
@@ -9,14 +9,6 @@ namespace Unity.Collections
     public partial struct FixedString32Bytes : IEquatable<FixedString32Bytes>
     {
         readonly string value;
-
-        public FixedString32Bytes(string source)
-        {
-            if (Encoding.UTF8.GetByteCount(source) > 29) throw new ArgumentException("FixedString32Bytes: Truncation while copying \"" + source + "\"");
-            value = source;
-        }
-
-        public bool IsEmpty => string.IsNullOrEmpty(value);
 
         public override string ToString() => value ?? string.Empty;
         public bool Equals(FixedString32Bytes other) => string.Equals(ToString(), other.ToString(), StringComparison.Ordinal);
@@ -55,8 +47,6 @@ namespace Unity.Collections
             if (Encoding.UTF8.GetByteCount(source) > 125) throw new ArgumentException("FixedString128Bytes: Truncation while copying \"" + source + "\"");
             value = source;
         }
-
-        public bool IsEmpty => string.IsNullOrEmpty(value);
 
         public override string ToString() => value ?? string.Empty;
         public bool Equals(FixedString128Bytes other) => string.Equals(ToString(), other.ToString(), StringComparison.Ordinal);

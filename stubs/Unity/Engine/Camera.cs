@@ -1,7 +1,6 @@
 // Stand-in for Unity's engine: Camera does the projection math (perspective, looking along its transform's forward)
 // and draws nothing; Ray is the line it hands out.
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -18,8 +17,6 @@ namespace UnityEngine
 
     public partial class Camera : Behaviour
     {
-        float? aspectOverride;
-
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
@@ -31,8 +28,7 @@ namespace UnityEngine
 
         public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
         public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
-        public float aspect { get => aspectOverride ?? (float)pixelWidth / pixelHeight; set => aspectOverride = value; }
-        public void ResetAspect() => aspectOverride = null;
+        public float aspect => (float)pixelWidth / pixelHeight;
 
         /// <summary>The first enabled camera tagged MainCamera.</summary>
         public static Camera main
@@ -42,11 +38,6 @@ namespace UnityEngine
                 foreach (Camera c in Object.FindObjectsByType<Camera>(FindObjectsSortMode.None)) if (c.enabled && c.CompareTag("MainCamera")) return c;
                 return null;
             }
-        }
-
-        public static Camera[] allCameras
-        {
-            get { var list = new List<Camera>(); foreach (var c in Object.FindObjectsByType<Camera>(FindObjectsSortMode.None)) if (c.enabled) list.Add(c); return list.ToArray(); }
         }
 
         float TanHalf => (float)Math.Tan(fieldOfView * Mathf.Deg2Rad / 2f);
@@ -73,9 +64,7 @@ namespace UnityEngine
             return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
         }
 
-        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
         public Vector3 ScreenToViewportPoint(Vector3 position) => new Vector3(position.x / pixelWidth, position.y / pixelHeight, position.z);
-        public Vector3 ViewportToScreenPoint(Vector3 position) => new Vector3(position.x * pixelWidth, position.y * pixelHeight, position.z);
 
         public Ray ViewportPointToRay(Vector3 position)
         {

@@ -16,14 +16,10 @@ namespace UnityEngine
         internal bool awoken;              // Awake has run (an object never activated gets no OnDestroy)
 
         public override string name { get => gameObject != null ? gameObject.name : base.name; set { if (gameObject != null) gameObject.name = value; else base.name = value; } }
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
         public bool CompareTag(string tag) => gameObject.tag == tag;
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => gameObject.GetComponents(results);
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => gameObject.GetComponentsInChildren(includeInactive, results);
@@ -73,15 +69,6 @@ namespace UnityEngine
             return c;
         }
 
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.Stop(); }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (var c in coroutines.ToArray()) if (c.Root == routine) c.Stop();
-        }
-
         public void StopAllCoroutines() { foreach (var c in coroutines.ToArray()) c.Stop(); }
-
-        public static void print(object message) => Debug.Log(message);
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for Unity's engine: coroutines and the things they yield. A coroutine runs at once up to its first yield;
-// UnityEngine.StandIn.Engine resumes it after Update (null, WaitForSeconds, AsyncOperation, another Coroutine) or at the
-// end of the frame (WaitForEndOfFrame). A yielded IEnumerator (CustomYieldInstruction included) runs nested.
+// UnityEngine.StandIn.Engine resumes it after Update (null, WaitForSeconds, AsyncOperation, another Coroutine). A
+// yielded IEnumerator (CustomYieldInstruction included) runs nested.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -11,23 +11,20 @@ namespace UnityEngine
     public sealed partial class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour owner;
-        internal readonly IEnumerator Root;
         readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal object waitingOn;
         internal int resumeFrame;
         internal float resumeTime;
         internal bool done;
 
-        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { this.owner = owner; Root = routine; stack.Push(routine); }
+        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { this.owner = owner; stack.Push(routine); }
 
         internal void Stop() { done = true; owner.coroutines.Remove(this); }
 
-        /// <summary>True when what the coroutine waits on lets it go on in this phase.</summary>
-        internal bool Ready(bool endOfFrame)
+        /// <summary>True when what the coroutine waits on lets it go on.</summary>
+        internal bool Ready()
         {
-            if (done) return false;
-            if (waitingOn is WaitForEndOfFrame) return endOfFrame && Engine.Frame >= resumeFrame;
-            if (endOfFrame || Engine.Frame < resumeFrame) return false;
+            if (done || Engine.Frame < resumeFrame) return false;
             switch (waitingOn)
             {
                 case WaitForSeconds _: return Time.time >= resumeTime;
@@ -54,7 +51,7 @@ namespace UnityEngine
                 var y = top.Current;
                 if (y is IEnumerator nested) { stack.Push(nested); continue; }
                 waitingOn = y;
-                resumeFrame = Engine.Frame + (y is WaitForEndOfFrame && !Engine.InEndOfFrame ? 0 : 1);
+                resumeFrame = Engine.Frame + 1;
                 if (y is WaitForSeconds w) resumeTime = Time.time + w.seconds;
                 return;
             }
@@ -67,8 +64,6 @@ namespace UnityEngine
         internal readonly float seconds;
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
-
-    public sealed partial class WaitForEndOfFrame : YieldInstruction { }
 
     /// <summary>A yield that keeps the coroutine waiting while keepWaiting is true (checked once a frame).</summary>
     public abstract partial class CustomYieldInstruction : IEnumerator
@@ -94,19 +89,5 @@ namespace UnityEngine
                 return false;
             }
         }
-    }
-
-    public sealed partial class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => !predicate();
-    }
-
-    public sealed partial class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => predicate();
     }
 }

@@ -7,20 +7,19 @@
 //                                          active; objects it creates go into it and get Awake/OnEnable only after
 //                                          build() returns, so fields can be set first (as a scene file would).
 //   Engine.SetDataFolder(dir, batch), SetScreen(w, h)   what the Player is told (Application paths, Screen size).
-//   Engine.RegisterResource(path, asset)  a placeholder Resources.Load(path) returns.
 //   Engine.LoadScene(name)                 load a registered scene now (SceneManager.LoadScene loads at the next frame).
 //   Engine.BuildObjects(build)             run build() with Awake/OnEnable held until it returns (in the active scene).
 //   Engine.CreatePrefab(name, setup)       a placeholder asset: a GameObject outside every scene, no messages; cloned
 //                                          with Object.Instantiate.
 //   Engine.Step() / Step(dt)               one frame on the real clock, or with a given delta (seconds).
-//   Engine.StepFrames(n, dt), StepSeconds(s, dt), StepUntil(cond, maxFrames, dt)   several frames.
+//   Engine.StepFrames(n, dt), StepSeconds(s, dt)   several frames.
 //   Engine.Run(frames, token)              frames at 60 a second of real time until Application.Quit, the frame count
 //                                          (0 = no limit) or the token; then OnApplicationQuit and teardown.
-//   Events: EarlyUpdate (after Time advances, before scene loads and Start), PostLateUpdate (after LateUpdate),
-//           Render (after destroys, before end-of-frame coroutines), Resetting (start of Reset, for other stand-ins).
+//   Events: EarlyUpdate (after Time advances, before scene loads and Start), Resetting (start of Reset, for other
+//           stand-ins).
 //
 // A frame: Time → EarlyUpdate → pending scene load → Start (for behaviours not yet started) → Update → coroutines →
-// LateUpdate → PostLateUpdate → Destroy queue → Render → WaitForEndOfFrame coroutines → Destroy queue.
+// LateUpdate → Destroy queue.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -36,12 +35,11 @@ namespace UnityEngine.StandIn
         public sealed class SceneData
         {
             public string name;
-            public int buildIndex, handle;
-            public bool isLoaded;
+            public int handle;
             public readonly List<GameObject> roots = new List<GameObject>();
         }
 
-        static readonly Dictionary<string, (int index, Action build)> sceneBuilders = new Dictionary<string, (int, Action)>();
+        static readonly Dictionary<string, Action> sceneBuilders = new Dictionary<string, Action>();
         static readonly List<SceneData> loaded = new List<SceneData>();
         static SceneData active, dontDestroy;
         static int nextHandle;
@@ -60,11 +58,10 @@ namespace UnityEngine.StandIn
         internal static bool manualClock;
 
         public static int Frame { get; private set; }
-        public static bool InEndOfFrame { get; private set; }
         public static bool QuitRequested { get; internal set; }
         public static int ExitCode { get; internal set; }
 
-        public static event Action EarlyUpdate, PostLateUpdate, Render, Resetting;
+        public static event Action EarlyUpdate, Resetting;
 
         static Engine() { Reset(); }
 
@@ -75,7 +72,6 @@ namespace UnityEngine.StandIn
             Resetting?.Invoke();
             TearDown();
             sceneBuilders.Clear();
-            lock (Resources.registered) Resources.registered.Clear();
             loaded.Clear();
             live.Clear();
             routines.Clear();
@@ -83,10 +79,10 @@ namespace UnityEngine.StandIn
             pendingScene = null;
             quiet = 0; recording = null; buildingAsset = false;
             nextHandle = 0;
-            dontDestroy = new SceneData { name = "DontDestroyOnLoad", buildIndex = -1, handle = -1, isLoaded = true };
-            active = new SceneData { name = "Untitled", buildIndex = -1, handle = ++nextHandle, isLoaded = true };
+            dontDestroy = new SceneData { name = "DontDestroyOnLoad", handle = -1 };
+            active = new SceneData { name = "Untitled", handle = ++nextHandle };
             loaded.Add(active);
-            Frame = 0; InEndOfFrame = false; QuitRequested = false; ExitCode = 0;
+            Frame = 0; QuitRequested = false; ExitCode = 0;
             manualClock = false;
             wallAtReset = lastWall = wall.Elapsed.TotalSeconds;
             Time.ResetClock();
@@ -98,34 +94,25 @@ namespace UnityEngine.StandIn
         public static void SetDataFolder(string folder, bool batchMode) => Application.SetDataFolder(folder, batchMode);
         public static void SetScreen(int width, int height) => Screen.SetSize(width, height);
 
-        /// <summary>A placeholder asset Resources.Load(path) returns (forgotten at Reset).</summary>
-        public static void RegisterResource(string path, Object asset) { lock (Resources.registered) Resources.registered[path] = asset; }
-
-        public static void RegisterScene(string name, Action build) => sceneBuilders[name] = (sceneBuilders.TryGetValue(name, out var old) ? old.index : sceneBuilders.Count, build);
+        public static void RegisterScene(string name, Action build) => sceneBuilders[name] = build;
 
         internal static bool HasScene(string name) => sceneBuilders.ContainsKey(name);
         internal static void RequestScene(string name) => pendingScene = name;
         internal static SceneData ActiveScene => active;
-        internal static int SceneCount => loaded.Count;
-        internal static SceneData SceneAt(int i) => loaded[i];
 
         public static void LoadScene(string name)
         {
-            if (!sceneBuilders.TryGetValue(name, out var entry))
+            if (!sceneBuilders.TryGetValue(name, out var build))
             {
                 Debug.LogError("Scene '" + name + "' couldn't be loaded because it has not been added to the build settings or the AssetBundle has not been loaded.");
                 return;
             }
             foreach (var scene in loaded.ToArray())
-            {
                 foreach (var root in scene.roots.ToArray()) DestroyTree(root);
-                scene.isLoaded = false;
-                SceneManager.RaiseUnloaded(new Scene(scene));
-            }
             loaded.Clear();
-            active = new SceneData { name = name, buildIndex = entry.index, handle = ++nextHandle, isLoaded = true };
+            active = new SceneData { name = name, handle = ++nextHandle };
             loaded.Add(active);
-            BuildObjects(entry.build);
+            BuildObjects(build);
             SceneManager.RaiseLoaded(new Scene(active), LoadSceneMode.Single);
         }
 
@@ -155,12 +142,6 @@ namespace UnityEngine.StandIn
         public static void StepFrames(int n, float dt = 1f / 60f) { for (int i = 0; i < n && !QuitRequested; i++) Step(dt); }
         public static void StepSeconds(float seconds, float dt = 1f / 60f) { float end = Time.unscaledTime + seconds; while (Time.unscaledTime < end - 1e-4f && !QuitRequested) Step(dt); }
 
-        public static bool StepUntil(Func<bool> condition, int maxFrames = 600, float dt = 1f / 60f)
-        {
-            for (int i = 0; i < maxFrames; i++) { if (condition()) return true; Step(dt); }
-            return condition();
-        }
-
         static void StepCore(float? dt)
         {
             double now = wall.Elapsed.TotalSeconds;
@@ -174,13 +155,8 @@ namespace UnityEngine.StandIn
             if (pendingScene != null) { var s = pendingScene; pendingScene = null; LoadScene(s); }
             RunStarts();
             foreach (var b in live.ToArray()) if (b.started && b.isActiveAndEnabled && !b.destroyed) Call(b, MessagesOf(b).Update);
-            RunCoroutines(false);
+            RunCoroutines();
             foreach (var b in live.ToArray()) if (b.started && b.isActiveAndEnabled && !b.destroyed) Call(b, MessagesOf(b).LateUpdate);
-            PostLateUpdate?.Invoke();
-            ProcessDestroys();
-            Render?.Invoke();
-            InEndOfFrame = true;
-            try { RunCoroutines(true); } finally { InEndOfFrame = false; }
             ProcessDestroys();
         }
 
@@ -199,9 +175,9 @@ namespace UnityEngine.StandIn
             }
         }
 
-        static void RunCoroutines(bool endOfFrame)
+        static void RunCoroutines()
         {
-            foreach (var c in routines.ToArray()) if (c.Ready(endOfFrame)) c.Advance();
+            foreach (var c in routines.ToArray()) if (c.Ready()) c.Advance();
             routines.RemoveAll(c => c.done);
         }
 
@@ -267,8 +243,7 @@ namespace UnityEngine.StandIn
                 return rt;
             }
             foreach (RequireComponent req in type.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var need in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
-                    if (need != null && go.GetComponent(need) == null) AddComponent(go, need);
+                if (req.m_Type0 != null && go.GetComponent(req.m_Type0) == null) AddComponent(go, req.m_Type0);
             var c = AddRaw(go, type);
             if (recording != null && !recording.Contains(go)) recording.Add(go);
             if (quiet == 0 && InScene(go) && go.activeInHierarchy) Wake(c);

@@ -2,7 +2,6 @@
 // state. Components added to an active object get Awake and OnEnable at once (UnityEngine.StandIn.Engine runs them).
 using System;
 using System.Collections.Generic;
-using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
 
 namespace UnityEngine
@@ -17,7 +16,6 @@ namespace UnityEngine
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
 
         public GameObject(string name, params Type[] components)
@@ -29,8 +27,6 @@ namespace UnityEngine
             foreach (var t in components) if (!typeof(Transform).IsAssignableFrom(t)) AddComponent(t);
         }
 
-        public Scene scene => new Scene(transform.root.gameObject.sceneData);
-
         public bool activeSelf => activeSelfValue;
         public bool activeInHierarchy => activeSelfValue && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -41,8 +37,6 @@ namespace UnityEngine
             activeSelfValue = value;
             if (was != activeInHierarchy) Engine.ActivationChanged(this, !was);
         }
-
-        public bool CompareTag(string tag) => this.tag == tag;
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type componentType) => Engine.AddComponent(this, componentType);
@@ -61,7 +55,6 @@ namespace UnityEngine
 
         public T[] GetComponents<T>() { var list = new List<T>(); GetComponents(list); return list.ToArray(); }
         public void GetComponents<T>(List<T> results) { results.Clear(); foreach (var c in components) if (c is T t) results.Add(t); }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
 
         public T GetComponentInChildren<T>(bool includeInactive = false)
         {
@@ -132,12 +125,6 @@ namespace UnityEngine
                     if (t != null && t.gameObject.activeInHierarchy) return t.gameObject;
                 }
             }
-            return null;
-        }
-
-        public static GameObject FindWithTag(string tag)
-        {
-            foreach (GameObject go in Engine.FindAll(typeof(GameObject), false)) if (go.tag == tag) return go;
             return null;
         }
 

@@ -42,7 +42,6 @@ namespace UnityEngine
         // ---- lifetime ----
 
         public static void Destroy(Object obj) { if (obj) Engine.QueueDestroy(obj, 0); }
-        public static void Destroy(Object obj, float t) { if (obj) Engine.QueueDestroy(obj, t); }
         public static void DestroyImmediate(Object obj) { if (obj) Engine.DestroyNow(obj); }
 
         /// <summary>Assets and other non-scene objects just become null; GameObject and Component override this.</summary>
@@ -56,13 +55,11 @@ namespace UnityEngine
 
         // ---- cloning ----
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, false, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, false, null);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Clone(original, parent, worldPositionStays, null);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, null, false, (position, rotation));
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Clone(original, parent, false, (position, rotation));
+        public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, false);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, false);
+        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Clone(original, parent, worldPositionStays);
 
-        static Object Clone(Object original, Transform parent, bool worldPositionStays, (Vector3 p, Quaternion r)? pose)
+        static Object Clone(Object original, Transform parent, bool worldPositionStays)
         {
             if (!original) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject source = original as GameObject ?? (original as Component)?.gameObject;
@@ -78,7 +75,6 @@ namespace UnityEngine
             root.name = source.name + "(Clone)";
             var t = root.transform;
             if (parent != null) t.SetParent(parent, worldPositionStays);
-            if (pose != null) { t.position = pose.Value.p; t.rotation = pose.Value.r; }
             Engine.WakeTree(root);
             return map[original];
         }
@@ -88,13 +84,12 @@ namespace UnityEngine
 
         // ---- finding ----
 
-        public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
+        public static T FindAnyObjectByType<T>() where T : Object => FindAnyObjectByType<T>(FindObjectsInactive.Exclude);
         public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object
         {
             foreach (var o in Engine.FindAll(typeof(T), findObjectsInactive == FindObjectsInactive.Include)) return (T)o;
             return null;
         }
-        public static T FindFirstObjectByType<T>() where T : Object => FindAnyObjectByType<T>(FindObjectsInactive.Exclude);
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
         {

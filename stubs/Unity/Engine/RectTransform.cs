@@ -1,8 +1,6 @@
 // Stand-in for Unity's engine: RectTransform, a Transform laid out in its parent's rect by anchors, pivot, size delta
 // and anchored position. Its local position follows from those (and moves with the parent's rect); a root canvas
 // drives its own rect from the screen (see Canvas).
-using UnityEngine.StandIn;
-
 namespace UnityEngine
 {
     public partial class RectTransform : Transform

@@ -29,8 +29,6 @@ namespace UnityEngine
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { format = textureFormat; Allocate(width, height); }
 
-        public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-        public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color; }
         public Color32[] GetPixels32() => (Color32[])pixels.Clone();
         public void SetPixels32(Color32[] colors) => Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length));
 
@@ -55,14 +53,11 @@ namespace UnityEngine
     public partial class RenderTexture : Texture
     {
         public static RenderTexture active { get; set; }
-        public int depth { get; }
-        bool created;
 
-        public RenderTexture(int width, int height, int depth) { this.depth = depth; Allocate(width, height); }
+        public RenderTexture(int width, int height, int depth) { Allocate(width, height); }
 
-        public bool Create() { created = true; return true; }
-        public void Release() { created = false; }
-        public bool IsCreated() => created;
+        public bool Create() => true;
+        public void Release() { }
     }
 
     public static partial class ImageConversion

@@ -36,25 +36,14 @@ namespace UnityEngine
             set => lr = parentValue == null ? value : Quaternion.Inverse(parentValue.rotation) * value;
         }
 
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 eulerAngles => rotation.eulerAngles;
 
         public Vector3 lossyScale => parentValue == null ? LocalScale : Vector3.Scale(parentValue.lossyScale, LocalScale);
 
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 right { get => rotation * Vector3.right; set => rotation = FromTo(Vector3.right, value) * rotation; }
-        public Vector3 up { get => rotation * Vector3.up; set => rotation = FromTo(Vector3.up, value) * rotation; }
-
-        static Quaternion FromTo(Vector3 from, Vector3 to)
-        {
-            to = to.normalized;
-            var axis = Vector3.Cross(from, to);
-            float d = Vector3.Dot(from, to);
-            if (axis.sqrMagnitude < 1e-12f) return d > 0 ? Quaternion.identity : Quaternion.AngleAxis(180, Math.Abs(from.x) < .9f ? Vector3.right : Vector3.up);
-            return Quaternion.AngleAxis((float)(Math.Atan2(axis.magnitude, d) * 180 / Math.PI), axis);
-        }
+        public Vector3 forward => rotation * Vector3.forward;
+        public Vector3 up => rotation * Vector3.up;
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { LocalPos = localPosition; lr = localRotation; }
 
         public Vector3 TransformPoint(Vector3 p)
         {
@@ -71,21 +60,13 @@ namespace UnityEngine
         }
 
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => TransformPoint(v) - TransformPoint(Vector3.zero);
-        public Vector3 InverseTransformVector(Vector3 v) => InverseTransformPoint(v) - InverseTransformPoint(Vector3.zero);
 
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
         public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
         public void LookAt(Vector3 worldPosition, Vector3 worldUp)
         {
             var dir = worldPosition - position;
             if (dir.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(dir, worldUp);
         }
-
-        public void Translate(Vector3 translation) => position += rotation * translation;
-        public void Rotate(Vector3 eulers) => lr = lr * Quaternion.Euler(eulers);
-        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
 
         // ---- hierarchy ----
 
@@ -142,7 +123,6 @@ namespace UnityEngine
         }
 
         public int GetSiblingIndex() => parentValue != null ? parentValue.children.IndexOf(this) : Engine.RootList(this).IndexOf(gameObject);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
         public void SetSiblingIndex(int index)
@@ -156,8 +136,6 @@ namespace UnityEngine
             list.Remove(item);
             list.Insert(Math.Max(0, Math.Min(index, list.Count)), item);
         }
-
-        public void DetachChildren() { foreach (var c in children.ToArray()) c.SetParent(null, true); }
 
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
     }

@@ -1,16 +1,12 @@
 // Stand-in for Unity's EventSystems: the event system, pointer data, raycast results and the handler interfaces. The
-// current input module (InputSystemUIInputModule) turns the Mouse device into enter/exit/down/up/click events.
+// current input module (InputSystemUIInputModule) turns the Mouse device into down/click events.
 using System.Collections.Generic;
 
 namespace UnityEngine.EventSystems
 {
     public interface IEventSystemHandler { }
-    public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
-    public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
     public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
-    public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
     public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
-    public interface ISubmitHandler : IEventSystemHandler { void OnSubmit(BaseEventData eventData); }
 
     public partial class UIBehaviour : MonoBehaviour
     {
@@ -19,32 +15,19 @@ namespace UnityEngine.EventSystems
 
     public partial class BaseEventData
     {
-        public BaseEventData(EventSystem eventSystem) { currentEventSystem = eventSystem; }
-        public EventSystem currentEventSystem { get; }
-        public GameObject selectedObject { get => currentEventSystem?.currentSelectedGameObject; set => currentEventSystem?.SetSelectedGameObject(value); }
+        public BaseEventData(EventSystem eventSystem) { }
     }
 
     public partial class PointerEventData : BaseEventData
     {
-        public enum InputButton { Left = 0, Right = 1, Middle = 2 }
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
         public Vector2 position { get; set; }
-        public Vector2 delta { get; set; }
-        public InputButton button { get; set; }
-        public GameObject pointerEnter { get; set; }
-        public GameObject pointerPress { get; set; }
-        public RaycastResult pointerCurrentRaycast { get; set; }
-        public int clickCount { get; set; }
     }
 
     public partial struct RaycastResult
     {
         public GameObject gameObject { get; set; }
-        public BaseRaycaster module { get; set; }
-        public int depth { get; set; }
         public int sortingOrder { get; set; }
-        public Vector2 screenPosition { get; set; }
-        public bool isValid => module != null && gameObject != null;
     }
 
     public abstract partial class BaseRaycaster : UIBehaviour
@@ -61,15 +44,14 @@ namespace UnityEngine.EventSystems
     public partial class EventSystem : UIBehaviour
     {
         static readonly List<EventSystem> systems = new List<EventSystem>();
-        public static EventSystem current { get => systems.Count > 0 ? systems[0] : null; set { if (value != null) { systems.Remove(value); systems.Insert(0, value); } } }
+        public static EventSystem current => systems.Count > 0 ? systems[0] : null;
 
         public GameObject currentSelectedGameObject { get; private set; }
 
         public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
 
         /// <summary>Whether the mouse pointer is over a raycast-target graphic.</summary>
-        public bool IsPointerOverGameObject() => IsPointerOverGameObject(-1);
-        public bool IsPointerOverGameObject(int pointerId)
+        public bool IsPointerOverGameObject()
         {
             var mouse = InputSystem.Mouse.current;
             return mouse != null && RaycastAll(mouse.position.ReadValue()).Count > 0;

@@ -6,16 +6,15 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
+    public enum QueryTriggerInteraction { Ignore = 1 }
 
     [Flags]
-    public enum CollisionFlags { None = 0, Sides = 1, Above = 2, Below = 4 }
+    public enum CollisionFlags { None = 0, Above = 2, Below = 4 }
 
     public partial struct RaycastHit
     {
         public Collider collider { get; internal set; }
         public Vector3 point { get; internal set; }
-        public Vector3 normal { get; internal set; }
         public float distance { get; internal set; }
     }
 
@@ -99,7 +98,6 @@ namespace UnityEngine
             var flat = new Vector3(motion.x, 0f, motion.z);
             if (!Sweep(start, solids, ref offset, flat))
             {
-                collisionFlags |= CollisionFlags.Sides;
                 Vector3 left = flat - offset;
                 Sweep(start, solids, ref offset, new Vector3(left.x, 0f, 0f));
                 Sweep(start, solids, ref offset, new Vector3(0f, 0f, left.z));
@@ -171,8 +169,8 @@ namespace UnityEngine
             foreach (var c in Colliders(layerMask, queryTriggerInteraction))
             {
                 if (n >= results.Length) break;
-                if (c.Shape().Raycast(origin, dir, out float t, out Vector3 normal) && t <= maxDistance)
-                    results[n++] = new RaycastHit { collider = c, point = origin + dir * t, normal = normal, distance = t };
+                if (c.Shape().Raycast(origin, dir, out float t) && t <= maxDistance)
+                    results[n++] = new RaycastHit { collider = c, point = origin + dir * t, distance = t };
             }
             return n;
         }
@@ -304,31 +302,27 @@ namespace UnityEngine
         }
 
         /// <summary>First entry of the ray (unit dir) into the shape; false when it misses or starts inside.</summary>
-        public bool Raycast(Vector3 origin, Vector3 dir, out float t, out Vector3 normal)
+        public bool Raycast(Vector3 origin, Vector3 dir, out float t)
         {
             t = 0f;
-            normal = Vector3.zero;
             if (Box)
             {
                 Vector3 o = ToLocal(origin), d = new Vector3(Vector3.Dot(dir, Axis0), Vector3.Dot(dir, Axis1), Vector3.Dot(dir, Axis2));
                 if (Mathf.Abs(o.x) < Half.x && Mathf.Abs(o.y) < Half.y && Mathf.Abs(o.z) < Half.z) return false;
                 float tmin = 0f, tmax = float.MaxValue;
                 int hitAxis = -1;
-                float hitSign = 0f;
                 for (int i = 0; i < 3; i++)
                 {
                     float oi = Get(o, i), di = Get(d, i), h = Get(Half, i);
                     if (Mathf.Abs(di) < 1e-9f) { if (Mathf.Abs(oi) > h) return false; continue; }
                     float t1 = (-h - oi) / di, t2 = (h - oi) / di;
-                    float sign = -1f;
-                    if (t1 > t2) { (t1, t2) = (t2, t1); sign = 1f; }
-                    if (t1 > tmin) { tmin = t1; hitAxis = i; hitSign = sign; }
+                    if (t1 > t2) (t1, t2) = (t2, t1);
+                    if (t1 > tmin) { tmin = t1; hitAxis = i; }
                     tmax = Mathf.Min(tmax, t2);
                     if (tmin > tmax) return false;
                 }
                 if (hitAxis < 0) return false;
                 t = tmin;
-                normal = Axis(hitAxis) * hitSign;
                 return true;
             }
             if (SegmentDistance(origin, origin, P0, P1) < Radius) return false;
@@ -357,9 +351,6 @@ namespace UnityEngine
             }
             if (best == float.MaxValue) return false;
             t = best;
-            Vector3 p = origin + dir * t;
-            float along = baba > 1e-12f ? Mathf.Clamp01(Vector3.Dot(p - P0, ba) / baba) : 0f;
-            normal = (p - (P0 + ba * along)).normalized;
             return true;
         }
     }

@@ -10,7 +10,7 @@ namespace UnityEngine
         public float maxColorComponent => Mathf.Max(Mathf.Max(r, g), b);
     }
 
-    public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, AnyEmissive = 3, EmissiveIsBlack = 4 }
+    public enum MaterialGlobalIlluminationFlags { EmissiveIsBlack = 4 }
 
     public sealed partial class Shader
     {
@@ -29,8 +29,8 @@ namespace UnityEngine
 
     public partial class Material
     {
-        readonly HashSet<string> keywords = new HashSet<string>();
-        readonly Dictionary<string, Color> colors = new Dictionary<string, Color>();
+        HashSet<string> keywords = new HashSet<string>();
+        Dictionary<string, Color> colors = new Dictionary<string, Color>();
 
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; } = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
 

@@ -19,7 +19,6 @@ namespace UnityEngine.InputSystem
 
     public abstract partial class InputControl
     {
-        public string name { get; internal set; }
     }
 
     public abstract partial class InputControl<TValue> : InputControl where TValue : struct
@@ -47,7 +46,7 @@ namespace UnityEngine.InputSystem
             };
         }
 
-        internal static ButtonControl Button(string name) { var b = new ButtonControl { name = name }; buttons.Add(b); return b; }
+        internal static ButtonControl Button() { var b = new ButtonControl(); buttons.Add(b); return b; }
     }
 
     public partial class Keyboard : InputDevice
@@ -60,7 +59,7 @@ namespace UnityEngine.InputSystem
         {
             get
             {
-                if (!keys.TryGetValue(key, out var k)) { k = new KeyControl { name = key.ToString(), keyCode = key }; buttons.Add(k); keys[key] = k; }
+                if (!keys.TryGetValue(key, out var k)) { k = new KeyControl(); buttons.Add(k); keys[key] = k; }
                 return k;
             }
         }
@@ -108,8 +107,8 @@ namespace UnityEngine.InputSystem
 
     public partial class Pointer : InputDevice
     {
-        public Vector2Control position { get; } = new Vector2Control { name = "position" };
-        public Vector2Control delta { get; } = new Vector2Control { name = "delta", accumulates = true };
+        public Vector2Control position { get; } = new Vector2Control();
+        public Vector2Control delta { get; } = new Vector2Control { accumulates = true };
 
         public Pointer() { deltas.Add(delta); }
     }
@@ -118,10 +117,9 @@ namespace UnityEngine.InputSystem
     {
         public static Mouse current { get; internal set; } = new Mouse();
 
-        public ButtonControl leftButton { get; } = Button("leftButton");
-        public ButtonControl rightButton { get; } = Button("rightButton");
-        public ButtonControl middleButton { get; } = Button("middleButton");
-        public Vector2Control scroll { get; } = new Vector2Control { name = "scroll", accumulates = true };
+        public ButtonControl leftButton { get; } = Button();
+        public ButtonControl rightButton { get; } = Button();
+        public Vector2Control scroll { get; } = new Vector2Control { accumulates = true };
 
         public Mouse() { deltas.Add(scroll); }
 
@@ -131,9 +129,6 @@ namespace UnityEngine.InputSystem
             delta.Add(screenPosition - position.ReadValue());
             position.Set(screenPosition);
         }
-
-        /// <summary>Driver: scroll wheel movement, seen in the next frame.</summary>
-        public void Scroll(Vector2 amount) => scroll.Add(amount);
     }
 }
 
@@ -170,7 +165,6 @@ namespace UnityEngine.InputSystem.Controls
 
     public partial class KeyControl : ButtonControl
     {
-        public Key keyCode { get; internal set; }
     }
 
     public partial class Vector2Control : InputControl<Vector2>

@@ -111,7 +111,6 @@ namespace UnityEngine
                 }
                 return new Vector3(Deg(ex), Deg(ey), Deg(ez));
             }
-            set { this = Euler(value); }
         }
 
         static float Deg(float rad) { float d = Mathf.Repeat(rad * Mathf.Rad2Deg, 360f); return d >= 360f ? 0f : d; }

@@ -20,7 +20,6 @@ namespace Unity.Netcode
         public bool IsServer => NetSide.Current.Server != null;
         public bool IsClient => NetSide.Current.Client != null;
         public bool IsOwner { get { var o = NetworkObject; return o != null && o.IsOwner; } }
-        public bool IsLocalPlayer { get { var o = NetworkObject; return o != null && o.IsLocalPlayer; } }
 
         public virtual void OnNetworkSpawn() { }
         public virtual void OnNetworkDespawn() { }

@@ -1,8 +1,8 @@
 // Stand-in for Netcode for GameObjects: NetworkManager, loopback in one process (shared/DESIGN.md). StartServer listens
 // on its UnityTransport's port; StartClient connects, at the next frame, to a listening server in this process whose
 // port matches (address loopback or the server's own); with no server there it fails after a second with an empty
-// DisconnectReason. Approval runs the server's ConnectionApprovalCallback with the client's ConnectionData (Pending is
-// polled once a frame); refused, the client gets the response's Reason as DisconnectReason and its disconnect
+// DisconnectReason. Approval runs the server's ConnectionApprovalCallback with the client's ConnectionData; refused,
+// the client gets the response's Reason as DisconnectReason and its disconnect
 // callback. Server id 0, clients 1, 2, ... in order. Shutdown takes effect at once (ShutdownInProgress stays false).
 //
 // Stand-in API for the Player, drivers and tests (sides: see Sides.cs):
@@ -45,8 +45,6 @@ namespace Unity.Netcode
         ulong nextClientId = 1, nextObjectId = 1;
         double startedAt;
         float connectStartedAt;
-        ConnectionApprovalResponse pendingApproval;
-        ulong pendingId;
 
         static readonly List<NetworkManager> all = new List<NetworkManager>();
 
@@ -112,7 +110,6 @@ namespace Unity.Netcode
             IsConnectedClient = false;
             LocalClientId = 0;
             DisconnectReason = string.Empty;
-            pendingApproval = null;
             connectStartedAt = Time.realtimeSinceStartup;
             return true;
         }
@@ -124,12 +121,6 @@ namespace Unity.Netcode
         /// <summary>A started client that is not connected yet: find its server, run approval, or give up after a second.</summary>
         void PumpConnect()
         {
-            if (pendingApproval != null)
-            {
-                if (pendingApproval.Pending) return;
-                Decide(connectedServer, pendingId, pendingApproval);
-                return;
-            }
             var server = FindServer(Transport.ConnectionData);
             if (server == null)
             {
@@ -137,16 +128,13 @@ namespace Unity.Netcode
                 return;
             }
             ulong id = server.nextClientId++;
-            var response = server.Approve(id, NetworkConfig.ConnectionData);
+            var response = server.Approve(NetworkConfig.ConnectionData);
             if (response == null) { Drop(null, string.Empty, false); return; }
-            connectedServer = server;
-            if (response.Pending) { pendingApproval = response; pendingId = id; return; }
             Decide(server, id, response);
         }
 
         void Decide(NetworkManager server, ulong id, ConnectionApprovalResponse response)
         {
-            pendingApproval = null;
             connectedServer = null;
             if (!server || !server.IsServer) { Drop(null, string.Empty, false); return; }
             if (!response.Approved) { Drop(null, response.Reason ?? string.Empty, false); return; }
@@ -167,12 +155,12 @@ namespace Unity.Netcode
         }
 
         /// <summary>Server: runs approval for a joining client (null: refused without a reason).</summary>
-        ConnectionApprovalResponse Approve(ulong id, byte[] payload)
+        ConnectionApprovalResponse Approve(byte[] payload)
         {
             if (!NetworkConfig.ConnectionApproval) return new ConnectionApprovalResponse { Approved = true, CreatePlayerObject = NetworkConfig.PlayerPrefab != null };
             if (ConnectionApprovalCallback == null) { Debug.LogError("[Netcode] No ConnectionApproval callback defined. Connection approval will timeout"); return null; }
             var response = new ConnectionApprovalResponse();
-            using (As(this)) ConnectionApprovalCallback(new ConnectionApprovalRequest { ClientNetworkId = id, Payload = payload }, response);
+            using (As(this)) ConnectionApprovalCallback(new ConnectionApprovalRequest { Payload = payload }, response);
             return response;
         }
 
@@ -220,14 +208,6 @@ namespace Unity.Netcode
             else Drop(connectedServer, string.Empty, true);
         }
 
-        /// <summary>Server: disconnects a client, which gets the reason as its DisconnectReason.</summary>
-        public void DisconnectClient(ulong clientId, string reason = null)
-        {
-            if (!IsServer) throw new NotServerException("Only server can disconnect remote clients.");
-            foreach (var m in all.ToArray())
-                if (m != this && m && m.connectedServer == this && m.IsConnectedClient && m.LocalClientId == clientId) { m.Drop(this, reason ?? string.Empty, true); return; }
-        }
-
         /// <summary>A client leaves its server: it stops seeing spawned objects, the server despawns what it owned.</summary>
         void Drop(NetworkManager server, string reason, bool serverCallback)
         {
@@ -242,7 +222,6 @@ namespace Unity.Netcode
             }
             IsClient = IsListening = IsConnectedClient = false;
             connectedServer = null;
-            pendingApproval = null;
             DisconnectReason = reason;
             if (wasConnected)
             {
@@ -315,14 +294,12 @@ namespace Unity.Netcode
     public partial struct ConnectionApprovalRequest
     {
         public byte[] Payload;
-        public ulong ClientNetworkId;
     }
 
     public partial class ConnectionApprovalResponse
     {
         public bool Approved;
         public bool CreatePlayerObject;
-        public bool Pending;
         public string Reason;
     }
 

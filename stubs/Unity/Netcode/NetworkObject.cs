@@ -19,11 +19,8 @@ namespace Unity.Netcode
 
         public ulong NetworkObjectId => objectId;
         public ulong OwnerClientId => ownerId;
-        public bool IsPlayerObject => playerObject;
         public bool IsSpawned => server != null && server.spawnManager.SpawnedObjects.TryGetValue(objectId, out var o) && ReferenceEquals(o, this);
         public bool IsOwner => NetSide.Current.Manager != null && NetSide.Current.LocalClientId == OwnerClientId;
-        public bool IsLocalPlayer => IsPlayerObject && IsOwner;
-        public NetworkManager NetworkManager => NetSide.Current.Manager ?? server;
 
         public void Spawn(bool destroyWithScene = false) => SpawnChecked(NetworkManager.ServerClientId, false);
         public void SpawnAsPlayerObject(ulong clientId, bool destroyWithScene = false) => SpawnChecked(clientId, true);

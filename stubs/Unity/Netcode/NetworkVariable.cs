@@ -54,14 +54,7 @@ namespace Unity.Netcode
         }
     }
 
-    public partial struct NetworkListEvent<T>
-    {
-        public enum EventType : byte { Add, Insert, Remove, RemoveAt, Value, Clear, Full }
-        public EventType Type;
-        public T Value;
-        public T PreviousValue;
-        public int Index;
-    }
+    public partial struct NetworkListEvent<T> { }
 
     public partial class NetworkList<T> : NetworkVariableBase where T : unmanaged, IEquatable<T>
     {
@@ -78,9 +71,8 @@ namespace Unity.Netcode
             set
             {
                 CheckWrite();
-                var previous = list[index];
                 list[index] = value;
-                OnListChanged?.Invoke(new NetworkListEvent<T> { Type = NetworkListEvent<T>.EventType.Value, Index = index, Value = value, PreviousValue = previous });
+                OnListChanged?.Invoke(new NetworkListEvent<T>());
             }
         }
 
@@ -88,15 +80,14 @@ namespace Unity.Netcode
         {
             CheckWrite();
             list.Add(item);
-            OnListChanged?.Invoke(new NetworkListEvent<T> { Type = NetworkListEvent<T>.EventType.Add, Index = list.Count - 1, Value = item });
+            OnListChanged?.Invoke(new NetworkListEvent<T>());
         }
 
         public void RemoveAt(int index)
         {
             CheckWrite();
-            var removed = list[index];
             list.RemoveAt(index);
-            OnListChanged?.Invoke(new NetworkListEvent<T> { Type = NetworkListEvent<T>.EventType.RemoveAt, Index = index, Value = removed });
+            OnListChanged?.Invoke(new NetworkListEvent<T>());
         }
     }
 }

@@ -11,7 +11,7 @@ using UnityEngine;
 
 namespace Unity.Netcode
 {
-    public enum SendTo { Owner, NotOwner, Server, NotServer, ClientsAndHost, Me, NotMe, Everyone, SpecifiedInParams }
+    public enum SendTo { Server, Everyone, SpecifiedInParams }
     public enum RpcDelivery { Reliable }
     public enum RpcTargetUse { Temp }
 
@@ -113,7 +113,7 @@ namespace Unity.Netcode
             var call = new Call { Behaviour = behaviour, Info = info, Args = args, Server = server, Sender = sender };
             if (info.Target != SendTo.Server)
             {
-                var ids = Targets(info, obj, server, sender, args);
+                var ids = Targets(info, server, args);
                 if (ids == null) { Debug.LogError("[Netcode] " + name + ": SendTo.SpecifiedInParams needs a target in its RpcParams"); return; }
                 var local = Loopback.LocalClientOf(server);
                 if (local != null && ids.Contains(local.LocalClientId)) call.Receiver = local;
@@ -122,17 +122,11 @@ namespace Unity.Netcode
             queue.Add(call);
         }
 
-        static HashSet<ulong> Targets(Info info, NetworkObject obj, NetworkManager server, ulong sender, object[] args)
+        static HashSet<ulong> Targets(Info info, NetworkManager server, object[] args)
         {
             var everyone = new HashSet<ulong>(server.clientIds) { NetworkManager.ServerClientId };
             switch (info.Target)
             {
-                case SendTo.Owner: return new HashSet<ulong> { obj.OwnerClientId };
-                case SendTo.NotOwner: everyone.Remove(obj.OwnerClientId); return everyone;
-                case SendTo.NotServer: everyone.Remove(NetworkManager.ServerClientId); return everyone;
-                case SendTo.ClientsAndHost: return new HashSet<ulong>(server.clientIds);
-                case SendTo.Me: return new HashSet<ulong> { sender };
-                case SendTo.NotMe: everyone.Remove(sender); return everyone;
                 case SendTo.Everyone: return everyone;
                 default:
                     var target = info.ParamsIndex >= 0 && args[info.ParamsIndex] is RpcParams p ? p.Send.Target : null;

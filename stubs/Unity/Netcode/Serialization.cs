@@ -22,8 +22,6 @@ namespace Unity.Netcode
     {
         TReaderWriter implementation;
 
-        public BufferSerializer(TReaderWriter implementation) { this.implementation = implementation; }
-
         public void SerializeValue<T>(ref T value) where T : unmanaged => implementation.SerializeValue(ref value);
         public void SerializeValue(ref FixedString32Bytes value) => implementation.SerializeValue(ref value);
         public void SerializeValue(ref FixedString64Bytes value) => implementation.SerializeValue(ref value);

@@ -19,8 +19,6 @@ namespace UnityEngine.Networking
     {
         volatile byte[] received;
 
-        public byte[] data => received;
-
         // The body as UTF-8; null before anything arrived.
         public string text => received == null ? null : Encoding.UTF8.GetString(received);
 

@@ -10,7 +10,6 @@ namespace UnityEngine.Networking
 {
     public partial class UnityWebRequestAsyncOperation : AsyncOperation
     {
-        public UnityWebRequest webRequest { get; internal set; }
     }
 
     public partial class UnityWebRequest : IDisposable
@@ -56,7 +55,7 @@ namespace UnityEngine.Networking
 
             cancel = new CancellationTokenSource();
             if (timeout > 0) cancel.CancelAfter(TimeSpan.FromSeconds(timeout));
-            var operation = new UnityWebRequestAsyncOperation { webRequest = this };
+            var operation = new UnityWebRequestAsyncOperation();
             Task.Run(() => Run(message, operation));
             return operation;
         }

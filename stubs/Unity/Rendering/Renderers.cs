@@ -45,13 +45,21 @@ namespace UnityEngine
         {
             shader = source.shader; name = source.name; renderQueue = source.renderQueue;
             floats = new Dictionary<string, float>(source.floats);
+            keywords = new HashSet<string>(source.keywords);
+            colors = new Dictionary<string, Color>(source.colors);
+            globalIlluminationFlags = source.globalIlluminationFlags;
         }
 
         public void SetFloat(string name, float value) => floats[name] = value;
         public float GetFloat(string name) => floats.TryGetValue(name, out var v) ? v : 0f;
         public bool HasProperty(string name) => floats.ContainsKey(name);
 
-        internal override void AfterMemberwiseClone() => floats = new Dictionary<string, float>(floats);
+        internal override void AfterMemberwiseClone()
+        {
+            floats = new Dictionary<string, float>(floats);
+            keywords = new HashSet<string>(keywords);
+            colors = new Dictionary<string, Color>(colors);
+        }
     }
 
     public sealed partial class Mesh : Object
@@ -99,8 +107,6 @@ namespace UnityEngine.Rendering.Universal
         public partial class SingleCameraRequest
         {
             public RenderTexture destination { get; set; }
-            public int mipLevel { get; set; }
-            public int slice { get; set; }
         }
     }
 }

@@ -13,12 +13,7 @@ namespace UnityEngine.SceneManagement
         internal Scene(Engine.SceneData data) { this.data = data; }
 
         public string name => data?.name;
-        public int buildIndex => data?.buildIndex ?? -1;
         public int handle => data?.handle ?? 0;
-        public bool isLoaded => data != null && data.isLoaded;
-        public bool IsValid() => data != null;
-        public int rootCount => data?.roots.Count ?? 0;
-        public GameObject[] GetRootGameObjects() => data?.roots.ToArray() ?? new GameObject[0];
 
         public static bool operator ==(Scene a, Scene b) => a.data == b.data;
         public static bool operator !=(Scene a, Scene b) => a.data != b.data;
@@ -29,11 +24,8 @@ namespace UnityEngine.SceneManagement
     public static partial class SceneManager
     {
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
-        public static event UnityAction<Scene> sceneUnloaded;
 
-        public static int sceneCount => Engine.SceneCount;
         public static Scene GetActiveScene() => new Scene(Engine.ActiveScene);
-        public static Scene GetSceneAt(int index) => new Scene(Engine.SceneAt(index));
 
         public static void LoadScene(string sceneName)
         {
@@ -46,6 +38,5 @@ namespace UnityEngine.SceneManagement
         }
 
         internal static void RaiseLoaded(Scene scene, LoadSceneMode mode) => sceneLoaded?.Invoke(scene, mode);
-        internal static void RaiseUnloaded(Scene scene) => sceneUnloaded?.Invoke(scene);
     }
 }

@@ -11,20 +11,14 @@ namespace UnityEngine
 
     public partial class Font : Object
     {
-        public Font() { }
         public Font(string name) { this.name = name; }
     }
 
     public sealed partial class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; } = 100f;
-
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
-            new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit, name = texture != null ? texture.name : "" };
+            new Sprite { name = texture != null ? texture.name : "" };
     }
 }
 

@@ -9,52 +9,31 @@ namespace UnityEngine.UI
     [Serializable]
     public partial struct ColorBlock
     {
-        public Color normalColor { get; set; }
         public Color highlightedColor { get; set; }
         public Color pressedColor { get; set; }
-        public Color selectedColor { get; set; }
-        public Color disabledColor { get; set; }
-        public float colorMultiplier { get; set; }
-        public float fadeDuration { get; set; }
-
-        public static ColorBlock defaultColorBlock => new ColorBlock
-        {
-            normalColor = Color.white, highlightedColor = new Color(.96f, .96f, .96f), pressedColor = new Color(.78f, .78f, .78f),
-            selectedColor = new Color(.96f, .96f, .96f), disabledColor = new Color(.78f, .78f, .78f, .5f), colorMultiplier = 1, fadeDuration = .1f,
-        };
     }
 
-    public partial class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler
+    public partial class Selectable : UIBehaviour, IPointerDownHandler
     {
         public bool interactable { get; set; } = true;
         public Graphic targetGraphic { get; set; }
-        public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
-
-        internal bool isPointerInside, isPointerDown;
+        public ColorBlock colors { get; set; }
 
         public virtual bool IsInteractable() => interactable;
 
         public virtual void OnPointerDown(PointerEventData eventData)
         {
-            isPointerDown = true;
             if (IsActive() && IsInteractable() && EventSystem.current != null) EventSystem.current.SetSelectedGameObject(gameObject);
         }
-
-        public virtual void OnPointerUp(PointerEventData eventData) => isPointerDown = false;
-        public virtual void OnPointerEnter(PointerEventData eventData) => isPointerInside = true;
-        public virtual void OnPointerExit(PointerEventData eventData) => isPointerInside = false;
     }
 
-    public partial class Button : Selectable, IPointerClickHandler, ISubmitHandler
+    public partial class Button : Selectable, IPointerClickHandler
     {
         [Serializable] public partial class ButtonClickedEvent : UnityEvent { }
 
         public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
 
-        public virtual void OnPointerClick(PointerEventData eventData) => Press();
-        public virtual void OnSubmit(BaseEventData eventData) => Press();
-
-        void Press()
+        public virtual void OnPointerClick(PointerEventData eventData)
         {
             if (!IsActive() || !IsInteractable()) return;
             onClick.Invoke();
@@ -71,16 +50,14 @@ namespace UnityEngine.UI
             if (canvas == null) return;
             var corners = new Vector3[4];
             var hits = new System.Collections.Generic.List<RaycastResult>();
-            int depth = 0;
             foreach (var g in GetComponentsInChildren<Graphic>())
             {
-                depth++;
                 if (!g.raycastTarget || !g.isActiveAndEnabled) continue;
                 g.rectTransform.GetWorldCorners(corners);
                 var cam = canvas.rootCanvas.renderMode == RenderMode.ScreenSpaceOverlay ? null : canvas.rootCanvas.worldCamera;
                 for (int i = 0; i < 4; i++) if (cam != null) corners[i] = cam.WorldToScreenPoint(corners[i]);
                 if (!InQuad(eventData.position, corners)) continue;
-                hits.Add(new RaycastResult { gameObject = g.gameObject, module = this, depth = depth, sortingOrder = canvas.sortingOrder, screenPosition = eventData.position });
+                hits.Add(new RaycastResult { gameObject = g.gameObject, sortingOrder = canvas.sortingOrder });
             }
             hits.Reverse();   // drawn later = on top
             resultAppendList.AddRange(hits);
