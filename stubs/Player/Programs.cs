@@ -10,6 +10,7 @@ namespace RalteVio.Player
         public static readonly Dictionary<string, Func<IPlayerProgram>> Table = new Dictionary<string, Func<IPlayerProgram>>
         {
             ["cozytable"] = () => new CozyTableProgram(),
+            ["raltevio"] = () => new RaltevioProgram(),
         };
     }
 }
