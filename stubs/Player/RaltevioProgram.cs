@@ -5,6 +5,7 @@
 //   RaltevioProgram.Client.cs   the client's scene (NetworkManager + UnityTransport, main camera, ClientBoot)
 using System.Collections.Generic;
 using System.Reflection;
+using UnityEngine;
 
 namespace RalteVio.Player
 {
@@ -14,6 +15,9 @@ namespace RalteVio.Player
 
         readonly List<Assembly> assemblies = new List<Assembly>();
         bool batch;
+        /// <summary>The player prefab placeholder (RaltevioProgram.Server.cs makes it), the NetworkConfig.PlayerPrefab of
+        /// both sides' NetworkManagers.</summary>
+        GameObject playerPrefab;
 
         public string FirstScene => batch ? ServerScene : ClientScene;
         public IEnumerable<Assembly> Assemblies => assemblies;
