@@ -303,7 +303,8 @@ namespace RalteVio.Net
             string sanitized = RalteVio.Shared.LaunchOptions.SanitizeDisplayName(displayName);
             DisplayName.Value = FixedStrings.To64(sanitized ?? ("Игрок " + OwnerClientId));
             Appearance.Value = appearance;
-            IsHomeOwner.Value = isOwner;
+            // One owner at a time: while another avatar holds the flag, this one stays a guest.
+            IsHomeOwner.Value = isOwner && !IsHomeOwnerTakenByOther();
             sessionApplied = true;
         }
 

@@ -1,5 +1,5 @@
 // Stand-in for Unity's engine: Resources.Load and TextAsset. Text files under the folder Resources/ next to the running
-// assembly (the parts copy their Resources/ there) come back as TextAsset.
+// assembly (the parts copy their Resources/ there) come back as TextAsset; placeholders registered in code come first.
 using System;
 using System.IO;
 using System.Text;
@@ -33,6 +33,11 @@ namespace UnityEngine
         {
             if (string.IsNullOrEmpty(path)) return null;
             path = path.Replace('\\', '/').Trim('/');
+            lock (registered)
+            {
+                if (registered.TryGetValue(path, out var asset) && asset) return asset;
+            }
+
             string full = Path.Combine(AppContext.BaseDirectory, "Resources", path.Replace('/', Path.DirectorySeparatorChar));
             string dir = Path.GetDirectoryName(full), file = Path.GetFileName(full);
             if (!Directory.Exists(dir)) return null;

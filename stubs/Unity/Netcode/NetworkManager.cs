@@ -1,8 +1,8 @@
 // Stand-in for Netcode for GameObjects: NetworkManager, loopback in one process (shared/DESIGN.md). StartServer listens
 // on its UnityTransport's port; StartClient connects, at the next frame, to a listening server in this process whose
 // port matches (address loopback or the server's own); with no server there it fails after a second with an empty
-// DisconnectReason. Approval runs the server's ConnectionApprovalCallback with the client's ConnectionData; refused,
-// the client gets the response's Reason as DisconnectReason and its disconnect
+// DisconnectReason. Approval runs the server's ConnectionApprovalCallback with the client's ConnectionData (Pending is
+// polled once a frame); refused, the client gets the response's Reason as DisconnectReason and its disconnect
 // callback. Server id 0, clients 1, 2, ... in order. Shutdown takes effect at once (ShutdownInProgress stays false).
 //
 // Stand-in API for the Player, drivers and tests (sides: see Sides.cs):
@@ -45,6 +45,8 @@ namespace Unity.Netcode
         ulong nextClientId = 1, nextObjectId = 1;
         double startedAt;
         float connectStartedAt;
+        ConnectionApprovalResponse pendingApproval;
+        ulong pendingId;
 
         static readonly List<NetworkManager> all = new List<NetworkManager>();
 
@@ -110,6 +112,7 @@ namespace Unity.Netcode
             IsConnectedClient = false;
             LocalClientId = 0;
             DisconnectReason = string.Empty;
+            pendingApproval = null;
             connectStartedAt = Time.realtimeSinceStartup;
             return true;
         }
@@ -121,6 +124,12 @@ namespace Unity.Netcode
         /// <summary>A started client that is not connected yet: find its server, run approval, or give up after a second.</summary>
         void PumpConnect()
         {
+            if (pendingApproval != null)
+            {
+                if (pendingApproval.Pending) return;
+                Decide(connectedServer, pendingId, pendingApproval);
+                return;
+            }
             var server = FindServer(Transport.ConnectionData);
             if (server == null)
             {
@@ -128,13 +137,16 @@ namespace Unity.Netcode
                 return;
             }
             ulong id = server.nextClientId++;
-            var response = server.Approve(NetworkConfig.ConnectionData);
+            var response = server.Approve(id, NetworkConfig.ConnectionData);
             if (response == null) { Drop(null, string.Empty, false); return; }
+            connectedServer = server;
+            if (response.Pending) { pendingApproval = response; pendingId = id; return; }
             Decide(server, id, response);
         }
 
         void Decide(NetworkManager server, ulong id, ConnectionApprovalResponse response)
         {
+            pendingApproval = null;
             connectedServer = null;
             if (!server || !server.IsServer) { Drop(null, string.Empty, false); return; }
             if (!response.Approved) { Drop(null, response.Reason ?? string.Empty, false); return; }
@@ -155,12 +167,12 @@ namespace Unity.Netcode
         }
 
         /// <summary>Server: runs approval for a joining client (null: refused without a reason).</summary>
-        ConnectionApprovalResponse Approve(byte[] payload)
+        ConnectionApprovalResponse Approve(ulong id, byte[] payload)
         {
             if (!NetworkConfig.ConnectionApproval) return new ConnectionApprovalResponse { Approved = true, CreatePlayerObject = NetworkConfig.PlayerPrefab != null };
             if (ConnectionApprovalCallback == null) { Debug.LogError("[Netcode] No ConnectionApproval callback defined. Connection approval will timeout"); return null; }
             var response = new ConnectionApprovalResponse();
-            using (As(this)) ConnectionApprovalCallback(new ConnectionApprovalRequest { Payload = payload }, response);
+            using (As(this)) ConnectionApprovalCallback(new ConnectionApprovalRequest { ClientNetworkId = id, Payload = payload }, response);
             return response;
         }
 
@@ -222,6 +234,7 @@ namespace Unity.Netcode
             }
             IsClient = IsListening = IsConnectedClient = false;
             connectedServer = null;
+            pendingApproval = null;
             DisconnectReason = reason;
             if (wasConnected)
             {
