@@ -1,12 +1,14 @@
 // Stand-in for the account service (the HTTP backend behind BackendClient.cs and UpdateCheck.cs, not in this
 // repository): its in-memory state — users and bearer tokens, friend codes, friend requests, home invites and invite
-// codes, appearance, inventory, presence — and the work each route of Program.cs does on it.
+// codes, appearance, inventory, presence; for the game servers their registrations, the tickets sessions hand out,
+// each home's furniture layout with its version, and match results — and the work each route of Program.cs does on it.
 // Nothing is saved: a restart forgets everything. Callers hold the Store's lock around every call.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using RalteVio.Shared;
+using RalteVio.Shared.Apartment;
 using RalteVio.Shared.Protocol;
 
 namespace RalteVio.Backend
@@ -59,6 +61,26 @@ namespace RalteVio.Backend
         public readonly HashSet<string> Guests = new HashSet<string>(); // users who came in by this code
     }
 
+    public sealed class GameServer
+    {
+        public string Id, Address, HomeId;
+        public int Port, Capacity;
+        public DateTime SeenAt;
+    }
+
+    /// <summary>One join handed out by a session, an invite code or a friend invite: redeemed once by a game server.</summary>
+    public sealed class Ticket
+    {
+        public string Id, UserId, HomeId;
+    }
+
+    public sealed class HomeLayout
+    {
+        public int Version;
+        public string TemplateId = ApartmentTemplate.DefaultId;
+        public readonly List<LayoutItemDto> Items = new List<LayoutItemDto>();
+    }
+
     public sealed class Store
     {
         /// <summary>Presence counts as online this long after the last POST /me/presence (the client posts every 20 s).</summary>
@@ -80,12 +102,18 @@ namespace RalteVio.Backend
         private readonly List<FriendRequest> requests = new List<FriendRequest>();
         private readonly List<FriendInvite> invites = new List<FriendInvite>();
         private readonly Dictionary<string, CodeInvite> codes = new Dictionary<string, CodeInvite>();
+        private readonly string serverKey;
+        private readonly Dictionary<string, GameServer> servers = new Dictionary<string, GameServer>();
+        private readonly Dictionary<string, Ticket> tickets = new Dictionary<string, Ticket>();
+        private readonly Dictionary<string, HomeLayout> layouts = new Dictionary<string, HomeLayout>();
+        private readonly Dictionary<string, MatchRequest> matches = new Dictionary<string, MatchRequest>();
 
-        public Store(string gameAddress, int gamePort, TimeSpan codeLifetime)
+        public Store(string gameAddress, int gamePort, TimeSpan codeLifetime, string serverKey)
         {
             this.gameAddress = gameAddress;
             this.gamePort = gamePort;
             this.codeLifetime = codeLifetime;
+            this.serverKey = serverKey;
         }
 
         // ---------- вход ----------
@@ -406,7 +434,9 @@ namespace RalteVio.Backend
         private InviteJoinResponse Join(User user, string homeId)
         {
             if (homeOwners[homeId] != user) user.Admitted.Add(homeId);
-            return new InviteJoinResponse { Address = gameAddress, Port = gamePort, Ticket = NewId(), HomeId = homeId };
+            var ticket = new Ticket { Id = NewId(), UserId = user.Id, HomeId = homeId };
+            tickets[ticket.Id] = ticket;
+            return new InviteJoinResponse { Address = gameAddress, Port = gamePort, Ticket = ticket.Id, HomeId = homeId };
         }
 
         private void OwnHome(User user, string homeId)
@@ -423,6 +453,126 @@ namespace RalteVio.Backend
         private static ApiError NotOwner()
         {
             return new ApiError(403, "not_home_owner", DenyReasons.ToRussian(DenyReasons.NotOwner));
+        }
+
+        // ---------- игровые серверы ----------
+
+        /// <summary>The X-Server-Key header must be the service's key; without a key set every server call is refused.</summary>
+        public void CheckServerKey(string key)
+        {
+            if (string.IsNullOrEmpty(serverKey) || key != serverKey) throw new ApiError(401, "bad_server_key", "Неверный ключ сервера.");
+        }
+
+        /// <summary>Registration (any time) or heartbeat (only of a registered server: else 404, and it registers again).</summary>
+        public object RegisterServer(ServerRegisterRequest body, bool register)
+        {
+            if (string.IsNullOrWhiteSpace(body.ServerId) || body.Port <= 0 || body.Port > 65535 || body.Capacity <= 0) throw ApiError.BadInput();
+            if (!servers.TryGetValue(body.ServerId, out GameServer server))
+            {
+                if (!register) throw new ApiError(404, "server_not_registered", "Сервер не зарегистрирован.");
+                servers[body.ServerId] = server = new GameServer { Id = body.ServerId };
+            }
+            server.Address = body.Address;
+            server.Port = body.Port;
+            server.Capacity = body.Capacity;
+            server.HomeId = body.HomeId;
+            server.SeenAt = DateTime.UtcNow;
+            if (register) Console.WriteLine("[Cozy] backend: game server " + server.Id + " registered at " + server.Address + ":" + server.Port + ", capacity " + server.Capacity);
+            return null;
+        }
+
+        /// <summary>A ticket is good once: the server learns who comes, with which look and role, into which home.</summary>
+        public TicketRedeemResponse Redeem(TicketRedeemRequest body)
+        {
+            if (body.Ticket == null || !tickets.Remove(body.Ticket, out Ticket ticket))
+            {
+                throw new ApiError(404, "ticket_not_found", DenyReasons.ToRussian(DenyReasons.BadTicket));
+            }
+            User user = users[ticket.UserId];
+            if (body.ServerId != null && servers.TryGetValue(body.ServerId, out GameServer server)) server.HomeId = ticket.HomeId;
+            return new TicketRedeemResponse
+            {
+                UserId = user.Id, DisplayName = user.DisplayName, HomeId = ticket.HomeId,
+                Appearance = user.Appearance != null ? AppearanceCatalog.WithDefaults(user.Appearance) : null,
+                Role = homeOwners[ticket.HomeId] == user ? Roles.Owner : Roles.Guest,
+            };
+        }
+
+        public void Release(string homeId, HomeReleaseRequest body)
+        {
+            if (!homeOwners.ContainsKey(homeId ?? string.Empty)) throw HomeNotFound();
+            if (body.ServerId == null || !servers.TryGetValue(body.ServerId, out GameServer server)) throw new ApiError(404, "server_not_registered", "Сервер не зарегистрирован.");
+            if (server.HomeId == homeId) server.HomeId = null;
+        }
+
+        public HomeLayoutResponse Layout(string homeId)
+        {
+            HomeLayout layout = LayoutOf(homeId);
+            return new HomeLayoutResponse { Version = layout.Version, TemplateId = layout.TemplateId, Items = new List<LayoutItemDto>(layout.Items) };
+        }
+
+        /// <summary>
+        /// The owner's edits against the version they were made on (else 409 version_conflict), all or none: "add"
+        /// takes an item out of the owner's inventory, "update" moves a placed one, "remove" puts it back.
+        /// </summary>
+        public LayoutUpdateResponse UpdateLayout(string homeId, LayoutUpdateRequest body)
+        {
+            HomeLayout layout = LayoutOf(homeId);
+            User owner = homeOwners[homeId];
+            if (body.ByUserId != owner.Id) throw NotOwner();
+            if (body.ExpectedVersion != layout.Version) throw new ApiError(409, DenyReasons.VersionConflict, DenyReasons.ToRussian(DenyReasons.VersionConflict));
+            var items = new List<LayoutItemDto>(layout.Items);
+            var inventory = new List<InventoryItemDto>(owner.Inventory);
+            foreach (LayoutChangeDto change in body.Changes ?? new List<LayoutChangeDto>())
+            {
+                int placed = items.FindIndex(i => i.ItemInstanceId == change?.ItemInstanceId);
+                switch (change?.Op)
+                {
+                    case "add":
+                        int owned = inventory.FindIndex(i => i.ItemInstanceId == change.ItemInstanceId && i.CatalogId == change.CatalogId);
+                        if (owned < 0 || placed >= 0 || change.Position?.Length != 3) throw new ApiError(409, "item_not_available", "Этого предмета нет в инвентаре.");
+                        inventory.RemoveAt(owned);
+                        items.Add(new LayoutItemDto { ItemInstanceId = change.ItemInstanceId, CatalogId = change.CatalogId, Position = change.Position, YawDeg = change.YawDeg ?? 0f });
+                        break;
+                    case "update":
+                    case "remove":
+                        if (placed < 0) throw new ApiError(404, "item_not_placed", "Этот предмет не расставлен.");
+                        LayoutItemDto item = items[placed];
+                        items.RemoveAt(placed);
+                        if (change.Op == "remove")
+                        {
+                            inventory.Add(new InventoryItemDto { ItemInstanceId = item.ItemInstanceId, CatalogId = item.CatalogId });
+                            break;
+                        }
+                        if (change.Position != null && change.Position.Length != 3) throw ApiError.BadInput();
+                        items.Insert(placed, new LayoutItemDto { ItemInstanceId = item.ItemInstanceId, CatalogId = item.CatalogId, Position = change.Position ?? item.Position, YawDeg = change.YawDeg ?? item.YawDeg });
+                        break;
+                    default:
+                        throw ApiError.BadInput();
+                }
+            }
+            layout.Items.Clear();
+            layout.Items.AddRange(items);
+            owner.Inventory.Clear();
+            owner.Inventory.AddRange(inventory);
+            layout.Version++;
+            return new LayoutUpdateResponse { Version = layout.Version };
+        }
+
+        public MatchResponse RecordMatch(MatchRequest body)
+        {
+            if (string.IsNullOrEmpty(body.Outcome)) throw ApiError.BadInput();
+            string id = "m_" + NewId();
+            matches[id] = body;
+            Console.WriteLine("[Cozy] backend: match " + id + " recorded: " + body.Game + " " + body.Outcome + (body.WinnerUserId != null ? ", winner " + body.WinnerUserId : "") + ", home " + body.HomeId);
+            return new MatchResponse { MatchId = id };
+        }
+
+        private HomeLayout LayoutOf(string homeId)
+        {
+            if (!homeOwners.ContainsKey(homeId ?? string.Empty)) throw HomeNotFound();
+            if (!layouts.TryGetValue(homeId, out HomeLayout layout)) layouts[homeId] = layout = new HomeLayout();
+            return layout;
         }
 
         // ---------- id и коды ----------
