@@ -361,7 +361,8 @@ namespace RalteVio.Server.Durak
 
         private void SendHand(int seat)
         {
-            if (state == null) return;
+            // In the lobby there is no hand: the last match's belongs to those who played it.
+            if (state == null || phase == DurakTablePhase.Lobby) return;
             var view = PlayerView.Create(state, seat);
             table.ServerSendPrivateHand(seats[seat].Client, matchNumber, state.Revision, seat, DurakWire.JoinCards(view.Hand), AllowedText(view.Allowed));
         }

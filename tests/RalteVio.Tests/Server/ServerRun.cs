@@ -64,6 +64,7 @@ namespace RalteVio.Tests.Server
             Application.logMessageReceived -= OnLog;
             Engine.Reset();
             app?.StopAsync().GetAwaiter().GetResult();
+            try { Directory.Delete(data, true); } catch (IOException) { }
         }
 
         public void Step(int frames = 1, float dt = 1f / 60f) { for (int i = 0; i < frames; i++) { Engine.Step(dt); Thread.Sleep(1); } }
