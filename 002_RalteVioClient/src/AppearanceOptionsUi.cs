@@ -396,7 +396,7 @@ namespace RalteVio.Client
         /// An index out of range is ignored and keeps the current tab. A valid index always raises
         /// TabChanged, even when it is already the current tab.
         /// </summary>
-        public void Select(int index, bool sound)
+        public void Select(int index, bool sound = false)
         {
             if (index < 0 || index >= tabs.Count)
             {

@@ -84,7 +84,7 @@ public sealed class AppearancePanel : MonoBehaviour
         {
             // Hide closes both views, but the creator only when it was opened from the menu
             // (IsViewing).
-            wardrobe.Close(reopenWardrobe: true);
+            wardrobe.Close(revert: true);
         }
 
         if (Creator != null && Creator.IsViewing)

@@ -150,7 +150,7 @@ namespace RalteVio.Client
                 lastPair = social.PairPlay;
                 // Only the performer schedules the contact sound, so one pair action plays it once
                 // rather than from both avatars.
-                if (social.PairPlay != 0 && PairActions.UnpackRole(social.PairPlay) == PairRole.Performer)
+                if (social.PairPlay != 0 && PairActions.UnpackRole(social.PairPlay) == PairRole.A)
                 {
                     PairKind kind = PairActions.UnpackKind(social.PairPlay);
                     // Звук контакта — с задержкой, на момент касания.

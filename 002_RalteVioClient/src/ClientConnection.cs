@@ -157,12 +157,12 @@ namespace RalteVio.Client
         private void HandleDisconnect(string reason)
         {
             // Guard so only one of the several disconnect paths reports.
-            if (State == ClientConnectionState.Offline) return;
+            if (State == ClientConnectionState.Disconnected) return;
             // Recorded before State is overwritten, to tell a dropped session from a failed join.
             LastWasConnected = State == ClientConnectionState.Connected;
             LastReasonCode = DenyReasons.IsKnown(reason) ? reason : string.Empty;
             LastWasUserLeave = userRequestedLeave;
-            State = ClientConnectionState.Offline;
+            State = ClientConnectionState.Disconnected;
             string message;
             if (userRequestedLeave) message = "Вы вышли.";
             else if (DenyReasons.IsKnown(reason)) message = DenyReasons.ToRussian(reason);

@@ -5,7 +5,7 @@ namespace RalteVio.Client
     /// </summary>
     public enum ClientConnectionState
     {
-        Offline,
+        Disconnected,
         Connecting,
         Connected
     }

@@ -408,7 +408,7 @@ namespace RalteVio.Client
             }
 
             // Post-processing is off only at Low quality; with no settings loaded it stays on.
-            bool wanted = GameSettings.Current == null || GameSettings.Current.Quality != GameSettings.Quality.Low;
+            bool wanted = GameSettings.Current == null || GameSettings.Current.Quality != SettingsData.QualityLow;
             if (data.renderPostProcessing != wanted)
             {
                 data.renderPostProcessing = wanted;

@@ -236,7 +236,7 @@ namespace RalteVio.Client
             if (action != null) action();
         }
 
-        public void Toast(string message, float seconds)
+        public void Toast(string message, float seconds = 3f)
         {
             // An empty message leaves any current toast untouched. Toasts expire only during
             // Refresh, so showing one needs Refresh to keep being called.

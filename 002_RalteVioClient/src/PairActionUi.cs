@@ -343,15 +343,15 @@ public sealed class PairActionUi : MonoBehaviour
         }
         else if (keyboard.digit1Key.wasPressedThisFrame)
         {
-            Request(PairKind.Chat);
+            Request(PairKind.Hug);
         }
         else if (keyboard.digit2Key.wasPressedThisFrame)
         {
-            Request(PairKind.Hug);
+            Request(PairKind.HighFive);
         }
         else if (keyboard.digit3Key.wasPressedThisFrame)
         {
-            Request(PairKind.Dance);
+            Request(PairKind.Handshake);
         }
     }
 

@@ -120,14 +120,14 @@ namespace RalteVio.Client
         {
             Close();
             Debug.Log("[Cozy] pause: exit to menu");
-            if (connection != null && connection.State != ClientConnectionState.Idle) connection.Leave();
+            if (connection != null && connection.State != ClientConnectionState.Disconnected) connection.Leave();
         }
 
         void QuitGame()
         {
             Close();
             Debug.Log("[Cozy] pause: quit game");
-            if (connection != null && connection.State != ClientConnectionState.Idle) connection.Leave();
+            if (connection != null && connection.State != ClientConnectionState.Disconnected) connection.Leave();
             // The quit is deferred by 0.3 s of real time so Leave has a moment to go out. Real
             // time keeps the delay working at any time scale.
             StartCoroutine(QuitSoon());

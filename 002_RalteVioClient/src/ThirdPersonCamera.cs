@@ -350,7 +350,7 @@ namespace RalteVio.Client
             }
             if (fpDriver != null && fpDriver.CurrentActionKind != AvatarAnimatorDriver.ActionKind.None)
             {
-                return fpDriver.CurrentActionKind == AvatarAnimatorDriver.ActionKind.Sit
+                return fpDriver.CurrentActionKind == AvatarAnimatorDriver.ActionKind.Bed
                     ? FpSuspend.Seat : FpSuspend.Clip;
             }
             if (Time.unscaledTime < clipHoldUntil)

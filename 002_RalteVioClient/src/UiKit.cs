@@ -155,7 +155,7 @@ namespace RalteVio.Client
             return texture;
         }
 
-        public static Text Text(string name, Transform parent, string value, int size, Color color, TextAnchor alignment)
+        public static Text Text(string name, Transform parent, string value, int size, Color color, TextAnchor alignment = TextAnchor.MiddleLeft)
         {
             Text text = UiFactory.CreateText(name, parent, value, size, color, alignment);
             text.font = Font;

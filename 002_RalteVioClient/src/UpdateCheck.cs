@@ -22,7 +22,7 @@ namespace RalteVio.Client
         public static VersionInfoResponse Info { get; private set; }
 
         /// <summary>По политике клиент должен блокировать вход и показывать UPDATE_REQUIRED.</summary>
-        public static bool BlocksLogin => Status == UpdateStatus.Required;
+        public static bool BlocksLogin => Status == UpdateStatus.UpdateRequired;
 
         public void Build(ConnectScreen connectScreen, string backendUrl)
         {
@@ -46,7 +46,7 @@ namespace RalteVio.Client
         /// <summary>Снова показать окно обязательного обновления.</summary>
         public static void ShowRequiredAgain()
         {
-            if (instance != null && Status == UpdateStatus.Required) instance.ShowRequired();
+            if (instance != null && Status == UpdateStatus.UpdateRequired) instance.ShowRequired();
         }
 
         private void OnResult(HttpResult http)
@@ -70,13 +70,13 @@ namespace RalteVio.Client
             // text; all of them must change together.
             Status = VersionCheck.Evaluate("0.1.0", info.Latest, info.Min);
             Debug.Log($"[Cozy] version check current=0.1.0 latest={info.Latest} min={info.Min} → {Status}");
-            if (Status == UpdateStatus.Required) ShowRequired();
-            else if (Status == UpdateStatus.Available) ShowBanner();
+            if (Status == UpdateStatus.UpdateRequired) ShowRequired();
+            else if (Status == UpdateStatus.UpdateAvailable) ShowBanner();
             // версия ниже min, а мы уже в доме — выходим
             var connection = screen != null ? screen.Connection : null;
             // A Required result that arrives after joining a home also forces the player out. Any
             // state other than None counts as being in a home.
-            if (BlocksLogin && connection != null && connection.State != InGameState.None)
+            if (BlocksLogin && connection != null && connection.State != ClientConnectionState.Disconnected)
             {
                 Debug.Log("[Cozy] version below min — leaving the home");
                 connection.Leave();

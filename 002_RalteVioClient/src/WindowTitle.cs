@@ -41,7 +41,7 @@ namespace RalteVio.Client
             {
                 // The P/Invoke throws, rather than returning false, where user32.dll is missing,
                 // such as on non-Windows players.
-                Debug.LogWarning($"[Cozy] Заголовок окна не изменён: {error.Message}");
+                UnityEngine.Debug.LogWarning($"[Cozy] Заголовок окна не изменён: {error.Message}");
                 return false;
             }
         }

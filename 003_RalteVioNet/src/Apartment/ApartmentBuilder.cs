@@ -13,6 +13,9 @@ namespace RalteVio.Net.Apartment
     {
         public static ApartmentBuilder Instance { get; private set; }
 
+        /// <summary>Only colliders, no renderers or lighting: the batch-mode (dedicated) server.</summary>
+        public static bool CollidersOnly => Application.isBatchMode;
+
         /// <summary>Id of the template this peer uses; null before the first one.</summary>
         public string BuiltTemplateId { get; private set; }
 

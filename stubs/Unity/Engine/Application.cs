@@ -6,7 +6,7 @@ using System.Threading;
 
 namespace UnityEngine
 {
-    public enum RuntimePlatform { OSXPlayer = 1, WindowsPlayer = 2, LinuxPlayer = 13 }
+    public enum RuntimePlatform { OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, LinuxPlayer = 13 }
 
     public static partial class Application
     {

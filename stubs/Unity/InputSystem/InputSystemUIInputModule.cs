@@ -1,5 +1,5 @@
 // Stand-in for Unity's Input System UI module: each frame (through EventSystem.Update) it raycasts the UI under the
-// Mouse device and sends pointer down and click to the handlers found there.
+// Mouse device and sends pointer enter/exit, down and click to the handlers found there.
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.InputSystem.UI
@@ -17,6 +17,7 @@ namespace UnityEngine.InputSystem.UI
             var data = new PointerEventData(es) { position = pos };
             var hits = es.RaycastAll(pos);
             var hit = hits.Count > 0 ? hits[0].gameObject : null;
+            HandlePointerExitAndEnter(data, hit);
 
             if (mouse.leftButton.wasPressedThisFrame)
             {

@@ -19,7 +19,7 @@ namespace UnityEngine.UI
         public Graphic targetGraphic { get; set; }
         public ColorBlock colors { get; set; }
 
-        public virtual bool IsInteractable() => interactable;
+        public virtual bool IsInteractable() => interactable && CanvasGroup.Allows(this);
 
         public virtual void OnPointerDown(PointerEventData eventData)
         {
@@ -52,7 +52,7 @@ namespace UnityEngine.UI
             var hits = new System.Collections.Generic.List<RaycastResult>();
             foreach (var g in GetComponentsInChildren<Graphic>())
             {
-                if (!g.raycastTarget || !g.isActiveAndEnabled) continue;
+                if (!g.raycastTarget || !g.isActiveAndEnabled || !CanvasGroup.Blocks(g)) continue;
                 g.rectTransform.GetWorldCorners(corners);
                 var cam = canvas.rootCanvas.renderMode == RenderMode.ScreenSpaceOverlay ? null : canvas.rootCanvas.worldCamera;
                 for (int i = 0; i < 4; i++) if (cam != null) corners[i] = cam.WorldToScreenPoint(corners[i]);
