@@ -335,6 +335,11 @@ namespace UnityEngine
             CrossFadeInFixedTime(StringToHash(stateName), fixedTransitionDuration, layer, fixedTimeOffset);
     }
 
+    public partial class Transform
+    {
+        public Vector3 right => rotation * Vector3.right;
+    }
+
     public partial class Camera
     {
         public bool allowHDR { get; set; } = true;

@@ -39,6 +39,7 @@ namespace UnityEngine
         public void SetColor(int nameID, Color value) => values[nameID] = value;
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => values[nameID] = value;
+        public void SetVector(int nameID, Vector4 value) => values[nameID] = value;
         public Color GetColor(int nameID) => values.TryGetValue(nameID, out var v) && v is Color c ? c : default;
         public Texture GetTexture(int nameID) => values.TryGetValue(nameID, out var v) ? v as Texture : null;
         public bool isEmpty => values.Count == 0;
