@@ -46,7 +46,6 @@ namespace UnityEngine.Playables
 
         public static PlayableGraph Create(string name) => new PlayableGraph { data = new Data { name = name } };
         public bool IsValid() => data != null && !data.destroyed;
-        public bool IsPlaying() => IsValid() && data.playing;
         public void Destroy() { if (!IsValid()) return; data.destroyed = true; foreach (var n in data.nodes) n.destroyed = true; }
         public void Play() { if (IsValid()) data.playing = true; }
         public void Stop() { if (IsValid()) data.playing = false; }
@@ -87,7 +86,6 @@ namespace UnityEngine.Animations
         public bool IsValid() => node != null && node.Valid;
         public static AnimationMixerPlayable Create(PlayableGraph graph, int inputCount = 0) => new AnimationMixerPlayable { node = graph.Add(inputCount, null) };
         public void SetInputWeight(int inputIndex, float weight) { if (IsValid() && inputIndex >= 0 && inputIndex < node.weights.Count) node.weights[inputIndex] = weight; }
-        public float GetInputWeight(int inputIndex) => IsValid() && inputIndex >= 0 && inputIndex < node.weights.Count ? node.weights[inputIndex] : 0f;
     }
 
     public partial struct AnimationClipPlayable : IPlayable
@@ -98,7 +96,6 @@ namespace UnityEngine.Animations
         public static AnimationClipPlayable Create(PlayableGraph graph, AnimationClip clip) => new AnimationClipPlayable { node = graph.Add(0, clip) };
         public void Destroy() { if (node != null) node.destroyed = true; }
         public void SetTime(double value) { if (IsValid()) node.time = value; }
-        public double GetTime() => IsValid() ? node.time : 0;
     }
 
     public partial struct AnimatorControllerPlayable : IPlayable
@@ -110,7 +107,7 @@ namespace UnityEngine.Animations
 
     public partial struct AnimationPlayableOutput
     {
-        public Animator target { get; private set; }
+        Animator target;
         PlayableNode source;
         public static AnimationPlayableOutput Create(PlayableGraph graph, string name, Animator target) => new AnimationPlayableOutput { target = target };
         public void SetSourcePlayable<V>(V value) where V : struct, IPlayable => source = value.GetHandle();

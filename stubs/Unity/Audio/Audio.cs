@@ -1,4 +1,4 @@
-// Stand-in for Unity's audio: a device that keeps clip, volume, pitch, loop, 3D settings and play position; nothing is
+// Stand-in for Unity's audio: a device that keeps clip, volume, pitch, loop, 3D settings and whether it plays; nothing is
 // heard. A source plays on the unscaled clock: a clip that does not loop stops once its length (over the pitch) has
 // passed. AudioListener.volume is the master volume.
 namespace UnityEngine
@@ -8,13 +8,12 @@ namespace UnityEngine
     public sealed partial class AudioClip : Object
     {
         public int samples { get; private set; }
-        public int channels { get; private set; } = 1;
         public int frequency { get; private set; } = 44100;
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
 
         /// <summary>A clip of silence (the Player's placeholders are made this way).</summary>
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency };
+            new AudioClip { name = name, samples = lengthSamples, frequency = frequency };
     }
 
     public sealed partial class AudioListener : Behaviour
@@ -25,7 +24,7 @@ namespace UnityEngine
     public sealed partial class AudioSource : Behaviour
     {
         bool playing;
-        float startedAt, startTime;
+        float startedAt;
 
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
@@ -36,25 +35,12 @@ namespace UnityEngine
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
         public AudioRolloffMode rolloffMode { get; set; }
-        public float dopplerLevel { get; set; } = 1f;
 
         float Elapsed => (Time.unscaledTime - startedAt) * Mathf.Abs(pitch);
 
-        public bool isPlaying => playing && clip != null && isActiveAndEnabled && (loop || startTime + Elapsed < clip.length);
+        public bool isPlaying => playing && clip != null && isActiveAndEnabled && (loop || Elapsed < clip.length);
 
-        /// <summary>The play position in seconds (wrapping when looping).</summary>
-        public float time
-        {
-            get
-            {
-                if (!playing || clip == null || clip.length <= 0f) return 0f;
-                float t = startTime + Elapsed;
-                return loop ? t % clip.length : Mathf.Min(t, clip.length);
-            }
-            set { startTime = value; startedAt = Time.unscaledTime; }
-        }
-
-        public void Play() { if (clip == null) return; playing = true; startTime = 0f; startedAt = Time.unscaledTime; }
-        public void Stop() { playing = false; startTime = 0f; }
+        public void Play() { if (clip == null) return; playing = true; startedAt = Time.unscaledTime; }
+        public void Stop() { playing = false; }
     }
 }

@@ -28,8 +28,6 @@ namespace UnityEngine
         public Plane(Vector3 inNormal, Vector3 inPoint) { normal = inNormal.normalized; distance = -Vector3.Dot(normal, inPoint); }
         public Plane(Vector3 inNormal, float d) { normal = inNormal.normalized; distance = d; }
 
-        public float GetDistanceToPoint(Vector3 point) => Vector3.Dot(normal, point) + distance;
-
         /// <summary>Where the ray meets the plane; false (enter 0) when parallel, negative enter when behind the origin.</summary>
         public bool Raycast(Ray ray, out float enter)
         {
@@ -45,7 +43,6 @@ namespace UnityEngine
     {
         static readonly string[] names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "LocalFirstPerson" };
         int mask;
-        public int value { get => mask; set => mask = value; }
         public static implicit operator int(LayerMask m) => m.mask;
         public static implicit operator LayerMask(int intVal) => new LayerMask { mask = intVal };
         public static int NameToLayer(string layerName)
@@ -53,7 +50,6 @@ namespace UnityEngine
             for (int i = 0; i < names.Length; i++) if (names[i].Length > 0 && names[i] == layerName) return i;
             return -1;
         }
-        public static string LayerToName(int layer) => layer >= 0 && layer < names.Length ? names[layer] : "";
     }
 
     public partial struct Matrix4x4
@@ -95,7 +91,7 @@ namespace UnityEngine
             {
                 var n = pl.normal;
                 var far = bounds.center + new Vector3(n.x >= 0 ? bounds.extents.x : -bounds.extents.x, n.y >= 0 ? bounds.extents.y : -bounds.extents.y, n.z >= 0 ? bounds.extents.z : -bounds.extents.z);
-                if (pl.GetDistanceToPoint(far) < 0f) return false;
+                if (Vector3.Dot(pl.normal, far) + pl.distance < 0f) return false;
             }
             return true;
         }
@@ -253,7 +249,6 @@ namespace UnityEngine
     {
         public int width { get; set; }
         public int height { get; set; }
-        public override string ToString() => width + " x " + height;
     }
 
     public static partial class Screen

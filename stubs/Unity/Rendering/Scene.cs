@@ -40,9 +40,6 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => values[nameID] = value;
         public void SetVector(int nameID, Vector4 value) => values[nameID] = value;
-        public Color GetColor(int nameID) => values.TryGetValue(nameID, out var v) && v is Color c ? c : default;
-        public Texture GetTexture(int nameID) => values.TryGetValue(nameID, out var v) ? v as Texture : null;
-        public bool isEmpty => values.Count == 0;
         internal void CopyFrom(MaterialPropertyBlock other) { values.Clear(); if (other != null) foreach (var kv in other.values) values[kv.Key] = kv.Value; }
     }
 
@@ -69,7 +66,6 @@ namespace UnityEngine
             b.CopyFrom(properties);
             slotBlocks[materialIndex] = b;
         }
-        public bool HasPropertyBlock() => (block != null && !block.isEmpty) || (slotBlocks != null && slotBlocks.Count > 0);
     }
 
     public partial class SkinnedMeshRenderer
@@ -110,7 +106,6 @@ namespace UnityEngine
         public void SetInt(int nameID, int value) { var n = Shader.NameOf(nameID); if (n != null) SetFloat(n, value); }
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void SetOverrideTag(string tag, string value) => tags[tag] = value;
-        public string GetTag(string tag, bool searchFallbacks) => tags.TryGetValue(tag, out var v) ? v : "";
     }
 
     public sealed partial class Shader
@@ -242,8 +237,8 @@ namespace UnityEngine
 
     public partial class Gradient
     {
-        public GradientColorKey[] colorKeys { get; private set; } = new GradientColorKey[0];
-        public GradientAlphaKey[] alphaKeys { get; private set; } = new GradientAlphaKey[0];
+        GradientColorKey[] colorKeys = new GradientColorKey[0];
+        GradientAlphaKey[] alphaKeys = new GradientAlphaKey[0];
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { this.colorKeys = colorKeys; this.alphaKeys = alphaKeys; }
     }
 
@@ -335,7 +330,6 @@ namespace UnityEngine
         public ShapeModule shape => new ShapeModule { s = s };
         public NoiseModule noise => new NoiseModule { s = s };
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule { s = s };
-        public bool isPlaying => s.playing;
 
         public void Play() => s.playing = true;
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) => s.playing = false;

@@ -52,13 +52,8 @@ namespace UnityEngine
 
     public sealed partial class Sprite
     {
-        public Vector4 border { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
-        {
-            var s = Create(texture, rect, pivot, pixelsPerUnit);
-            s.border = border;
-            return s;
-        }
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border) =>
+            Create(texture, rect, pivot, pixelsPerUnit);
     }
 }
 
@@ -96,14 +91,12 @@ namespace UnityEngine.UI
     {
         public enum LineType { SingleLine = 0, MultiLineSubmit = 1, MultiLineNewline = 2 }
         public partial class SubmitEvent : UnityEvent<string> { }
-        public partial class OnChangeEvent : UnityEvent<string> { }
 
         string value = "";
         bool focused, wasSelected;
         Keyboard listening;
 
         public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
-        public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
         public LineType lineType { get; set; }
         public Graphic placeholder { get; set; }
         public Text textComponent { get; set; }
@@ -120,7 +113,6 @@ namespace UnityEngine.UI
                 if (v == this.value) return;
                 this.value = v;
                 Show();
-                onValueChanged.Invoke(v);
             }
         }
 
@@ -204,10 +196,9 @@ namespace UnityEngine.UI
             }
         }
 
-        public float normalizedValue => Mathf.Approximately(minValue, maxValue) ? 0f : Mathf.InverseLerp(minValue, maxValue, current);
-
         void Layout()
         {
+            float normalizedValue = Mathf.InverseLerp(minValue, maxValue, current);
             float n = direction == Direction.RightToLeft || direction == Direction.TopToBottom ? 1f - normalizedValue : normalizedValue;
             bool horizontal = direction == Direction.LeftToRight || direction == Direction.RightToLeft;
             if (fillRect != null) fillRect.anchorMax = horizontal ? new Vector2(n, fillRect.anchorMax.y) : new Vector2(fillRect.anchorMax.x, n);
