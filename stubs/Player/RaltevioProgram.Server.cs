@@ -4,7 +4,8 @@
 // scene; otherwise it is built once the client's scene has loaded and kept over later loads.
 // Blank placeholders: the player prefab, the avatar's social animator controller (the layers, states and parameters
 // AvatarAnimatorDriver and SocialClipTable name) and one prefab per FurnitureCatalog id at
-// RalteVio/Furniture/Furniture_<id> (a 0.5 m box footprint; rugs flat; a SeatAnchor where InteractCatalog has a seat).
+// RalteVio/Furniture/Furniture_<id> (a 0.5 m box footprint; rugs flat; a SeatAnchor where InteractCatalog has a seat
+// and on the chairs, the sofa and the beds).
 using RalteVio.Net;
 using RalteVio.Net.Interactables;
 using RalteVio.Server;
@@ -22,6 +23,14 @@ namespace RalteVio.Player
     {
         /// <summary>The placeholder furniture's box (metres), standing on the floor.</summary>
         static readonly Vector3 FurnitureSize = new Vector3(0.5f, 0.5f, 0.5f);
+
+        /// <summary>The seat an art prefab would carry, on the placeholders of what is sat or lain on (InteractCatalog
+        /// knows only the toilet's): on top of the box, facing the item's front.</summary>
+        static readonly System.Collections.Generic.Dictionary<string, SeatKind> SeatingFurniture = new System.Collections.Generic.Dictionary<string, SeatKind>
+        {
+            ["sofa_01"] = SeatKind.Sit, ["armchair_01"] = SeatKind.Sit, ["chair_01"] = SeatKind.Sit, ["chair_02"] = SeatKind.Sit,
+            ["stool_01"] = SeatKind.Sit, ["bed_01"] = SeatKind.Lie, ["bed_02"] = SeatKind.Lie,
+        };
 
         static UnityAction<Scene, LoadSceneMode> besideClient;
 
@@ -79,9 +88,10 @@ namespace RalteVio.Player
         static RuntimeAnimatorController SocialController()
         {
             var controller = new RuntimeAnimatorController { name = "CP_Tripo_Social" };
-            // The stand-in's parameter types are Float and Trigger; the driver reads Jump's type only.
-            foreach (string name in new[] { "Speed", "Seated", "Lying", "Grounded", "VerticalSpeed" })
+            foreach (string name in new[] { "Speed", "VerticalSpeed" })
                 controller.standInParameters.Add(new AnimatorControllerParameter { name = name, type = AnimatorControllerParameterType.Float });
+            foreach (string name in new[] { "Seated", "Lying", "Grounded" })
+                controller.standInParameters.Add(new AnimatorControllerParameter { name = name, type = AnimatorControllerParameterType.Bool });
             controller.standInParameters.Add(new AnimatorControllerParameter { name = "Jump", type = AnimatorControllerParameterType.Trigger });
             var social = Layer(AvatarAnimatorDriver.SocialLayerName);
             var jump = Layer(AvatarAnimatorDriver.JumpLayerName);
@@ -110,14 +120,15 @@ namespace RalteVio.Player
             placed.footprint = box;
             placed.isFlat = catalogId.StartsWith("rug_");
             var entry = InteractCatalog.Find(catalogId);
-            if (entry == null || !entry.HasSeat) return;
+            bool seating = SeatingFurniture.TryGetValue(catalogId, out var kind);
+            if (!seating && (entry == null || !entry.HasSeat)) return;
             var seat = new GameObject("Seat");
             seat.transform.SetParent(go.transform, false);
-            seat.transform.localPosition = entry.Seat;
+            seat.transform.localPosition = entry != null && entry.HasSeat ? entry.Seat : new Vector3(0f, FurnitureSize.y, 0f);
             var exit = new GameObject("SeatExit");
             exit.transform.SetParent(go.transform, false);
-            exit.transform.localPosition = entry.Exit;
-            seat.AddComponent<SeatAnchor>().Configure(1, null, exit.transform, SeatKind.Sit);
+            exit.transform.localPosition = entry != null && entry.HasSeat ? entry.Exit : new Vector3(0f, 0f, 0.72f);
+            seat.AddComponent<SeatAnchor>().Configure(1, null, exit.transform, kind);
         });
     }
 }

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum AnimatorControllerParameterType { Float = 1, Trigger = 9 }
+    public enum AnimatorControllerParameterType { Float = 1, Bool = 4, Trigger = 9 }
 
     public partial class AnimatorControllerParameter
     {
