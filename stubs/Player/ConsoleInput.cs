@@ -1,8 +1,10 @@
 // Stand-in for the Unity player's window input: a person types lines on standard input and the Player turns them into
 // mouse and keyboard input on the Input System devices, one line a frame (so a click goes through the EventSystem as
 // a real one would). Lines:
-//   ui                    print the texts shown now (active Text components), with the buttons they label
-//   click <label>         move the mouse to the middle of the button labelled <label> and click it
+//   ui                    print the texts shown now (active Text components), marking the buttons and input fields they
+//                         label with their centre on the screen (for a click at x y where two share a label)
+//   click <label>         move the mouse to the middle of the button (or input field) labelled <label> and click it
+//   type <text>           type text on the keyboard, into the input field that has the focus ('\b' deletes a character)
 //   click <x> <y>         click at a screen point (pixels, origin bottom left)
 //   key <Key>             press and release a key (names of UnityEngine.InputSystem.Key, e.g. E, Escape, Digit1)
 //   wait <frames>         let frames pass before the next line
@@ -23,6 +25,7 @@ namespace RalteVio.Player
     {
         static readonly ConcurrentQueue<string> lines = new ConcurrentQueue<string>();
         static Action release;
+        static bool hooked;
         static int waitFrames;
         static string pending;                 // a click whose button is not shown yet: tried again for up to 2 s
         static int pendingFrames;
@@ -30,14 +33,32 @@ namespace RalteVio.Player
         /// <summary>Reads standard input on a background thread and applies its lines at the start of frames.</summary>
         public static void Attach()
         {
+            Hook();
             var reader = new Thread(() =>
             {
                 string line;
-                while ((line = Console.In.ReadLine()) != null) lines.Enqueue(line.Trim());
+                while ((line = Console.In.ReadLine()) != null) Enqueue(line);
             }) { IsBackground = true, Name = "Player input" };
             reader.Start();
-            Engine.EarlyUpdate += Frame;
         }
+
+        /// <summary>A line as if typed on standard input (a test types through here).</summary>
+        public static void Enqueue(string line)
+        {
+            Hook();
+            lines.Enqueue(line.Trim());
+        }
+
+        static void Hook()
+        {
+            if (hooked) return;
+            hooked = true;
+            Engine.EarlyUpdate += Frame;
+            Engine.Resetting += () => { lines.Clear(); release = null; waitFrames = 0; pending = null; };
+        }
+
+        /// <summary>Every line is applied and its frames have passed.</summary>
+        public static bool Idle => lines.IsEmpty && pending == null && release == null && waitFrames == 0;
 
         static void Frame()
         {
@@ -60,6 +81,7 @@ namespace RalteVio.Player
             {
                 case "ui": PrintUi(); break;
                 case "quit": Application.Quit(); break;
+                case "type": Keyboard.current.Type(rest.Replace("\\b", "\b")); waitFrames = 1; break;
                 case "wait": waitFrames = int.Parse(rest, CultureInfo.InvariantCulture); break;
                 case "key":
                     var key = Enum.Parse<Key>(rest, true);
@@ -88,9 +110,9 @@ namespace RalteVio.Player
             foreach (var text in UnityEngine.Object.FindObjectsByType<Text>(FindObjectsSortMode.None))
             {
                 if (!text.isActiveAndEnabled || text.text != label) continue;
-                var button = text.GetComponentInParent<Button>();
-                if (button == null || !button.isActiveAndEnabled) continue;
-                return ScreenCentre(button.GetComponent<RectTransform>());
+                var control = (Selectable)text.GetComponentInParent<Button>() ?? text.GetComponentInParent<InputField>();
+                if (control == null || !control.isActiveAndEnabled) continue;
+                return ScreenCentre(control.GetComponent<RectTransform>());
             }
             throw new ArgumentException("no active button labelled '" + label + "'", nameof(label));
         }
@@ -113,7 +135,10 @@ namespace RalteVio.Player
             foreach (var text in UnityEngine.Object.FindObjectsByType<Text>(FindObjectsSortMode.None))
             {
                 if (!text.isActiveAndEnabled || string.IsNullOrEmpty(text.text)) continue;
-                sb.Append("\n  ").Append(text.GetComponentInParent<Button>() != null ? "[button] " : "").Append(text.text.Replace("\n", " / "));
+                var control = (Selectable)text.GetComponentInParent<Button>() ?? text.GetComponentInParent<InputField>();
+                var at = control != null ? ScreenCentre(control.GetComponent<RectTransform>()) : default;
+                sb.Append("\n  ").Append(control == null ? "" : (control is Button ? "[button " : "[field ") + (int)at.x + " " + (int)at.y + "] ")
+                  .Append(text.text.Replace("\n", " / "));
             }
             Console.WriteLine(sb.ToString());
         }

@@ -123,6 +123,7 @@ namespace RalteVio.Player
             }
             var host = PlayerHost.Start(args[0], args.Skip(1).ToArray());
             ConsoleInput.Attach();
+            PlayerWindow.Attach();
             using var cts = new CancellationTokenSource();
             Console.CancelKeyPress += (_, e) => { e.Cancel = true; cts.Cancel(); };
             return host.Run(cts.Token);
