@@ -21,8 +21,10 @@ using Xunit;
 namespace RalteVio.Tests.Server
 {
     /// <summary>
-    /// The raltevio program started by the Player with -batchmode in this process (its server scene), optionally with
-    /// the account-service stand-in on a free port; clients join through the Netcode stand-in's own client API.
+    /// The raltevio program started by the Player with -batchmode in this process (its server scene), or with client:
+    /// its client's scene with the server beside it, driven by the Player's typed input; optionally with the
+    /// account-service stand-in on a free port (and its own options); clients join through the Netcode stand-in's own
+    /// client API.
     /// </summary>
     sealed class ServerRun : IDisposable
     {
@@ -32,15 +34,18 @@ namespace RalteVio.Tests.Server
         public readonly List<string> Log = new List<string>();
         public readonly int Port = LocalHttpServer.FreePort();
         public readonly string Backend;
+        /// <summary>The Player's --data folder (raltevio.json goes here, beside Data).</summary>
+        public readonly string Data = Path.Combine(Path.GetTempPath(), "raltevio-server-" + Guid.NewGuid().ToString("N"));
         readonly WebApplication app;
-        readonly string data = Path.Combine(Path.GetTempPath(), "raltevio-server-" + Guid.NewGuid().ToString("N"));
+        readonly bool client;
 
-        public ServerRun(bool backend, int capacity = 4)
+        public ServerRun(bool backend, int capacity = 4, bool client = false, string[] backendOptions = null)
         {
+            this.client = client;
             if (backend)
             {
                 Backend = "http://127.0.0.1:" + LocalHttpServer.FreePort();
-                app = RalteVio.Backend.Program.Build(new[] { "--urls", Backend, "--game-server", "127.0.0.1:" + Port, "--server-key", Key });
+                app = RalteVio.Backend.Program.Build(new[] { "--urls", Backend, "--game-server", "127.0.0.1:" + Port, "--server-key", Key }.Concat(backendOptions ?? new string[0]).ToArray());
                 app.StartAsync().GetAwaiter().GetResult();
             }
             Environment.SetEnvironmentVariable(CozyConstants.ServerKeyEnv, Key);
@@ -48,11 +53,13 @@ namespace RalteVio.Tests.Server
             Start(capacity, Backend);
         }
 
-        /// <summary>(Re)starts the Player's server scene; the engine is reset first, as a new process would start.</summary>
+        /// <summary>(Re)starts the program; the engine is reset first, as a new process would start.</summary>
         public void Start(int capacity, string backend)
         {
-            var args = new List<string> { "-batchmode", "--port", Port.ToString(), "--capacity", capacity.ToString(), "--data", data };
+            var args = new List<string> { "--port", Port.ToString(), "--capacity", capacity.ToString(), "--data", Data };
+            if (!client) args.Insert(0, "-batchmode");
             if (backend != null) args.AddRange(new[] { "--backend", backend });
+            RalteVio.Client.AppLaunch.Reset();                   // a new process reads its launch options anew
             PlayerHost.Start("raltevio", args);
             Step(2);
         }
@@ -64,7 +71,7 @@ namespace RalteVio.Tests.Server
             Application.logMessageReceived -= OnLog;
             Engine.Reset();
             app?.StopAsync().GetAwaiter().GetResult();
-            try { Directory.Delete(data, true); } catch (IOException) { }
+            try { Directory.Delete(Data, true); } catch (IOException) { }
         }
 
         public void Step(int frames = 1, float dt = 1f / 60f) { for (int i = 0; i < frames; i++) { Engine.Step(dt); Thread.Sleep(1); } }
@@ -83,6 +90,17 @@ namespace RalteVio.Tests.Server
         }
 
         public bool Logged(string part) => Log.Any(l => l.Contains(part));
+
+        /// <summary>Lines typed on the Player's input (ConsoleInput), applied until the condition holds after them.</summary>
+        public bool Input(Func<bool> then, params string[] lines)
+        {
+            foreach (string line in lines) ConsoleInput.Enqueue(line);
+            return Until(() => ConsoleInput.Idle && then());
+        }
+
+        /// <summary>Whether this text is shown now (the Player's "ui" line lists it).</summary>
+        public static bool Shows(string text) =>
+            UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Text>(FindObjectsSortMode.None).Any(t => t.isActiveAndEnabled && t.text == text);
 
         // ---------------------------------------------------------------- clients
 
