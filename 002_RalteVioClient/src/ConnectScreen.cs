@@ -950,6 +950,10 @@ namespace RalteVio.Client
                 activeInviteUntil = 0;
             }
 
+            // The message first: a reconnect below replaces it at once with its retry status (a coroutine runs
+            // up to its first yield when started).
+            SetBusy(false, message);
+
             // Host leaving is checked before the generic drop case: it comes with a reason code,
             // so it must never fall into Reconnect, which would aim at the home that just closed.
             if (!connection.LastWasUserLeave && connection.LastReasonCode == "host_left")
@@ -964,11 +968,6 @@ namespace RalteVio.Client
             {
                 StartCoroutine(Reconnect());
             }
-
-            // SetBusy(false) runs after the coroutine starts, yet the coroutine's first
-            // SetBusy(true) only runs on the next frame step. So the menu briefly shows the
-            // message, then the retry status replaces it.
-            SetBusy(false, message);
 
             if (pause != null)
             {

@@ -9,6 +9,8 @@
 //   key <Key>             press and release a key (names of UnityEngine.InputSystem.Key, e.g. E, Escape, Digit1)
 //   wait <frames>         let frames pass before the next line
 //   quit                  Application.Quit
+//   other <command> …     the other player (raltevio; OtherPlayer.cs); the next line waits until the command ends
+//   drop                  the client's connection is lost (raltevio: ClientConnection.SimulateConnectionLoss)
 using System;
 using System.Collections.Concurrent;
 using System.Globalization;
@@ -58,13 +60,14 @@ namespace RalteVio.Player
         }
 
         /// <summary>Every line is applied and its frames have passed.</summary>
-        public static bool Idle => lines.IsEmpty && pending == null && release == null && waitFrames == 0;
+        public static bool Idle => lines.IsEmpty && pending == null && release == null && waitFrames == 0 && !OtherPlayer.Busy;
 
         static void Frame()
         {
             // After a release the next line waits a few frames, so that what the input started (a scene load) is done.
             if (release != null) { release(); release = null; waitFrames = 3; return; }
             if (waitFrames > 0) { waitFrames--; return; }
+            if (OtherPlayer.Busy) return;
             string line = pending;
             if (line == null && (!lines.TryDequeue(out line) || line.Length == 0)) return;
             try { Apply(line); pending = null; }
@@ -82,6 +85,8 @@ namespace RalteVio.Player
                 case "ui": PrintUi(); break;
                 case "quit": Application.Quit(); break;
                 case "type": Keyboard.current.Type(rest.Replace("\\b", "\b")); waitFrames = 1; break;
+                case "other": OtherPlayer.Run(rest.Split(' ', StringSplitOptions.RemoveEmptyEntries)); break;
+                case "drop": UnityEngine.Object.FindAnyObjectByType<RalteVio.Client.ConnectScreen>().Connection.SimulateConnectionLoss(); break;
                 case "wait": waitFrames = int.Parse(rest, CultureInfo.InvariantCulture); break;
                 case "key":
                     var key = Enum.Parse<Key>(rest, true);

@@ -240,6 +240,7 @@ namespace UnityEngine
         float SegmentBoxDistance(Vector3 a, Vector3 b)
         {
             Vector3 la = ToLocal(a), lb = ToLocal(b);
+            if (a == b) return BoxDistance(la);                 // a sphere's centre: no search
             float lo = 0f, hi = 1f;
             for (int i = 0; i < 60; i++)
             {

@@ -1,9 +1,9 @@
 // Stand-in for Unity's uGUI widgets the client (002) builds: InputField, Slider, Toggle, ScrollRect, RawImage,
 // CanvasGroup, Shadow/Outline, RectMask2D, the vertical layout group with its fitter and elements, and
 // RectTransformUtility. They keep their state and raise their events; nothing is drawn.
-//   InputField: focused while it is the EventSystem's selection (a click or ActivateInputField); while focused it takes
-//   the characters typed on Keyboard.current (Keyboard.Type; '\b' deletes), Enter ends the edit (onEndEdit), and so
-//   does losing the selection.
+//   InputField: focused while it is the EventSystem's selection (a click, also on the field still selected after its
+//   edit ended, or ActivateInputField); while focused it takes the characters typed on Keyboard.current (Keyboard.Type;
+//   '\b' deletes), Enter ends the edit (onEndEdit), and so does losing the selection.
 //   Slider: a pointer press sets the value from where it lands along the handle area; fill and handle follow.
 //   VerticalLayoutGroup / ContentSizeFitter lay their children out once a frame (LateUpdate), as a canvas rebuild would.
 using System.Collections.Generic;
@@ -128,6 +128,12 @@ namespace UnityEngine.UI
             if (EventSystem.current != null && EventSystem.current.currentSelectedGameObject != gameObject) EventSystem.current.SetSelectedGameObject(gameObject);
             wasSelected = true;
             Focus(true);
+        }
+
+        public override void OnPointerDown(PointerEventData eventData)
+        {
+            base.OnPointerDown(eventData);
+            ActivateInputField();
         }
 
         public void DeactivateInputField()

@@ -24,7 +24,7 @@ namespace RalteVio.Tests.Server
     /// The raltevio program started by the Player with -batchmode in this process (its server scene), or with client:
     /// its client's scene with the server beside it, driven by the Player's typed input; optionally with the
     /// account-service stand-in on a free port (and its own options); clients join through the Netcode stand-in's own
-    /// client API.
+    /// client API. Home() starts an in-home run, Other(…) is the Player's other player.
     /// </summary>
     sealed class ServerRun : IDisposable
     {
@@ -53,10 +53,31 @@ namespace RalteVio.Tests.Server
             Start(capacity, Backend);
         }
 
-        /// <summary>(Re)starts the program; the engine is reset first, as a new process would start.</summary>
-        public void Start(int capacity, string backend)
+        /// <summary>An in-home run: the service, the Player's client and server scenes, a new player (Аня) signed in
+        /// with her character, "Моя квартира"; with other, the other player in her home by her code ("Пригласить").</summary>
+        public static ServerRun Home(bool other = false)
         {
-            var args = new List<string> { "--port", Port.ToString(), "--capacity", capacity.ToString(), "--data", Data };
+            var run = new ServerRun(backend: true, client: true);
+            foreach (string line in new[] { "type Аня", "key Enter", "click Готово", "click Моя квартира" }) ConsoleInput.Enqueue(line);
+            Assert.True(run.Until(() => ConsoleInput.Idle && PlayerAvatar.Local != null, 0.1f));   // 10 frames a second: the creator's wait
+            if (other) Assert.True(run.Input(() => Screen.ActiveInviteCode != null, "click Пригласить") && run.Other("join", Screen.ActiveInviteCode) == null);
+            return run;
+        }
+
+        public static RalteVio.Client.ConnectScreen Screen => UnityEngine.Object.FindAnyObjectByType<RalteVio.Client.ConnectScreen>();
+
+        /// <summary>The other player's command (OtherPlayer.cs), run to its end; its refusal, or null.</summary>
+        public string Other(params string[] words)
+        {
+            OtherPlayer.Run(words);
+            Assert.True(Until(() => !OtherPlayer.Busy));
+            return OtherPlayer.Current.Refusal;
+        }
+
+        /// <summary>(Re)starts the program; the engine is reset first, as a new process would start.</summary>
+        public void Start(int capacity, string backend, params string[] more)
+        {
+            var args = new List<string>(more) { "--port", Port.ToString(), "--capacity", capacity.ToString(), "--data", Data };
             if (!client) args.Insert(0, "-batchmode");
             if (backend != null) args.AddRange(new[] { "--backend", backend });
             RalteVio.Client.AppLaunch.Reset();                   // a new process reads its launch options anew
