@@ -6,6 +6,7 @@
 //   click <label>         move the mouse to the middle of the button (or input field) labelled <label> and click it
 //   type <text>           type text on the keyboard, into the input field that has the focus ('\b' deletes a character)
 //   click <x> <y>         click at a screen point (pixels, origin bottom left)
+//   move <x> <y>          move the mouse to a screen point without a click (e.g. to aim a piece of furniture)
 //   key <Key>             press and release a key (names of UnityEngine.InputSystem.Key, e.g. E, Escape, Digit1)
 //   wait <frames>         let frames pass before the next line
 //   quit                  Application.Quit
@@ -93,14 +94,17 @@ namespace RalteVio.Player
                     Keyboard.current.Press(key);
                     release = () => Keyboard.current.Release(key);
                     break;
-                case "click":
-                    var xy = rest.Split(' ');
-                    Click(xy.Length == 2 && float.TryParse(xy[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var x)
-                                         && float.TryParse(xy[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var y)
-                        ? new Vector2(x, y) : CentreOf(rest));
-                    break;
+                case "click": Click(Point(rest) ?? CentreOf(rest)); break;
+                case "move": Mouse.current.MoveTo(Point(rest) ?? throw new FormatException("move <x> <y>")); break;
                 default: Console.WriteLine("[Player] unknown input line: " + line); break;
             }
+        }
+
+        static Vector2? Point(string xy)
+        {
+            var parts = xy.Split(' ');
+            return parts.Length == 2 && float.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var x)
+                && float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var y) ? new Vector2(x, y) : null;
         }
 
         static void Click(Vector2 at)

@@ -5,7 +5,7 @@
 // Blank placeholders: the player prefab, the avatar's social animator controller (the layers, states and parameters
 // AvatarAnimatorDriver and SocialClipTable name) and one prefab per FurnitureCatalog id at
 // RalteVio/Furniture/Furniture_<id> (a 0.5 m box footprint; rugs flat; a SeatAnchor where InteractCatalog has a seat
-// and on the chairs, the sofa and the beds).
+// and on the chairs, the sofa and the beds; a point light in the lamps, which makes them lamps to switch with E).
 using RalteVio.Net;
 using RalteVio.Net.Interactables;
 using RalteVio.Server;
@@ -119,6 +119,13 @@ namespace RalteVio.Player
             var placed = go.AddComponent<PlacedFurniture>();
             placed.footprint = box;
             placed.isFlat = catalogId.StartsWith("rug_");
+            if (catalogId.StartsWith("lamp_"))
+            {
+                var bulb = new GameObject("Bulb");
+                bulb.transform.SetParent(go.transform, false);
+                bulb.transform.localPosition = new Vector3(0f, FurnitureSize.y, 0f);
+                bulb.AddComponent<Light>().type = LightType.Point;
+            }
             var entry = InteractCatalog.Find(catalogId);
             bool seating = SeatingFurniture.TryGetValue(catalogId, out var kind);
             if (!seating && (entry == null || !entry.HasSeat)) return;

@@ -220,28 +220,27 @@ namespace Unity.Netcode
             else Drop(connectedServer, string.Empty, true);
         }
 
-        /// <summary>A client leaves its server: it stops seeing spawned objects, the server despawns what it owned.</summary>
+        /// <summary>A client leaves its server: the server despawns what it owned, then the client stops seeing the rest.</summary>
         void Drop(NetworkManager server, string reason, bool serverCallback)
         {
             bool wasConnected = IsConnectedClient && server != null;
             ulong id = LocalClientId;
             if (wasConnected)
             {
-                foreach (var obj in server.spawnManager.Ordered())
-                    if (obj.viewer == this) obj.HideFrom(this);
                 server.clients.Remove(id);
                 server.clientIds.Remove(id);
+                // The server despawns what it owned first, so that its handlers see the server's registries whole (the
+                // statics both sides share here); then the client stops seeing the rest.
+                foreach (var obj in server.spawnManager.Ordered())
+                    if (obj.OwnerClientId == id) using (NetSide.Enter(new FixedSide(server, null))) obj.Despawn(true);
+                foreach (var obj in server.spawnManager.Ordered())
+                    if (obj.viewer == this) obj.HideFrom(this);
             }
             IsClient = IsListening = IsConnectedClient = false;
             connectedServer = null;
             pendingApproval = null;
             DisconnectReason = reason;
-            if (wasConnected)
-            {
-                foreach (var obj in server.spawnManager.Ordered())
-                    if (obj.OwnerClientId == id) using (NetSide.Enter(new FixedSide(server, null))) obj.Despawn(true);
-                if (serverCallback) using (As(server)) server.OnClientDisconnectCallback?.Invoke(id);
-            }
+            if (wasConnected && serverCallback) using (As(server)) server.OnClientDisconnectCallback?.Invoke(id);
             using (As(this)) OnClientDisconnectCallback?.Invoke(id);
         }
 

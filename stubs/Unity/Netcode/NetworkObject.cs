@@ -59,6 +59,7 @@ namespace Unity.Netcode
         internal void DespawnInternal(bool destroy)
         {
             if (!IsSpawned) return;
+            Rpcs.DeliverFor(this);
             var srv = server;
             Notify(Behaviours(), new FixedSide(srv, viewer), false);
             srv.spawnManager.SpawnedObjects.Remove(objectId);

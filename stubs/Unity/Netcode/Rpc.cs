@@ -3,7 +3,8 @@
 // through once. SendTo.Server runs the body as the server, with RpcParams.Receive.SenderClientId = the calling side's
 // client id. Other targets run it once as the local client when that client is among them, else as the server when
 // the server is, else not here (a body meant only for other clients, such as a second in-process client, is dropped).
-// RpcTarget.Single is static, so static code can name a target too.
+// RpcTarget.Single is static, so static code can name a target too. Calls queued for an object that is despawned run
+// before the despawn, as messages sent before it arrive before it.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -140,27 +141,38 @@ namespace Unity.Netcode
             if (queue.Count == 0) return;
             var due = queue.ToArray();
             queue.Clear();
-            foreach (var call in due)
+            foreach (var call in due) Run(call);
+        }
+
+        /// <summary>Runs now the calls queued for this object: sent before its despawn, they arrive before it.</summary>
+        internal static void DeliverFor(NetworkObject obj)
+        {
+            Predicate<Call> forObj = c => c.Behaviour != null && c.Behaviour.NetworkObject == obj;
+            var due = queue.FindAll(forObj);
+            queue.RemoveAll(forObj);
+            foreach (var call in due) Run(call);
+        }
+
+        static void Run(Call call)
+        {
+            var b = call.Behaviour;
+            if (b == null || !b.IsSpawned || b.NetworkObject.server != call.Server) return;
+            var receiver = call.Receiver;
+            if (receiver != null && !(receiver.IsConnectedClient && receiver.connectedServer == call.Server)) return;
+            int pi = call.Info.ParamsIndex;
+            if (pi >= 0)
             {
-                var b = call.Behaviour;
-                if (b == null || !b.IsSpawned || b.NetworkObject.server != call.Server) continue;
-                var receiver = call.Receiver;
-                if (receiver != null && !(receiver.IsConnectedClient && receiver.connectedServer == call.Server)) continue;
-                int pi = call.Info.ParamsIndex;
-                if (pi >= 0)
-                {
-                    var p = call.Args[pi] is RpcParams given ? given : default;
-                    p.Receive = new RpcReceiveParams { SenderClientId = call.Sender };
-                    call.Args[pi] = p;
-                }
-                using (NetSide.Enter(receiver != null ? new FixedSide(null, receiver) : new FixedSide(call.Server, null)))
-                {
-                    runningOn = b;
-                    runningMethod = call.Info.Method.MethodHandle.Value;
-                    try { call.Info.Method.Invoke(b, call.Args); }
-                    catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
-                    finally { runningOn = null; }
-                }
+                var p = call.Args[pi] is RpcParams given ? given : default;
+                p.Receive = new RpcReceiveParams { SenderClientId = call.Sender };
+                call.Args[pi] = p;
+            }
+            using (NetSide.Enter(receiver != null ? new FixedSide(null, receiver) : new FixedSide(call.Server, null)))
+            {
+                runningOn = b;
+                runningMethod = call.Info.Method.MethodHandle.Value;
+                try { call.Info.Method.Invoke(b, call.Args); }
+                catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
+                finally { runningOn = null; }
             }
         }
 
