@@ -114,7 +114,7 @@ namespace RalteVio.Player
         {
             foreach (var text in UnityEngine.Object.FindObjectsByType<Text>(FindObjectsSortMode.None))
             {
-                if (!text.isActiveAndEnabled || text.text != label) continue;
+                if (!text.isActiveAndEnabled || text.text != label || !Canvas.Shows(text)) continue;
                 var control = (Selectable)text.GetComponentInParent<Button>() ?? text.GetComponentInParent<InputField>();
                 if (control == null || !control.isActiveAndEnabled) continue;
                 return ScreenCentre(control.GetComponent<RectTransform>());
@@ -139,7 +139,7 @@ namespace RalteVio.Player
             var sb = new StringBuilder("[Player] ui:");
             foreach (var text in UnityEngine.Object.FindObjectsByType<Text>(FindObjectsSortMode.None))
             {
-                if (!text.isActiveAndEnabled || string.IsNullOrEmpty(text.text)) continue;
+                if (!text.isActiveAndEnabled || string.IsNullOrEmpty(text.text) || !Canvas.Shows(text)) continue;
                 var control = (Selectable)text.GetComponentInParent<Button>() ?? text.GetComponentInParent<InputField>();
                 var at = control != null ? ScreenCentre(control.GetComponent<RectTransform>()) : default;
                 sb.Append("\n  ").Append(control == null ? "" : (control is Button ? "[button " : "[field ") + (int)at.x + " " + (int)at.y + "] ")

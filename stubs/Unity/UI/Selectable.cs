@@ -52,7 +52,7 @@ namespace UnityEngine.UI
             var hits = new System.Collections.Generic.List<RaycastResult>();
             foreach (var g in GetComponentsInChildren<Graphic>())
             {
-                if (!g.raycastTarget || !g.isActiveAndEnabled || !CanvasGroup.Blocks(g)) continue;
+                if (!g.raycastTarget || !g.isActiveAndEnabled || !CanvasGroup.Blocks(g) || !Canvas.Shows(g)) continue;
                 g.rectTransform.GetWorldCorners(corners);
                 var cam = canvas.rootCanvas.renderMode == RenderMode.ScreenSpaceOverlay ? null : canvas.rootCanvas.worldCamera;
                 for (int i = 0; i < 4; i++) if (cam != null) corners[i] = cam.WorldToScreenPoint(corners[i]);
