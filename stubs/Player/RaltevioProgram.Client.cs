@@ -1,12 +1,13 @@
 // Stand-in for the Unity player: program "raltevio", the client's part (002). Its scene is what ClientBoot.cs says it
 // holds: a NetworkManager with UnityTransport (the player prefab set: the menu backdrop and the creator stage copy its
 // "Model"), the main camera, and the object that carries ClientBoot, which builds the rest at run time.
-// Blank placeholders for the art the menus read: the avatar's modular body in the player prefab's "Model" (a
+// Blank placeholders for the art the client reads: the avatar's modular body in the player prefab's "Model" (a
 // SkinnedMeshRenderer per mesh that TripoV2/modules.json names, no mesh), MenuAssets (font, room materials, the
-// reaction and dance clips of SocialClipTable at their lengths) and CozyAudioLibrary (a second of silence per file of
-// the audio bank).
+// reaction and dance clips of SocialClipTable at their lengths), CozyAudioLibrary (a second of silence per file of
+// the audio bank), the day and night window-view textures, and the glass of the mirror furniture.
 using RalteVio.Client;
 using RalteVio.Net;
+using RalteVio.Server;
 using RalteVio.Shared;
 using RalteVio.Shared.Protocol;
 using Unity.Netcode;
@@ -24,6 +25,10 @@ namespace RalteVio.Player
             ModularBody(playerPrefab.transform.Find("Model"));
             Engine.RegisterResource(MenuAssets.ResourcePath, Menu());
             Engine.RegisterResource(CozyAudioLibrary.ResourcePath, AudioLibrary());
+            foreach (string path in new[] { WindowViews.DayTextureResource, WindowViews.NightTextureResource })
+                Engine.RegisterResource(path, new Texture2D(4, 4) { name = path.Substring(path.LastIndexOf('/') + 1) });
+            foreach (string id in new[] { "mirror_floor_01", "mirror_wall_01" })
+                MirrorGlass(Resources.Load<GameObject>(HomeFurniture.PrefabFolder + id).transform);
             Engine.RegisterScene(ClientScene, () =>
             {
                 var net = new GameObject("NetworkManager", typeof(UnityTransport));
@@ -44,6 +49,14 @@ namespace RalteVio.Player
             foreach (string mesh in meshes)
                 Engine.CreatePrefab(mesh, go => go.AddComponent<SkinnedMeshRenderer>()).transform.SetParent(model, false);
         }
+
+        /// <summary>The glass MirrorSurface finds by its name: a thin pane 0.5 × 1.2 m, 0.9 m up, facing the item's front.</summary>
+        static void MirrorGlass(Transform mirror) => Engine.CreatePrefab("Mirror", go =>
+        {
+            go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "Mirror", bounds = new Bounds(Vector3.zero, new Vector3(0.5f, 1.2f, 0.01f)) };
+            go.AddComponent<MeshRenderer>();
+            go.transform.localPosition = new Vector3(0f, 0.9f, 0f);
+        }).transform.SetParent(mirror, false);
 
         static MenuAssets Menu()
         {

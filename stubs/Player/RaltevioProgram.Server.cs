@@ -2,10 +2,10 @@
 // UnityTransport, NetworkManager (the player prefab set) and ServerBoot, built as a Netcode side of its own, the
 // server's; the chat server's runner sits on it so that ChatServer serves as that side. With -batchmode it is the first
 // scene; otherwise it is built once the client's scene has loaded and kept over later loads.
-// Blank placeholders: the player prefab, the avatar's social animator controller (the layers, states and parameters
-// AvatarAnimatorDriver and SocialClipTable name) and one prefab per FurnitureCatalog id at
-// RalteVio/Furniture/Furniture_<id> (a 0.5 m box footprint; rugs flat; a SeatAnchor where InteractCatalog has a seat
-// and on the chairs, the sofa and the beds).
+// Blank placeholders: the player prefab (its Animator on the "Model" that the menus copy), the avatar's social animator
+// controller on it (the layers, states and parameters AvatarAnimatorDriver and SocialClipTable name) and one prefab per
+// FurnitureCatalog id at RalteVio/Furniture/Furniture_<id> (a 0.5 m box footprint; rugs flat; a SeatAnchor where
+// InteractCatalog has a seat and on the chairs, the sofa and the beds).
 using RalteVio.Net;
 using RalteVio.Net.Interactables;
 using RalteVio.Server;
@@ -38,6 +38,7 @@ namespace RalteVio.Player
         {
             foreach (var assembly in new[] { typeof(PlayerAvatar).Assembly, typeof(ServerBoot).Assembly })
                 if (!assemblies.Contains(assembly)) assemblies.Add(assembly);
+            var social = SocialController();
             playerPrefab = Engine.CreatePrefab("Player", go =>
             {
                 go.AddComponent<NetworkObject>();
@@ -46,11 +47,12 @@ namespace RalteVio.Player
                 body.height = SpawnPlacement.DefaultHeight;
                 body.center = new Vector3(0f, SpawnPlacement.DefaultHeight * 0.5f, 0f);
                 go.AddComponent<PlayerAvatar>();
-                go.AddComponent<Animator>();
+                var model = new GameObject("Model");
+                model.transform.SetParent(go.transform, false);
+                model.AddComponent<Animator>().runtimeAnimatorController = social;
                 go.AddComponent<AvatarAnimatorDriver>();
-                new GameObject("Model").transform.SetParent(go.transform, false);
             });
-            Engine.RegisterResource(AvatarAnimatorDriver.SocialControllerResource, SocialController());
+            Engine.RegisterResource(AvatarAnimatorDriver.SocialControllerResource, social);
             foreach (string id in FurnitureCatalog.Ids) Engine.RegisterResource(HomeFurniture.PrefabFolder + id, FurniturePrefab(id));
 
             if (besideClient != null) SceneManager.sceneLoaded -= besideClient;

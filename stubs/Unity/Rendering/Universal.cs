@@ -130,8 +130,8 @@ namespace UnityEngine
 
     public static partial class SystemInfo
     {
-        /// <summary>No graphics device renders here.</summary>
-        public static Rendering.GraphicsDeviceType graphicsDeviceType => Rendering.GraphicsDeviceType.Null;
+        /// <summary>A player's device (nothing is drawn on it here); a batch-mode process has none.</summary>
+        public static Rendering.GraphicsDeviceType graphicsDeviceType => Application.isBatchMode ? Rendering.GraphicsDeviceType.Null : Rendering.GraphicsDeviceType.Vulkan;
         public static int maxTextureSize => 16384;
     }
 }
