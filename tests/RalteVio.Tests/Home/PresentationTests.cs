@@ -142,6 +142,34 @@ namespace RalteVio.Tests.Home
         }
 
         [Fact]
+        public void Audio_device_drops_repeats_within_the_cooldown_and_past_the_instance_limit_and_spreads_3D_pitch_around_one()
+        {
+            using var run = new ServerRun(backend: true, client: true);
+            AudioSource[] Sources(string clip) => Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None)
+                .Where(a => a.isPlaying && a.clip.name.StartsWith(clip + "_")).ToArray();
+            CozySound.PlayUi(CozySound.UiHover);
+            CozySound.PlayUi(CozySound.UiHover);                                   // within its 0.08 s
+            var hover = Assert.Single(Sources("UI/ui_hover"));
+            Assert.Equal((0.35f, 1f, 0f), (hover.volume, hover.pitch, hover.spatialBlend));   // the bank's volume, flat, 2D
+            run.Step(6);
+            CozySound.PlayUi(CozySound.UiHover);
+            Assert.Equal(2, Sources("UI/ui_hover").Length);
+
+            CozySound.Play(CozySound.CardShuffle, Vector3.zero);                   // one at a time, a 1 s clip
+            run.Step(36);
+            CozySound.Play(CozySound.CardShuffle, Vector3.zero);
+            Assert.Single(Sources("Cards/card_shuffle"));
+            run.Step(30);
+            CozySound.Play(CozySound.CardShuffle, Vector3.zero);
+            Assert.Single(Sources("Cards/card_shuffle"));
+
+            CozySound.Play(CozySound.StepWood, new Vector3(1f, 0f, 2f));
+            var step = Assert.Single(Sources("Steps/step_wood"));
+            Assert.True(step.pitch is >= 0.94f and <= 1.06f && step.spatialBlend == 1f && step.maxDistance == 12f);
+            Assert.Equal(new Vector3(1f, 0f, 2f), step.transform.position);
+        }
+
+        [Fact]
         public void Creator_stage_turns_the_doll_on_a_drag_the_menu_backdrop_wears_and_acts_my_look_as_my_character_view_does()
         {
             typeof(MenuAssets).GetField("loaded", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);   // as in a new process
