@@ -2,8 +2,10 @@
 // mouse and keyboard input on the Input System devices, one line a frame (so a click goes through the EventSystem as
 // a real one would). Lines:
 //   ui                    print the texts shown now (active Text components), marking the buttons and input fields they
-//                         label with their centre on the screen (for a click at x y where two share a label)
-//   click <label>         move the mouse to the middle of the button (or input field) labelled <label> and click it
+//                         label with their centre on the screen (for a click at x y where two share a label), and the
+//                         playing cards the 3D card view picks under the mouse ([card x y] 7♥: a point of the card in view)
+//   click <label>         move the mouse to the middle of the button (or input field) labelled <label>, or to a playing
+//                         card by its label (7♥, 10♦), and click it
 //   type <text>           type text on the keyboard, into the input field that has the focus ('\b' deletes a character)
 //   click <x> <y>         click at a screen point (pixels, origin bottom left)
 //   key <Key>             press and release a key (names of UnityEngine.InputSystem.Key, e.g. E, Escape, Digit1)
@@ -13,9 +15,12 @@
 //   drop                  the client's connection is lost (raltevio: ClientConnection.SimulateConnectionLoss)
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
 using System.Threading;
+using RalteVio.Client;
+using RalteVio.Client.Cards;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
@@ -119,6 +124,7 @@ namespace RalteVio.Player
                 if (control == null || !control.isActiveAndEnabled) continue;
                 return ScreenCentre(control.GetComponent<RectTransform>());
             }
+            foreach (var (card, at) in Cards()) if (card == label) return at;
             throw new ArgumentException("no active button labelled '" + label + "'", nameof(label));
         }
 
@@ -145,7 +151,32 @@ namespace RalteVio.Player
                 sb.Append("\n  ").Append(control == null ? "" : (control is Button ? "[button " : "[field ") + (int)at.x + " " + (int)at.y + "] ")
                   .Append(text.text.Replace("\n", " / "));
             }
+            foreach (var (card, at) in Cards()) sb.Append("\n  [card ").Append((int)at.x).Append(' ').Append((int)at.y).Append("] ").Append(card);
             Console.WriteLine(sb.ToString());
+        }
+
+        /// <summary>The cards the 3D card view picks (own hand, attacks on the table), by label, each at a point of its
+        /// face where the view's own picking, a ray from the main camera, finds it.</summary>
+        static IEnumerable<(string label, Vector2 at)> Cards()
+        {
+            var camera = Camera.main;
+            var view = DurakTablePanel.Instance != null ? DurakTablePanel.Instance.CurrentView : null;
+            if (camera == null || view == null) yield break;
+            foreach (var card in view.GetComponentsInChildren<CardView>())
+            {
+                if (!card.IsKnown) continue;
+                for (int i = 0; i < 55; i++)
+                {
+                    var point = new Vector2((i % 11 - 5) * 0.09f * CardAtlas.Size.x, (2 - i / 11) * 0.2f * CardAtlas.Size.y);
+                    Vector3 screen = camera.WorldToScreenPoint(card.transform.TransformPoint(point));
+                    Ray ray = camera.ScreenPointToRay(screen);
+                    if (screen.z > 0f && screen.x >= 0f && screen.y >= 0f && screen.x < Screen.width && screen.y < Screen.height && (view.PickMyCard(ray) == card.Id || view.PickTableAttack(ray) == card.Id))
+                    {
+                        yield return (DurakCardText.Label(card.Id), new Vector2(screen.x, screen.y));
+                        break;
+                    }
+                }
+            }
         }
     }
 }

@@ -5,7 +5,7 @@
 // Blank placeholders: the player prefab, the avatar's social animator controller (the layers, states and parameters
 // AvatarAnimatorDriver and SocialClipTable name) and one prefab per FurnitureCatalog id at
 // RalteVio/Furniture/Furniture_<id> (a 0.5 m box footprint; rugs flat; a SeatAnchor where InteractCatalog has a seat
-// and on the chairs, the sofa and the beds).
+// and on the chairs, the sofa and the beds; on the Durak tables a blank box mesh, their top).
 using RalteVio.Net;
 using RalteVio.Net.Interactables;
 using RalteVio.Server;
@@ -119,6 +119,12 @@ namespace RalteVio.Player
             var placed = go.AddComponent<PlacedFurniture>();
             placed.footprint = box;
             placed.isFlat = catalogId.StartsWith("rug_");
+            // A Durak table's top is its largest renderer (DurakTableLayout.Measure): a blank box mesh.
+            if (System.Array.IndexOf(HomeFurniture.DurakTableIds, catalogId) >= 0)
+            {
+                go.AddComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds(box.center, FurnitureSize) };
+                go.AddComponent<MeshRenderer>();
+            }
             var entry = InteractCatalog.Find(catalogId);
             bool seating = SeatingFurniture.TryGetValue(catalogId, out var kind);
             if (!seating && (entry == null || !entry.HasSeat)) return;

@@ -2,7 +2,8 @@
 // each [Rpc] call here; it is queued and run at the next frame's EarlyUpdate by reflection, with the prologue let
 // through once. SendTo.Server runs the body as the server, with RpcParams.Receive.SenderClientId = the calling side's
 // client id. Other targets run it once as the local client when that client is among them, else as the server when
-// the server is, else not here (a body meant only for other clients, such as a second in-process client, is dropped).
+// the server is, else not here (a body meant only for other clients, such as a second in-process client, is not run:
+// that client's NetworkManager.RpcReceived gets the call, OtherClients.cs).
 // RpcTarget.Single is static, so static code can name a target too.
 using System;
 using System.Collections.Generic;
@@ -116,6 +117,7 @@ namespace Unity.Netcode
                 var ids = Targets(info, server, args);
                 if (ids == null) { Debug.LogError("[Netcode] " + name + ": SendTo.SpecifiedInParams needs a target in its RpcParams"); return; }
                 var local = Loopback.LocalClientOf(server);
+                NetworkManager.HandToOtherClients(server, ids, local, behaviour, info.Method.Name, args);
                 if (local != null && ids.Contains(local.LocalClientId)) call.Receiver = local;
                 else if (!ids.Contains(NetworkManager.ServerClientId)) return;
             }

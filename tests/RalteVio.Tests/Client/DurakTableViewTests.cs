@@ -27,7 +27,7 @@ namespace RalteVio.Tests.Client
         }
 
         /// <summary>A table 1 m across at (0, 0.75, 1), the local client at seat 0 holding AS, 6C and 10H; 6H/7H and 8S on the table.</summary>
-        static (DurakTableView view, DurakTable table) Seated()
+        internal static (DurakTableView view, DurakTable table) Seated()
         {
             Engine.Reset();
             NetworkManager server;
