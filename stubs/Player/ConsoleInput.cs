@@ -124,7 +124,13 @@ namespace RalteVio.Player
                 if (control == null || !control.isActiveAndEnabled) continue;
                 return ScreenCentre(control.GetComponent<RectTransform>());
             }
-            foreach (var (card, at) in Cards()) if (card == label) return at;
+            foreach (var (card, at) in Cards())
+            {
+                if (card != label) continue;
+                if (at != null) return at.Value;
+                // Under a raised neighbour: the mouse leaves the fan, the cards settle, and the click is tried again.
+                Mouse.current.MoveTo(new Vector2(Screen.width * 0.5f, Screen.height * 0.5f));
+            }
             throw new ArgumentException("no active button labelled '" + label + "'", nameof(label));
         }
 
@@ -151,13 +157,13 @@ namespace RalteVio.Player
                 sb.Append("\n  ").Append(control == null ? "" : (control is Button ? "[button " : "[field ") + (int)at.x + " " + (int)at.y + "] ")
                   .Append(text.text.Replace("\n", " / "));
             }
-            foreach (var (card, at) in Cards()) sb.Append("\n  [card ").Append((int)at.x).Append(' ').Append((int)at.y).Append("] ").Append(card);
+            foreach (var (card, at) in Cards()) if (at != null) sb.Append("\n  [card ").Append((int)at.Value.x).Append(' ').Append((int)at.Value.y).Append("] ").Append(card);
             Console.WriteLine(sb.ToString());
         }
 
-        /// <summary>The cards the 3D card view picks (own hand, attacks on the table), by label, each at a point of its
-        /// face where the view's own picking, a ray from the main camera, finds it.</summary>
-        static IEnumerable<(string label, Vector2 at)> Cards()
+        /// <summary>The known cards of the 3D card view by label, each at a point of its face on the screen where the
+        /// view's own picking (own hand, attacks on the table), a ray from the main camera, finds it; null if none.</summary>
+        static IEnumerable<(string label, Vector2? at)> Cards()
         {
             var camera = Camera.main;
             var view = DurakTablePanel.Instance != null ? DurakTablePanel.Instance.CurrentView : null;
@@ -165,17 +171,16 @@ namespace RalteVio.Player
             foreach (var card in view.GetComponentsInChildren<CardView>())
             {
                 if (!card.IsKnown) continue;
-                for (int i = 0; i < 55; i++)
+                Vector2? found = null;
+                for (int i = 0; i < 110 && found == null; i++)
                 {
-                    var point = new Vector2((i % 11 - 5) * 0.09f * CardAtlas.Size.x, (2 - i / 11) * 0.2f * CardAtlas.Size.y);
+                    var point = new Vector2((i % 11 - 5) * 0.09f * CardAtlas.Size.x, (0.45f - i / 11 * 0.1f) * CardAtlas.Size.y);
                     Vector3 screen = camera.WorldToScreenPoint(card.transform.TransformPoint(point));
                     Ray ray = camera.ScreenPointToRay(screen);
                     if (screen.z > 0f && screen.x >= 0f && screen.y >= 0f && screen.x < Screen.width && screen.y < Screen.height && (view.PickMyCard(ray) == card.Id || view.PickTableAttack(ray) == card.Id))
-                    {
-                        yield return (DurakCardText.Label(card.Id), new Vector2(screen.x, screen.y));
-                        break;
-                    }
+                        found = new Vector2(screen.x, screen.y);
                 }
+                yield return (DurakCardText.Label(card.Id), found);
             }
         }
     }
