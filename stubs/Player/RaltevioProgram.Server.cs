@@ -6,7 +6,7 @@
 // controller on it (the layers, states and parameters AvatarAnimatorDriver and SocialClipTable name) and one prefab per
 // FurnitureCatalog id at RalteVio/Furniture/Furniture_<id> (a 0.5 m box footprint; rugs flat; a SeatAnchor where
 // InteractCatalog has a seat and on the chairs, the sofa and the beds; a point light in the lamps, which makes them
-// lamps to switch with E).
+// lamps to switch with E; on the Durak tables a blank box mesh, their top).
 using RalteVio.Net;
 using RalteVio.Net.Interactables;
 using RalteVio.Server;
@@ -128,6 +128,12 @@ namespace RalteVio.Player
                 bulb.transform.SetParent(go.transform, false);
                 bulb.transform.localPosition = new Vector3(0f, FurnitureSize.y, 0f);
                 bulb.AddComponent<Light>().type = LightType.Point;
+            }
+            // A Durak table's top is its largest renderer (DurakTableLayout.Measure): a blank box mesh.
+            if (System.Array.IndexOf(HomeFurniture.DurakTableIds, catalogId) >= 0)
+            {
+                go.AddComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds(box.center, FurnitureSize) };
+                go.AddComponent<MeshRenderer>();
             }
             var entry = InteractCatalog.Find(catalogId);
             bool seating = SeatingFurniture.TryGetValue(catalogId, out var kind);
