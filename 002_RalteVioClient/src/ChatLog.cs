@@ -56,7 +56,7 @@ namespace RalteVio.Client
 
         /// <summary>Client-local system line (e.g. a denial notice) — not on the wire.</summary>
         public static void AddLocal(string text)
-        { Add(new ChatLine { Kind = ChatLineKind.System, Text = text ?? string.Empty, UnixMs = ChatLine.NowUnixMs() }); }
+        { Add(new ChatLine { Kind = ChatLineKind.Local, Text = text ?? string.Empty, UnixMs = ChatLine.NowUnixMs() }); }
 
         public static void Clear()
         { lines.Clear(); Revision++; if (Cleared != null) Cleared(); }

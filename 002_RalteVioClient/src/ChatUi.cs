@@ -181,9 +181,9 @@ namespace RalteVio.Client
         {
             // Every line, history included, resets the idle timer so the closed chat reappears.
             lastActivity = Time.unscaledTime;
-            // Новое сообщение возвращает к нижней строке прокрутки.
+            // Пока листают историю, новое сообщение не сдвигает видимые строки (но не дальше самой старой).
             if (open && scroll > 0 && !line.FromHistory)
-                scroll++;
+                scroll = Mathf.Min(scroll + 1, ChatLog.Lines.Count - 1);
             // Свои строки и локальные подсказки звука не дают.
             if (line.FromHistory || line.Kind == ChatLineKind.Local) return;
             var local = PlayerAvatar.Local;

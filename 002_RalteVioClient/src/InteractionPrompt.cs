@@ -97,8 +97,9 @@ namespace RalteVio.Client
             }
 
             // Wardrobe handling gets the throttled E; when it returns true, the seat prompt is
-            // skipped for this frame.
-            if (WardrobeInteraction.Handle(avatar, label, eKey && CanRequest()))
+            // skipped for this frame. The seat below takes the same throttled E.
+            var eRequest = eKey && CanRequest();
+            if (WardrobeInteraction.Handle(avatar, label, eRequest))
             {
                 return;
             }
@@ -135,7 +136,7 @@ namespace RalteVio.Client
             }
             label.text = anchor.IsLie ? "E — лечь" : "E — сесть";
 
-            if (eKey && CanRequest())
+            if (eRequest)
             {
                 avatar.RequestSitRpc(anchor.Id);
             }

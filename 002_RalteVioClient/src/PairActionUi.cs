@@ -288,6 +288,7 @@ public sealed class PairActionUi : MonoBehaviour
             SetPrompt(WaitingText());
             if (hotkeys && keyboard.escapeKey.wasPressedThisFrame)
             {
+                UiFactory.ConsumeEscape();
                 local.CancelPairRequestRpc();
                 waiting = false;
             }

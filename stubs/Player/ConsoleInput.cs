@@ -7,6 +7,8 @@
 //   type <text>           type text on the keyboard, into the input field that has the focus ('\b' deletes a character)
 //   click <x> <y>         click at a screen point (pixels, origin bottom left)
 //   key <Key>             press and release a key (names of UnityEngine.InputSystem.Key, e.g. E, Escape, Digit1)
+//   hold <Key>… <frames>  press keys together, keep them down for that many frames, then release them (walk: hold W 60;
+//                         run: hold W LeftShift 60)
 //   wait <frames>         let frames pass before the next line
 //   quit                  Application.Quit
 //   other <command> …     the other player (raltevio; OtherPlayer.cs); the next line waits until the command ends
@@ -65,8 +67,8 @@ namespace RalteVio.Player
         static void Frame()
         {
             // After a release the next line waits a few frames, so that what the input started (a scene load) is done.
-            if (release != null) { release(); release = null; waitFrames = 3; return; }
             if (waitFrames > 0) { waitFrames--; return; }
+            if (release != null) { release(); release = null; waitFrames = 3; return; }
             if (OtherPlayer.Busy) return;
             string line = pending;
             if (line == null && (!lines.TryDequeue(out line) || line.Length == 0)) return;
@@ -92,6 +94,13 @@ namespace RalteVio.Player
                     var key = Enum.Parse<Key>(rest, true);
                     Keyboard.current.Press(key);
                     release = () => Keyboard.current.Release(key);
+                    break;
+                case "hold":
+                    var words = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    var held = Array.ConvertAll(words[..^1], w => Enum.Parse<Key>(w, true));
+                    foreach (var k in held) Keyboard.current.Press(k);
+                    waitFrames = int.Parse(words[^1], CultureInfo.InvariantCulture);
+                    release = () => { foreach (var k in held) Keyboard.current.Release(k); };
                     break;
                 case "click":
                     var xy = rest.Split(' ');

@@ -79,21 +79,27 @@ namespace UnityEngine
 
         /// <summary>
         /// Moves by motion, horizontal part first, stopping at the first solid collider in the way (its own and
-        /// its children's colliders, triggers and colliders it already overlaps do not stop it). A blocked
-        /// horizontal move slides along x and z; a blocked vertical move sets Below (grounded) or Above.
+        /// its children's colliders, triggers and colliders it already overlaps do not stop it; one it only touches, as
+        /// when set down on the floor, still bears it). A blocked horizontal move slides along x and z; a blocked
+        /// vertical move sets Below (grounded) or Above.
         /// </summary>
         public CollisionFlags Move(Vector3 motion)
         {
             var collisionFlags = CollisionFlags.None;
             if (!enabled || !gameObject.activeInHierarchy) return collisionFlags;
             var start = Shape();
+            var inner = start;
+            inner.Radius -= 0.001f;
             var solids = new List<PhysicsShape>();
+            var below = new List<PhysicsShape>();
             foreach (var c in Physics.Colliders(~0, QueryTriggerInteraction.Ignore))
             {
                 if (c == this || c.transform.IsChildOf(transform)) continue;
                 var s = c.Shape();
                 if (!PhysicsShape.Overlap(start, s)) solids.Add(s);
+                else if (!PhysicsShape.Overlap(inner, s)) below.Add(s);
             }
+            below.AddRange(solids);
             Vector3 offset = Vector3.zero;
             var flat = new Vector3(motion.x, 0f, motion.z);
             if (!Sweep(start, solids, ref offset, flat))
@@ -102,7 +108,7 @@ namespace UnityEngine
                 Sweep(start, solids, ref offset, new Vector3(left.x, 0f, 0f));
                 Sweep(start, solids, ref offset, new Vector3(0f, 0f, left.z));
             }
-            if (!Sweep(start, solids, ref offset, new Vector3(0f, motion.y, 0f)))
+            if (!Sweep(start, motion.y < 0f ? below : solids, ref offset, new Vector3(0f, motion.y, 0f)))
                 collisionFlags |= motion.y < 0f ? CollisionFlags.Below : CollisionFlags.Above;
             transform.position += offset;
             isGrounded = (collisionFlags & CollisionFlags.Below) != 0;

@@ -3,7 +3,8 @@
 // RectTransformUtility. They keep their state and raise their events; nothing is drawn.
 //   InputField: focused while it is the EventSystem's selection (a click, also on the field still selected after its
 //   edit ended, or ActivateInputField); while focused it takes the characters typed on Keyboard.current (Keyboard.Type;
-//   '\b' deletes), Enter ends the edit (onEndEdit), and so does losing the selection.
+//   '\b' deletes), Enter ends the edit (onEndEdit; not the Enter of the frame it took the keyboard in), and so does
+//   losing the selection (also while it was inactive).
 //   Slider: a pointer press sets the value from where it lands along the handle area; fill and handle follow.
 //   VerticalLayoutGroup / ContentSizeFitter lay their children out once a frame (LateUpdate), as a canvas rebuild would.
 using System.Collections.Generic;
@@ -94,6 +95,7 @@ namespace UnityEngine.UI
 
         string value = "";
         bool focused, wasSelected;
+        int focusFrame = -1;
         Keyboard listening;
 
         public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
@@ -146,6 +148,7 @@ namespace UnityEngine.UI
         void Focus(bool on)
         {
             focused = on;
+            if (on) focusFrame = Time.frameCount;
             if (listening != null) { listening.onTextInput -= Typed; listening = null; }
             if (on && Keyboard.current != null) { listening = Keyboard.current; listening.onTextInput += Typed; }
         }
@@ -168,11 +171,11 @@ namespace UnityEngine.UI
             else if (focused && !selected) DeactivateInputField();
             wasSelected = selected;
             var kb = Keyboard.current;
-            if (focused && kb != null && lineType != LineType.MultiLineNewline && (kb.enterKey.wasPressedThisFrame || kb.numpadEnterKey.wasPressedThisFrame))
+            if (focused && kb != null && lineType != LineType.MultiLineNewline && focusFrame != Time.frameCount && (kb.enterKey.wasPressedThisFrame || kb.numpadEnterKey.wasPressedThisFrame))
                 DeactivateInputField();
         }
 
-        void OnDisable() { if (focused) DeactivateInputField(); }
+        void OnDisable() { wasSelected = false; if (focused) DeactivateInputField(); }
     }
 
     public partial class Slider : Selectable
