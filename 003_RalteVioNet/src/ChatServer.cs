@@ -78,7 +78,7 @@ namespace RalteVio.Net
             get { return Time.realtimeSinceStartupAsDouble; }
         }
 
-        private static void ResetState()
+        public static void ResetState()
         {
             history.Clear();
             limiters.Clear();

@@ -169,7 +169,7 @@ namespace RalteVio.Server
 
         /// <summary>
         /// The owner leaving closes the home: the guests are sent away (host_left). Once nobody is left the home is
-        /// released to the account service and its furniture goes with it.
+        /// released to the account service and its furniture and chat go with it.
         /// </summary>
         private void OnAvatarDespawned(PlayerAvatar avatar)
         {
@@ -183,6 +183,7 @@ namespace RalteVio.Server
             string home = HomeId;
             HomeId = null;
             Furniture.Clear();
+            ChatServer.ResetState();
             Debug.Log("[CozyServer] home " + home + " released");
             StartCoroutine(Backend.Call<object>("POST", ServerBackend.HomePath(home, "release"), new HomeReleaseRequest { ServerId = ServerId },
                 (r, _) => { if (!r.Ok) Debug.LogWarning("[CozyServer] backend: release " + home + " failed: " + r.ErrorCode); }));

@@ -34,15 +34,23 @@ namespace RalteVio.Tests.Home
         }
 
         [Fact]
-        public void Chat_send_denial_filter_bubbles_settings_join_leave_lines_and_history_on_join()
+        public void Chat_history_on_join_send_denial_filter_bubbles_settings_and_join_leave_lines()
         {
-            using var run = ServerRun.Home(other: true);
-            Assert.True(run.Until(() => Shown("Боря пришёл в гости") || Shown("Боря пришла в гости")));
+            using var run = new ServerRun(backend: true, client: true);
+            Assert.Null(run.Other("home"));
+            Assert.Null(run.Other("say", "ну ты сука"));
+            Assert.Null(run.Other("invite"));
+            foreach (string line in new[] { "type Аня", "key Enter", "click Готово" }) ConsoleInput.Enqueue(line);
+            Assert.True(run.Until(() => ConsoleInput.Idle && ServerRun.Screen.MainMenuVisible, 0.1f));   // the creator's wait: 10 frames a second
+            Assert.True(run.Input(() => Me != null, "click Войти по коду", "type " + OtherPlayer.Current.InviteCode, "key Enter"));
+            Assert.True(run.Until(() => Shown("Аня приш") && Shown("Боря дома")));                 // пришла or пришёл: the body decides
+            Assert.True(Shown("<b>Боря</b></color>: ну ты ****") && ChatBubbles.Instance.TextOver(Him) == null);   // history pops no bubble
+
             Assert.True(run.Input(() => Shown("<color=#FF9E8A>Не так быстро — подожди секунду.</color>"),
                 "key Enter", "type Ку", "key Enter", "key Enter", "type Ещё", "key Enter"));       // the second line too soon
             Assert.True(Shown("<b>Аня</b></color>: Ку") && !Shown(": Ещё") && ChatBubbles.Instance.TextOver(Me) == "Ку");
-            Assert.Null(run.Other("say", "ну ты сука"));
-            Assert.True(run.Until(() => ChatBubbles.Instance.TextOver(Him) == "ну ты ****" && Shown("<b>Боря</b></color>: ну ты ****")));
+            Assert.Null(run.Other("say", "сука"));
+            Assert.True(run.Until(() => ChatBubbles.Instance.TextOver(Him) == "****"));
 
             // The chat rows of the settings: filter off, bubbles off, the font one size up.
             Assert.True(run.Input(() => GameSettings.Current.ChatFontSize == 2, "key Escape", "click Настройки", "click Профиль",
@@ -58,12 +66,12 @@ namespace RalteVio.Tests.Home
             for (int i = 0; i < 120; i++) ChatLog.AddLocal("новая " + i);
             run.Step(2);
             Assert.True(Shown(">новая 0</color>") && !Shown("новая 1"));
-            Assert.True(run.Input(() => !ChatUi.Instance.IsOpen, "key Escape"));
 
-            run.Other("leave");
-            Assert.True(run.Until(() => Shown("Боря ушёл") || Shown("Боря ушла")));
-            Assert.True(run.Input(() => ChatLog.FindPlayerLine("Ку", fromHistory: true) != null, "click Выйти", "click Моя квартира"));
-            Assert.Null(ChatBubbles.Instance.TextOver(Me));                                       // history pops no bubble
+            // She leaves and comes back: her leave line and return line, and the earlier lines again.
+            Assert.True(run.Input(() => Shown("Аня вернул") && Shown("Аня уш"), "key Escape", "click Выйти", "click Войти по коду", "key Enter"));
+            Assert.NotNull(ChatLog.FindPlayerLine("Ку", fromHistory: true));
+            run.Other("leave");                                                  // his home closes, she goes home: a new chat
+            Assert.True(run.Until(() => Shown("Аня дома") && !ChatLog.Lines.Any(l => l.Text == "Ку")));
         }
 
         [Fact]
