@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using Microsoft.AspNetCore.Builder;
@@ -81,6 +82,8 @@ namespace RalteVio.Tests.Server
             if (!client) args.Insert(0, "-batchmode");
             if (backend != null) args.AddRange(new[] { "--backend", backend });
             RalteVio.Client.AppLaunch.Reset();                   // a new process reads its launch options anew
+            // ... and has no E request of an earlier run behind it (the 0.3 s throttle's stamp, on a clock now restarted)
+            typeof(RalteVio.Client.InteractableTargeting).GetField("lastRequest", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0f);
             PlayerHost.Start("raltevio", args);
             Step(2);
         }
