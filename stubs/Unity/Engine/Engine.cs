@@ -58,6 +58,8 @@ namespace UnityEngine.StandIn
         internal static bool manualClock;
 
         public static int Frame { get; private set; }
+        /// <summary>Changes when a collider is added or a transform moves in the hierarchy (the order colliders are found in).</summary>
+        internal static int HierarchyVersion;
         public static bool QuitRequested { get; internal set; }
         public static int ExitCode { get; internal set; }
 
@@ -71,6 +73,7 @@ namespace UnityEngine.StandIn
         {
             Resetting?.Invoke();
             TearDown();
+            HierarchyVersion++;
             sceneBuilders.Clear();
             loaded.Clear();
             live.Clear();
@@ -255,6 +258,7 @@ namespace UnityEngine.StandIn
             var c = (Component)Activator.CreateInstance(type, true);
             c.gameObject = go;
             go.components.Add(c);
+            if (c is Collider) HierarchyVersion++;
             return c;
         }
 
@@ -338,6 +342,7 @@ namespace UnityEngine.StandIn
         internal static void Reparent(Transform t, Transform parent)
         {
             var go = t.gameObject;
+            HierarchyVersion++;
             if (t.parentValue != null) t.parentValue.children.Remove(t);
             else go.sceneData?.roots.Remove(go);
             t.parentValue = parent;
@@ -352,6 +357,7 @@ namespace UnityEngine.StandIn
         internal static void MoveToDontDestroy(GameObject root)
         {
             if (root.sceneData == null || root.sceneData == dontDestroy) return;
+            HierarchyVersion++;
             root.sceneData.roots.Remove(root);
             dontDestroy.roots.Add(root);
             foreach (var node in Subtree(root)) node.sceneData = dontDestroy;

@@ -133,6 +133,7 @@ namespace UnityEngine
 
         static void Move<T>(List<T> list, T item, int index)
         {
+            Engine.HierarchyVersion++;
             list.Remove(item);
             list.Insert(Math.Max(0, Math.Min(index, list.Count)), item);
         }

@@ -3,6 +3,7 @@
 // moves and stops on them. Only the queries the project's compiled files call.
 using System;
 using System.Collections.Generic;
+using UnityEngine.StandIn;
 
 namespace UnityEngine
 {
@@ -24,32 +25,31 @@ namespace UnityEngine
         public bool isTrigger { get; set; }
 
         /// <summary>World-space axis-aligned box around the shape.</summary>
-        public Bounds bounds
+        public Bounds bounds => BoundsOf(Shape());
+
+        internal static Bounds BoundsOf(in PhysicsShape s)
         {
-            get
-            {
-                var s = Shape();
-                Vector3 e = s.Box ? new Vector3(Extent(s, 0), Extent(s, 1), Extent(s, 2)) : Vector3.one * s.Radius;
-                Vector3 a = s.P0, b = s.P1;
-                var min = new Vector3(Mathf.Min(a.x, b.x), Mathf.Min(a.y, b.y), Mathf.Min(a.z, b.z)) - e;
-                var max = new Vector3(Mathf.Max(a.x, b.x), Mathf.Max(a.y, b.y), Mathf.Max(a.z, b.z)) + e;
-                return new Bounds((min + max) * 0.5f, max - min);
-            }
+            Vector3 e = s.Box ? new Vector3(Extent(s, 0), Extent(s, 1), Extent(s, 2)) : Vector3.one * s.Radius;
+            Vector3 a = s.P0, b = s.P1;
+            var min = new Vector3(Mathf.Min(a.x, b.x), Mathf.Min(a.y, b.y), Mathf.Min(a.z, b.z)) - e;
+            var max = new Vector3(Mathf.Max(a.x, b.x), Mathf.Max(a.y, b.y), Mathf.Max(a.z, b.z)) + e;
+            return new Bounds((min + max) * 0.5f, max - min);
         }
 
         static float Extent(in PhysicsShape s, int i) =>
             Mathf.Abs(PhysicsShape.Get(s.Axis0, i)) * s.Half.x + Mathf.Abs(PhysicsShape.Get(s.Axis1, i)) * s.Half.y
             + Mathf.Abs(PhysicsShape.Get(s.Axis2, i)) * s.Half.z;
 
-        internal virtual PhysicsShape Shape() => PhysicsShape.Capsule(transform.position, transform.position, 0f);
+        internal virtual PhysicsShape MakeShape() => PhysicsShape.Capsule(transform.position, transform.position, 0f);
     }
 
     public partial class BoxCollider : Collider
     {
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
+        internal override (Vector3, Vector3) Sizes => (center, size);
 
-        internal override PhysicsShape Shape()
+        internal override PhysicsShape MakeShape()
         {
             Transform t = transform;
             Vector3 s = t.lossyScale;
@@ -65,9 +65,10 @@ namespace UnityEngine
         public float height { get; set; } = 2f;
         public Vector3 center { get; set; }
         public bool isGrounded { get; private set; }
+        internal override (Vector3, Vector3) Sizes => (center, new Vector3(radius, height, 0f));
 
         /// <summary>Upright capsule: radius scaled by the larger of x/z scale, height by y scale.</summary>
-        internal override PhysicsShape Shape()
+        internal override PhysicsShape MakeShape()
         {
             Transform t = transform;
             Vector3 s = t.lossyScale;
@@ -151,12 +152,20 @@ namespace UnityEngine
         /// <summary>Queries read the transforms as they are, so there is nothing to sync.</summary>
         public static void SyncTransforms() { }
 
-        /// <summary>Enabled colliders in active objects that pass the layer mask and trigger rule.</summary>
+        static Collider[] found;                  // every collider in the scenes, in hierarchy order, as of foundVersion
+        static int foundVersion = -1;
+
+        /// <summary>Enabled colliders in active objects that pass the layer mask and trigger rule, in hierarchy order.</summary>
         internal static IEnumerable<Collider> Colliders(int layerMask, QueryTriggerInteraction triggers)
         {
-            foreach (var c in Object.FindObjectsByType<Collider>(FindObjectsSortMode.None))
+            if (foundVersion != Engine.HierarchyVersion)
             {
-                if (!c || !c.enabled || (layerMask & (1 << c.gameObject.layer)) == 0) continue;
+                found = Object.FindObjectsByType<Collider>(FindObjectsInactive.Include, FindObjectsSortMode.None);
+                foundVersion = Engine.HierarchyVersion;
+            }
+            foreach (var c in found)
+            {
+                if (!c || !c.enabled || !c.gameObject.activeInHierarchy || (layerMask & (1 << c.gameObject.layer)) == 0) continue;
                 if (c.isTrigger && triggers == QueryTriggerInteraction.Ignore) continue;
                 yield return c;
             }
@@ -256,11 +265,25 @@ namespace UnityEngine
             return Mathf.Min(BoxDistance(Vector3.Lerp(la, lb, (lo + hi) * 0.5f)), Mathf.Min(BoxDistance(la), BoxDistance(lb)));
         }
 
+        /// <summary>Whether a capsule's world box, grown by its radius and a millimetre (more than any rounding), misses
+        /// this box's: then no point of it is near enough to overlap, and the search is not needed.</summary>
+        bool Apart(in PhysicsShape capsule)
+        {
+            for (int i = 0; i < 3; i++)
+            {
+                float e = Mathf.Abs(Get(Axis0, i)) * Half.x + Mathf.Abs(Get(Axis1, i)) * Half.y + Mathf.Abs(Get(Axis2, i)) * Half.z;
+                float lo = Mathf.Min(Get(capsule.P0, i), Get(capsule.P1, i)), hi = Mathf.Max(Get(capsule.P0, i), Get(capsule.P1, i));
+                float gap = Mathf.Max(lo - (Get(P0, i) + e), (Get(P0, i) - e) - hi);
+                if (gap > capsule.Radius + 0.001f) return true;
+            }
+            return false;
+        }
+
         public static bool Overlap(in PhysicsShape a, in PhysicsShape b)
         {
             if (a.Box && b.Box) return BoxesOverlap(a, b);
-            if (a.Box) return a.SegmentBoxDistance(b.P0, b.P1) < b.Radius;
-            if (b.Box) return b.SegmentBoxDistance(a.P0, a.P1) < a.Radius;
+            if (a.Box) return !a.Apart(b) && a.SegmentBoxDistance(b.P0, b.P1) < b.Radius;
+            if (b.Box) return !b.Apart(a) && b.SegmentBoxDistance(a.P0, a.P1) < a.Radius;
             return SegmentDistance(a.P0, a.P1, b.P0, b.P1) < a.Radius + b.Radius;
         }
 

@@ -43,7 +43,7 @@ namespace UnityEngine
                 var shape = c.Shape();
                 if (PhysicsShape.Overlap(sphere, shape)) { results[n++] = new RaycastHit { collider = c, point = origin, distance = 0f }; continue; }
                 // Broad phase: the ray against the collider's box grown by the radius.
-                var grown = c.bounds;
+                var grown = Collider.BoundsOf(shape);
                 grown.size += Vector3.one * (2f * radius);
                 if (!grown.IntersectRay(new Ray(origin, dir), out float enter) || enter > maxDistance) continue;
                 float free = Mathf.Max(0f, enter - step), hit = -1f;
