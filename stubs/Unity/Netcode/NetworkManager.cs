@@ -230,7 +230,7 @@ namespace Unity.Netcode
                 server.clients.Remove(id);
                 server.clientIds.Remove(id);
                 // The server despawns what it owned first, so that its handlers see the server's registries whole (the
-                // statics both sides share here); then the client stops seeing the rest.
+                // statics both sides share here); then the client stops seeing the rest, which stays the server's.
                 foreach (var obj in server.spawnManager.Ordered())
                     if (obj.OwnerClientId == id) using (NetSide.Enter(new FixedSide(server, null))) obj.Despawn(true);
                 foreach (var obj in server.spawnManager.Ordered())

@@ -1,7 +1,9 @@
 // Stand-in for Netcode for GameObjects: NetworkObject. Spawned objects are shared, one instance each, as in host mode
 // (shared/DESIGN.md): Spawn runs OnNetworkSpawn as host (as server while the local client is not connected), and their
-// messages run as host; a local client joining later gets OnNetworkSpawn again as that client. Despawn, and the local
-// client leaving, run OnNetworkDespawn the same way round.
+// messages run as host; a local client joining later gets OnNetworkSpawn again as that client. Despawn runs
+// OnNetworkDespawn the same way round. The local client leaving only stops seeing what the server keeps: the instance
+// is the server's too, and a client's despawn would clear what the server still holds (the registries both sides
+// share here, the interactables' states, a table's authority, a seat's occupant); coming back, it sees it as it stayed.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -13,6 +15,7 @@ namespace Unity.Netcode
     {
         internal NetworkManager server;      // the server that spawned it
         internal NetworkManager viewer;      // the local client, while it sees the object
+        bool shown;                          // OnNetworkSpawn ran as the local client, and no despawn since
         ulong objectId, ownerId;
         bool playerObject;
         internal bool IsSceneObject;         // spawned by StartServer with its scene: despawned, not destroyed, at shutdown
@@ -49,6 +52,7 @@ namespace Unity.Netcode
             srv.spawnManager.SpawnedObjects[objectId] = this;
             if (player && srv.clients.TryGetValue(owner, out var client)) client.PlayerObject = this;
             viewer = Loopback.LocalClientOf(srv);
+            shown = viewer != null;
             var host = new ObjectSide(this);
             foreach (var c in GetComponentsInChildren<Component>(true)) { c.netSide = host; c.gameObject.netSide = host; }
             var behaviours = Behaviours();
@@ -66,22 +70,21 @@ namespace Unity.Netcode
             if (playerObject && srv.clients.TryGetValue(ownerId, out var client) && client.PlayerObject == this) client.PlayerObject = null;
             foreach (var c in GetComponentsInChildren<Component>(true)) { c.netSide = srv.side; c.gameObject.netSide = srv.side; }
             server = viewer = null;
+            shown = false;
             if (destroy && this) Destroy(gameObject);
         }
 
-        /// <summary>The local client starts seeing this object (it joined after the spawn).</summary>
+        /// <summary>The local client starts seeing this object (it joined after the spawn, or came back).</summary>
         internal void ShowTo(NetworkManager client)
         {
             viewer = client;
+            if (shown) return;
+            shown = true;
             Notify(Behaviours(), new FixedSide(null, client), true);
         }
 
-        /// <summary>The local client stops seeing this object (it left).</summary>
-        internal void HideFrom(NetworkManager client)
-        {
-            Notify(Behaviours(), new FixedSide(null, client), false);
-            viewer = null;
-        }
+        /// <summary>The local client stops seeing this object, which the server keeps (it left): no despawn runs.</summary>
+        internal void HideFrom(NetworkManager client) => viewer = null;
 
         List<NetworkBehaviour> Behaviours()
         {

@@ -134,12 +134,16 @@ namespace RalteVio.Tests.Home
             Assert.Null(run.Other("place", "sink_cabinet_01", "5", "2", "90"));
             Assert.True(run.Input(() => ServerRun.Shows("E — закрыть кран"), "wait 20", "key E"));   // E is taken 0.3 s apart
             Assert.True(InteractableTargeting.Current.GetComponent<WaterStreamView>().Visible);
+            var tap = InteractableTargeting.Current.Key;
 
             Assert.Null(run.Other("place", "toilet_01", "5.5", "2.55"));
             Assert.True(run.Input(() => ServerRun.Shows("Вода стекает…"), "wait 20", "key E"));
             run.Log.Clear();
             Assert.True(run.Input(() => ServerRun.Shows("Вода стекает…"), "wait 20", "key E", "wait 5"));   // E while it drains sends nothing
             Assert.False(run.Logged("interact"));
+
+            Assert.True(run.Input(() => ServerRun.Screen.MainMenuVisible, "click Выйти"));          // his home stays open: the server keeps it all
+            Assert.Equal((3, 1), (PlacedFurniture.All.Count, InteractablesNet.GetValue(tap, 0)));
         }
     }
 }
