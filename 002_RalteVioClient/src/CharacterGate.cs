@@ -51,13 +51,13 @@ namespace RalteVio.Client
         {
             if (screen == null) return false;
             var launch = AppLaunch.Options;
+            // Attached before any early return below, so the dev sync also runs when the gate lets
+            // the player straight through.
+            EnsureDevSync(screen);
             // A direct server connection skips the gate entirely.
             if (launch.HasDirectServer) return false;
 
             var backend = screen.Backend;
-            // Attached before any early return below, so the dev sync also runs when the gate lets
-            // the player straight through.
-            EnsureDevSync(screen);
             // Backend accounts are keyed by user id ("?" when missing), local play by "local:"
             // plus the profile name, so the two never compare equal.
             string who = backend != null && backend.IsConfigured

@@ -42,6 +42,7 @@ namespace RalteVio.Tests.Home
             File.WriteAllText(Path.Combine(run.Data, "raltevio.json"), "{\"backend\": \"http://127.0.0.1:" + LocalHttpServer.FreePort() + "\"}");
             run.Start(4, null, "--server", "127.0.0.1:" + run.Port);               // dev: no service, no ticket
             Assert.True(run.Until(() => Owner) && run.Logged("approved client 1 name=Аня role=owner (dev)"));
+            Assert.True(run.Until(() => !PlayerAvatar.Local.Appearance.Value.Body.IsEmpty));   // the profile's cached look, sent by the dev sync
             Assert.Null(run.Other("join"));
             run.Log.Clear();
             Assert.True(run.Input(() => run.Logged("reconnected, attempt 1") && Owner, "drop"));   // by the last address
