@@ -165,6 +165,7 @@ namespace RalteVio.Player
             foreach (var text in UnityEngine.Object.FindObjectsByType<Text>(FindObjectsSortMode.None))
             {
                 if (!text.isActiveAndEnabled || string.IsNullOrEmpty(text.text) || !Canvas.Shows(text)) continue;
+                if (Array.Exists(text.GetComponentsInParent<CanvasGroup>(), g => g.enabled && g.alpha <= 0f)) continue;
                 var control = (Selectable)text.GetComponentInParent<Button>() ?? text.GetComponentInParent<InputField>();
                 var at = control != null ? ScreenCentre(control.GetComponent<RectTransform>()) : default;
                 sb.Append("\n  ").Append(control == null ? "" : (control is Button ? "[button " : "[field ") + (int)at.x + " " + (int)at.y + "] ")

@@ -67,8 +67,15 @@ namespace RalteVio.Tests.Home
             run.Step(2);
             Assert.True(Shown(">новая 0</color>") && !Shown("новая 1"));
 
-            // She leaves and comes back: her leave line and return line, and the earlier lines again.
-            Assert.True(run.Input(() => Shown("Аня вернул") && Shown("Аня уш"), "key Escape", "click Выйти", "click Войти по коду", "key Enter"));
+            // She leaves (the menu shows no chat) and comes back: her leave line and return line, and the earlier lines again.
+            Assert.True(run.Input(() => ServerRun.Screen.MainMenuVisible, "key Escape", "click Выйти"));
+            var ui = new System.IO.StringWriter();
+            var console = System.Console.Out;
+            System.Console.SetOut(ui);
+            try { Assert.True(run.Input(() => true, "wait 30", "ui")); } finally { System.Console.SetOut(console); }
+            Assert.Contains("Войти по коду", ui.ToString());
+            Assert.DoesNotContain("новая 119", ui.ToString());
+            Assert.True(run.Input(() => Shown("Аня вернул") && Shown("Аня уш"), "click Войти по коду", "key Enter"));
             Assert.NotNull(ChatLog.FindPlayerLine("Ку", fromHistory: true));
             run.Other("leave");                                                  // his home closes, she goes home: a new chat
             Assert.True(run.Until(() => Shown("Аня дома") && !ChatLog.Lines.Any(l => l.Text == "Ку")));
