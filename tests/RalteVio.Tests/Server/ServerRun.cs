@@ -82,8 +82,10 @@ namespace RalteVio.Tests.Server
             if (!client) args.Insert(0, "-batchmode");
             if (backend != null) args.AddRange(new[] { "--backend", backend });
             RalteVio.Client.AppLaunch.Reset();                   // a new process reads its launch options anew
-            // ... and has no E request of an earlier run behind it (the 0.3 s throttle's stamp, on a clock now restarted)
+            // ... and no stamp of an earlier run's input on the clock and frame count now restarted (E's 0.3 s throttle, the
+            // frame the pair menu closed in, which holds the hotkeys back)
             typeof(RalteVio.Client.InteractableTargeting).GetField("lastRequest", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0f);
+            typeof(RalteVio.Client.PairActionUi).GetField("menuClosedFrame", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, -1);
             PlayerHost.Start("raltevio", args);
             Step(2);
         }
