@@ -1,7 +1,7 @@
 // Stand-in for a second person at the game (see OtherPlayer.cs): its moves, seats, emotes and pair actions, through the
 // RPCs on its avatar that the client's PlayerInputSender, InteractionPrompt, EmoteBar and PairActionUi send. Invites
-// and replies meant for it are not delivered to it here (the Netcode stand-in drops what only a second in-process
-// client would get), so it answers the invite of the nearest other player.
+// and replies meant for it reach only its NetworkManager.RpcReceived (OtherClients.cs), which these commands don't
+// read, so it answers the invite of the nearest other player.
 using System.Collections;
 using System.Globalization;
 using System.Linq;
