@@ -61,17 +61,7 @@ namespace UnityEngine
             return n;
         }
 
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
-        {
-            if (results == null) return 0;
-            var sphere = PhysicsShape.Capsule(position, position, radius);
-            int n = 0;
-            foreach (var c in Colliders(layerMask, queryTriggerInteraction))
-            {
-                if (n >= results.Length) break;
-                if (PhysicsShape.Overlap(sphere, c.Shape())) results[n++] = c;
-            }
-            return n;
-        }
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
+            OverlapCapsuleNonAlloc(position, position, radius, results, layerMask, queryTriggerInteraction);
     }
 }
