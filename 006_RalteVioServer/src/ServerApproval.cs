@@ -5,7 +5,8 @@ namespace RalteVio.Server
 {
     /// <summary>
     /// Who may come in, as DenyReasons codes the client shows. The payload, version and capacity are checked at once;
-    /// a ticket is then redeemed at the account service and must name the home this server holds.
+    /// a ticket is then redeemed at the account service and must name the home this server holds, and a guest's only
+    /// while its owner is in.
     /// </summary>
     public static class ServerApproval
     {
@@ -27,13 +28,15 @@ namespace RalteVio.Server
         /// <summary>
         /// The redeem's answer. A ticket the service does not know (unknown or used up) is bad_ticket; no answer, a
         /// server error or a refused server key leave the join unchecked: backend_unavailable. A ticket of another
-        /// home than the one held (boundHome; null while the server is free) is wrong_home.
+        /// home than the one held (boundHome; null while the server is free) is wrong_home; a guest's ticket while the
+        /// owner is not in (ownerPresent) is host_absent.
         /// </summary>
-        public static string Redeemed(HttpResult result, TicketRedeemResponse ticket, string boundHome)
+        public static string Redeemed(HttpResult result, TicketRedeemResponse ticket, string boundHome, bool ownerPresent)
         {
             if (!result.Ok || ticket == null || string.IsNullOrEmpty(ticket.HomeId))
                 return result.Status == 404 ? DenyReasons.BadTicket : DenyReasons.BackendUnavailable;
-            return boundHome == null || boundHome == ticket.HomeId ? null : DenyReasons.WrongHome;
+            if (boundHome != null && boundHome != ticket.HomeId) return DenyReasons.WrongHome;
+            return ticket.Role == Roles.Owner || ownerPresent ? null : DenyReasons.HostAbsent;
         }
     }
 }

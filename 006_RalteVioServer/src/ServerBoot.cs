@@ -37,6 +37,8 @@ namespace RalteVio.Server
         private readonly Dictionary<ulong, TicketRedeemResponse> sessions = new Dictionary<ulong, TicketRedeemResponse>();
         private int pending;
         private bool homeLoading;
+        /// <summary>When the owner left while guests stayed (realtime); -1 while she is in or nobody waits.</summary>
+        private float ownerLeftAt = -1f;
 
         private void Start()
         {
@@ -104,9 +106,30 @@ namespace RalteVio.Server
             // Taps, flushes and lamps of newly spawned furniture get their interactables (on every peer; the
             // peers of this process share the spawned objects).
             FurnitureInteractables.Tick();
+            // The owner not back within the chat's return window: the guests are sent away; the last one's leave releases the home.
+            if (ownerLeftAt >= 0f && Time.realtimeSinceStartup - ownerLeftAt > ChatServer.ReturnWindowSeconds)
+            {
+                ownerLeftAt = -1f;
+                Debug.Log("[CozyServer] owner not back: guests sent home");
+                foreach (ulong other in new List<ulong>(manager.ConnectedClients.Keys)) manager.DisconnectClient(other, DenyReasons.HostLeft);
+            }
+        }
+
+        /// <summary>A server that stops tells its players why (server_restarting) before it shuts down.</summary>
+        private void OnApplicationQuit()
+        {
+            if (manager == null || !manager.IsServer) return;
+            foreach (ulong id in new List<ulong>(manager.ConnectedClients.Keys)) manager.DisconnectClient(id, DenyReasons.ServerRestarting);
         }
 
         public string UserIdOf(ulong clientId) => sessions.TryGetValue(clientId, out var s) ? s.UserId : null;
+
+        /// <summary>Whether the home's owner is in (approved and not gone).</summary>
+        private bool OwnerPresent()
+        {
+            foreach (var session in sessions.Values) if (session.Role == Roles.Owner) return true;
+            return false;
+        }
 
         // ---------------------------------------------------------------- joining
 
@@ -118,7 +141,7 @@ namespace RalteVio.Server
             string refusal = ServerApproval.Check(payload, manager.ConnectedClients.Count + pending, Options.Capacity, Backend != null);
             if (refusal != null || Backend == null)
             {
-                Decide(id, response, refusal == null ? new TicketRedeemResponse { DisplayName = payload.DisplayName, Role = Roles.Owner } : null, refusal);
+                Decide(id, response, refusal == null ? new TicketRedeemResponse { DisplayName = payload.DisplayName, Role = OwnerPresent() ? Roles.Guest : Roles.Owner } : null, refusal);
                 return;
             }
             response.Pending = true;
@@ -134,7 +157,7 @@ namespace RalteVio.Server
                 new TicketRedeemRequest { Ticket = ticketText, ServerId = ServerId }, (r, t) => { result = r; ticket = t; });
             // The first ticket binds the home: others wait for its layout, then must name the same home.
             while (homeLoading) yield return null;
-            string refusal = ServerApproval.Redeemed(result, ticket, HomeId);
+            string refusal = ServerApproval.Redeemed(result, ticket, HomeId, OwnerPresent());
             if (refusal == null && HomeId == null)
             {
                 homeLoading = true;
@@ -144,19 +167,28 @@ namespace RalteVio.Server
                 if (loaded) HomeId = ticket.HomeId;
                 else refusal = DenyReasons.BackendUnavailable;
             }
-            pending--;
             Decide(id, response, refusal == null ? ticket : null, refusal);
+            pending--;   // after: the leave of a session it replaces must not release the home
         }
 
         private void Decide(ulong id, ConnectionApprovalResponse response, TicketRedeemResponse session, string refusal)
         {
-            if (session != null) sessions[id] = session;
             response.Approved = refusal == null;
             response.Reason = refusal;
             response.Pending = false;
-            if (refusal != null) Debug.Log("[CozyServer] refused client " + id + ": " + refusal);
-            else Debug.Log("[CozyServer] approved client " + id + " name=" + session.DisplayName + " role=" + session.Role
+            if (refusal != null)
+            {
+                Debug.Log("[CozyServer] refused client " + id + ": " + refusal);
+                return;
+            }
+            Debug.Log("[CozyServer] approved client " + id + " name=" + session.DisplayName + " role=" + session.Role
                 + (session.UserId != null ? " user=" + session.UserId + " home=" + session.HomeId : " (dev)"));
+            sessions[id] = session;
+            if (session.Role == Roles.Owner) ownerLeftAt = -1f;   // back within the window: the guests stay
+            // One game session per account: the same user's earlier connection is closed.
+            foreach (var other in new List<KeyValuePair<ulong, TicketRedeemResponse>>(sessions))
+                if (other.Key != id && session.UserId != null && other.Value.UserId == session.UserId)
+                    manager.DisconnectClient(other.Key, DenyReasons.SessionReplaced);
         }
 
         private void OnAvatarSpawned(PlayerAvatar avatar)
@@ -168,7 +200,8 @@ namespace RalteVio.Server
         }
 
         /// <summary>
-        /// The owner leaving closes the home: the guests are sent away (host_left). Once nobody is left the home is
+        /// The owner leaving (a leave and a lost connection look the same here) keeps the guests for her return within
+        /// ChatServer.ReturnWindowSeconds; Update sends them away after it (host_left). Once nobody is left the home is
         /// released to the account service and its furniture, chat and time of day go with it.
         /// </summary>
         private void OnAvatarDespawned(PlayerAvatar avatar)
@@ -177,11 +210,11 @@ namespace RalteVio.Server
             sessions.Remove(id);
             Debug.Log("[CozyServer] client " + id + " left" + (avatar.IsHomeOwner.Value ? " (owner)" : ""));
             if (manager == null || !manager.IsServer) return;
-            if (avatar.IsHomeOwner.Value)
-                foreach (ulong other in new List<ulong>(manager.ConnectedClients.Keys)) manager.DisconnectClient(other, DenyReasons.HostLeft);
+            if (avatar.IsHomeOwner.Value && !OwnerPresent()) ownerLeftAt = Time.realtimeSinceStartup;
             if (manager.ConnectedClients.Count > 0 || pending > 0 || HomeId == null) return;
             string home = HomeId;
             HomeId = null;
+            ownerLeftAt = -1f;
             Furniture.Clear();
             HomeTimeOfDay.Instance.Mode.Value = TimeOfDayMath.Auto;
             ChatServer.ResetState();

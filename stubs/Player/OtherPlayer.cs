@@ -4,7 +4,7 @@
 // (NetworkManager.NewSide), approved by the same server, with the project's own ClientConnection (payload, refusals)
 // and BackendClient (guest sign-in, tickets, invites; its profile in persistentDataPath/other/<name>) beside it. It has
 // no UI and no game logic: a command only calls the project's public methods and RPCs on its avatar and on the table,
-// as its side (NetworkManager.As).
+// as its side (NetworkManager.As). The chat lines the server sends it (not the history) are logged as it reads them.
 //
 // A command is a static method marked [OtherCommand], IEnumerator Name(OtherPlayer other, string[] args), in any class
 // of this assembly: a group adds its own in OtherPlayer.<Group>.cs. It runs as a coroutine of the other player; the
@@ -83,6 +83,7 @@ namespace RalteVio.Player
                 Current.Manager.NetworkConfig.NetworkTransport = go.GetComponent<UnityTransport>();
                 Current.Connection = go.AddComponent<ClientConnection>();
                 Current.Connection.Disconnected += message => Log("disconnected: " + message);
+                Current.Manager.RpcReceived += (_, method, a) => { if (method == "ChatLineRpc" && !(bool)a[7]) Log("reads: " + a[4]); };
                 Current.Backend = go.AddComponent<BackendClient>();
             }
         }

@@ -4,7 +4,7 @@
 // Blank placeholders for the art the client reads: the avatar's modular body in the player prefab's "Model" (a
 // SkinnedMeshRenderer per mesh that TripoV2/modules.json names, no mesh), MenuAssets (font, room materials, the
 // reaction and dance clips of SocialClipTable at their lengths), CozyAudioLibrary (a second of silence per file of
-// the audio bank), the day and night window-view textures, and the glass of the mirror furniture.
+// the audio bank), the day and night window-view textures, the Durak cards' atlas, and the glass of the mirror furniture.
 using RalteVio.Client;
 using RalteVio.Net;
 using RalteVio.Server;
@@ -25,7 +25,7 @@ namespace RalteVio.Player
             ModularBody(playerPrefab.transform.Find("Model"));
             Engine.RegisterResource(MenuAssets.ResourcePath, Menu());
             Engine.RegisterResource(CozyAudioLibrary.ResourcePath, AudioLibrary());
-            foreach (string path in new[] { WindowViews.DayTextureResource, WindowViews.NightTextureResource })
+            foreach (string path in new[] { WindowViews.DayTextureResource, WindowViews.NightTextureResource, Client.Cards.CardAtlas.TextureResource })
                 Engine.RegisterResource(path, new Texture2D(4, 4) { name = path.Substring(path.LastIndexOf('/') + 1) });
             foreach (string id in new[] { "mirror_floor_01", "mirror_wall_01" })
                 MirrorGlass(Resources.Load<GameObject>(HomeFurniture.PrefabFolder + id).transform);

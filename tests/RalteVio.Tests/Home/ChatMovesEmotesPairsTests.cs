@@ -78,6 +78,7 @@ namespace RalteVio.Tests.Home
             Assert.True(run.Input(() => Shown("Аня вернул") && Shown("Аня уш"), "click Войти по коду", "key Enter"));
             Assert.NotNull(ChatLog.FindPlayerLine("Ку", fromHistory: true));
             run.Other("leave");                                                  // his home closes, she goes home: a new chat
+            run.Step(1, ChatServer.ReturnWindowSeconds + 1f);
             Assert.True(run.Until(() => Shown("Аня дома") && !ChatLog.Lines.Any(l => l.Text == "Ку")));
         }
 

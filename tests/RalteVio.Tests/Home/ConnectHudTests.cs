@@ -31,6 +31,7 @@ namespace RalteVio.Tests.Home
             Assert.True(ServerRun.Shows("Аня · гость · профиль default" + Hints) && !ServerRun.Shows("Пригласить") && !ServerRun.Shows("Обустроить"));
 
             run.Other("leave");                                                    // the host leaves: back to my home
+            run.Step(1, ChatServer.ReturnWindowSeconds + 1f);
             Assert.True(run.Until(() => Owner && run.Logged("toast: Хозяин вышел из квартиры — возвращаемся домой.")));
             Assert.True(run.Input(() => Screen.StatusText == "Связь потеряна. Переподключаемся… (1/5)", "drop"));
             Assert.True(run.Until(() => Owner && run.Logged("reconnected, attempt 1")));

@@ -101,6 +101,7 @@ namespace RalteVio.Tests.Home
             Assert.Null(run.Other("durak", "leave"));                                                // the other gives up
             Assert.True(run.Until(() => ServerRun.Shows("Победа!") && ServerRun.Shows("Соперник встал из-за стола.\nИтог сохранён.\nСоперник ушёл из-за стола.")));
             Assert.Equal(2, run.Log.Count(l => l.StartsWith("[CozyServer] match reported: m_")));
+            Assert.False(run.Logged("нет текстуры карт"));                                            // the atlas' placeholder
             Assert.True(run.Input(() => !PlayerAvatar.Local.IsSeated && seatCamera.Amount == 0f, "wait 10", "click Встать из-за стола"));
             Assert.True(State.PhaseValue == DurakTablePhase.Lobby && !DurakSeatCamera.AnyActive && Object.FindObjectsByType<CardView>(FindObjectsSortMode.None).Length == 0);
         }

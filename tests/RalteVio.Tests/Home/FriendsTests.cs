@@ -40,6 +40,7 @@ namespace RalteVio.Tests.Home
             Assert.True(run.Until(() => ServerRun.Shows("у тебя в гостях") && ServerRun.Shows("Уже у тебя"), Poll));
 
             Assert.True(run.Input(() => ServerRun.Screen.MainMenuVisible, "key Escape", "click Выйти"));
+            run.Step(1, ChatServer.ReturnWindowSeconds + 1f);                      // her guest goes home after the return window
             Assert.Null(run.Other("home"));                                        // its home calls her: she accepts its popup
             Assert.Null(run.Other("invite-friend"));
             Assert.True(run.Until(() => ServerRun.Shows("Боря зовёт в гости"), Poll));

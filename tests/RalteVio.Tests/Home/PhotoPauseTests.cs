@@ -102,6 +102,7 @@ namespace RalteVio.Tests.Home
             Assert.True(run.Input(() => !Pause.IsOpen && run.Log.Count(l => l == "[Cozy] pause open") == 2, "key Escape", "key Escape"));
 
             Assert.True(run.Input(() => ServerRun.Screen.MainMenuVisible, "key Escape", "click Выйти в меню"));
+            run.Step(1, ChatServer.ReturnWindowSeconds + 1f);                      // her guest goes home after the return window
             Assert.Null(run.Other("home"));                                        // now her visit: the next home starts at auto
             Assert.Equal(TimeOfDayMath.Auto, HomeTimeOfDay.Instance.Mode.Value);
             Assert.Null(run.Other("time", "вечер"));

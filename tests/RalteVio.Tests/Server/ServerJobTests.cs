@@ -53,7 +53,7 @@ namespace RalteVio.Tests.Server
         }
 
         [Fact]
-        public void Each_refusal_reaches_the_client_and_the_owner_leaving_closes_the_home()
+        public void Each_refusal_reaches_the_client()
         {
             using var run = new ServerRun(backend: true, capacity: 2);
             var owner = run.User("Аня");
@@ -63,6 +63,7 @@ namespace RalteVio.Tests.Server
             Assert.Equal(DenyReasons.VersionMismatch, Refused(run.Join(run.Ticket(owner), version: "0.0.9")));
             Assert.Equal(DenyReasons.BadTicket, Refused(run.Join(null)));
             Assert.Equal(DenyReasons.BadTicket, Refused(run.Join("no-such-ticket")));
+            Assert.Equal(DenyReasons.HostAbsent, Refused(run.Join(run.Ticket(owner, stranger))));   // nobody in a home without its owner
             string ticket = run.Ticket(owner);
             var a = run.Join(ticket);
             Assert.True(a.IsConnectedClient);
@@ -72,14 +73,45 @@ namespace RalteVio.Tests.Server
             Assert.Equal(DenyReasons.HomeFull, Refused(run.Join(run.Ticket(owner))));
             Assert.True(run.Logged("refused client 1: bad_payload") && run.Logged(": home_full"));
 
-            a.Shutdown();
-            run.Step(2);
-            Assert.Equal(DenyReasons.HostLeft, Refused(b));
-            Assert.True(run.Logged("home " + owner.HomeId + " released"));
-            Assert.True(run.Join(run.Ticket(stranger)).IsConnectedClient);                       // the server is free again
-
             run.Start(2, "http://127.0.0.1:" + Shared.LocalHttpServer.FreePort());               // a service that does not answer
             Assert.Equal(DenyReasons.BackendUnavailable, Refused(run.Join(run.Ticket(owner))));
+        }
+
+        [Fact]
+        public void The_guests_wait_for_the_owner_within_the_return_window_and_go_home_after_it()
+        {
+            using var run = new ServerRun(backend: true);
+            var (owner, guest) = (run.User("Аня"), run.User("Борис"));
+            var a = run.Join(run.Ticket(owner));
+            var b = run.Join(run.Ticket(owner, guest));
+            a.Shutdown();
+            run.Step(1, ChatServer.ReturnWindowSeconds - 1f);
+            Assert.True(b.IsConnectedClient);
+            Assert.Equal(DenyReasons.HostAbsent, run.Join(run.Ticket(owner, run.User("Вера"))).DisconnectReason);
+            a = run.Join(run.Ticket(owner));                                                       // back in time: the guest is still there
+            run.Step(1, 2f);
+            Assert.True(b.IsConnectedClient && ServerRun.Avatar(a).IsHomeOwner.Value);
+            Assert.Equal(new[] { "Хозяйка Аня отключилась — ждём возвращения…", "Аня вернулась" }, ChatServer.History.Skip(2).Select(l => l.Text));
+
+            a.Shutdown();
+            run.Step(1, ChatServer.ReturnWindowSeconds + 1f);
+            run.Step(2);
+            Assert.Equal(DenyReasons.HostLeft, b.DisconnectReason);
+            Assert.True(run.Logged("home " + owner.HomeId + " released"));
+            Assert.True(run.Join(run.Ticket(guest)).IsConnectedClient);                             // the server is free again
+        }
+
+        [Fact]
+        public void The_same_account_again_replaces_its_session_and_a_stopping_server_tells_its_players()
+        {
+            using var run = new ServerRun(backend: true);
+            var owner = run.User("Аня");
+            var first = run.Join(run.Ticket(owner));
+            var second = run.Join(run.Ticket(owner));
+            Assert.Equal((false, DenyReasons.SessionReplaced), (first.IsConnectedClient, first.DisconnectReason));
+            Assert.True(ServerRun.Avatar(second).IsHomeOwner.Value);
+            UnityEngine.StandIn.Engine.Shutdown();                                                   // the batch server's quit
+            Assert.Equal(DenyReasons.ServerRestarting, second.DisconnectReason);
         }
 
         [Fact]
@@ -90,6 +122,7 @@ namespace RalteVio.Tests.Server
             var second = ServerRun.Avatar(run.Join(null, "Борис"));
             Assert.Equal(("Аня", true), (first.DisplayNameText, first.IsHomeOwner.Value));
             Assert.Equal(("Борис", false), (second.DisplayNameText, second.IsHomeOwner.Value));
+            Assert.True(run.Logged("name=Аня role=owner (dev)") && run.Logged("name=Борис role=guest (dev)"));
             Assert.Equal(DenyReasons.BackendUnavailable, run.Join("some-ticket").DisconnectReason);
         }
 

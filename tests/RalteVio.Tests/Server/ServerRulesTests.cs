@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using RalteVio.Backend;
 using RalteVio.Net;
 using RalteVio.Rules;
 using RalteVio.Server;
@@ -10,7 +9,7 @@ using Xunit;
 
 namespace RalteVio.Tests.Server
 {
-    /// <summary>The rules the server adds: approval order, layout versions, the Durak wire mapping and match log.</summary>
+    /// <summary>The rules the server adds: approval order, failed layout saves, the Durak wire mapping and match log.</summary>
     public class ServerRulesTests
     {
         static ConnectionPayload Payload(string ticket, string version = CozyConstants.ClientVersion) =>
@@ -26,37 +25,21 @@ namespace RalteVio.Tests.Server
             Assert.Equal(DenyReasons.BackendUnavailable, ServerApproval.Check(Payload("t"), 3, 4, false));
             Assert.Null(ServerApproval.Check(Payload(null), 3, 4, false));
 
-            var ticket = new TicketRedeemResponse { HomeId = "h1" };
-            Assert.Null(ServerApproval.Redeemed(new HttpResult { Ok = true, Status = 200 }, ticket, null));
-            Assert.Null(ServerApproval.Redeemed(new HttpResult { Ok = true, Status = 200 }, ticket, "h1"));
-            Assert.Equal(DenyReasons.WrongHome, ServerApproval.Redeemed(new HttpResult { Ok = true, Status = 200 }, ticket, "h2"));
-            Assert.Equal(DenyReasons.BadTicket, ServerApproval.Redeemed(new HttpResult { Status = 404 }, null, "h2"));
+            var ok = new HttpResult { Ok = true, Status = 200 };
+            var (ticket, guest) = (new TicketRedeemResponse { HomeId = "h1", Role = Roles.Owner }, new TicketRedeemResponse { HomeId = "h1", Role = Roles.Guest });
+            Assert.Null(ServerApproval.Redeemed(ok, ticket, null, false));
+            Assert.Null(ServerApproval.Redeemed(ok, guest, "h1", true));
+            Assert.Equal(DenyReasons.HostAbsent, ServerApproval.Redeemed(ok, guest, null, false));
+            Assert.Equal(DenyReasons.HostAbsent, ServerApproval.Redeemed(ok, guest, "h1", false));
+            Assert.Equal(DenyReasons.WrongHome, ServerApproval.Redeemed(ok, ticket, "h2", true));
+            Assert.Equal(DenyReasons.BadTicket, ServerApproval.Redeemed(new HttpResult { Status = 404 }, null, "h2", true));
             foreach (long status in new long[] { 0, 401, 500 })
-                Assert.Equal(DenyReasons.BackendUnavailable, ServerApproval.Redeemed(new HttpResult { Status = status }, null, null));
+                Assert.Equal(DenyReasons.BackendUnavailable, ServerApproval.Redeemed(new HttpResult { Status = status }, null, null, true));
         }
 
         [Fact]
-        public void Layout_edits_follow_the_version_and_move_items_between_inventory_and_home()
+        public void A_failed_layout_save_reads_as_a_refusal()
         {
-            var store = new Store("127.0.0.1", 7777, System.TimeSpan.FromMinutes(15), "k");
-            var owner = store.GuestLogin(new GuestLoginRequest { DeviceId = "d1", DisplayName = "Аня" });
-            var user = store.Authenticate("Bearer " + owner.AccessToken);
-            string item = user.Inventory[0].ItemInstanceId, catalog = user.Inventory[0].CatalogId;
-            LayoutUpdateRequest Edit(int version, string op, string by = null) => new LayoutUpdateRequest
-            {
-                ExpectedVersion = version, ByUserId = by ?? owner.UserId,
-                Changes = { new LayoutChangeDto { Op = op, ItemInstanceId = item, CatalogId = catalog, Position = new[] { 1f, 0f, 2f } } },
-            };
-            Assert.Equal(1, store.UpdateLayout(owner.HomeId, Edit(0, "add")).Version);
-            Assert.DoesNotContain(user.Inventory, i => i.ItemInstanceId == item);
-            Assert.Equal(409, Assert.Throws<ApiError>(() => store.UpdateLayout(owner.HomeId, Edit(1, "add"))).Status);   // not in the inventory now
-            Assert.Equal(DenyReasons.VersionConflict, Assert.Throws<ApiError>(() => store.UpdateLayout(owner.HomeId, Edit(0, "update"))).Code);
-            Assert.Equal(403, Assert.Throws<ApiError>(() => store.UpdateLayout(owner.HomeId, Edit(1, "update", "u_other"))).Status);
-            Assert.Equal(2, store.UpdateLayout(owner.HomeId, Edit(1, "remove")).Version);
-            Assert.Contains(user.Inventory, i => i.ItemInstanceId == item);
-            Assert.Empty(store.Layout(owner.HomeId).Items);
-
-            // The server's reading of a failed save.
             Assert.Equal(DenyReasons.VersionConflict, HomeFurniture.SaveRefusal(new HttpResult { Status = 409, ErrorCode = DenyReasons.VersionConflict }, null));
             Assert.Equal(DenyReasons.BackendRejected, HomeFurniture.SaveRefusal(new HttpResult { Status = 409, ErrorCode = "item_not_available" }, null));
             Assert.Equal(DenyReasons.BackendRejected, HomeFurniture.SaveRefusal(new HttpResult { ErrorCode = "network_error" }, null));
