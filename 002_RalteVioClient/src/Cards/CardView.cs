@@ -201,6 +201,7 @@ namespace RalteVio.Client.Cards
         {
             if (!flying) return;
             delay = 0;
+            Show(true);
             flyT = 1;
             // Step(0) with flyT at 1 lands exactly on home and fires the arrival callback.
             Step(0);
