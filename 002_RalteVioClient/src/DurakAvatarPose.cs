@@ -78,7 +78,7 @@ namespace RalteVio.Client
         {
             if (avatar == null) return;
             if (animator == null) animator = avatar.GetComponentInChildren<Animator>();
-            if (animator == null || !animator.isActiveAndEnabled) { layer = -1; return; }
+            if (animator == null || !animator.isActiveAndEnabled) { layer = -1; controller = null; return; }
 
             // The layer index and bone are cached per controller. A controller swap rereads them,
             // and a controller lacking the hold state counts as having no layer.
