@@ -37,6 +37,7 @@ namespace RalteVio.Client
         private void Load()
         {
             Data = null;
+            var readFailed = false;
             try
             {
                 if (File.Exists(path))
@@ -44,6 +45,7 @@ namespace RalteVio.Client
             }
             catch (Exception error)
             {
+                readFailed = true;
                 Debug.LogWarning("[Cozy] profile.json не прочитан: " + error.Message);
             }
             if (Data == null) Data = new ProfileData();
@@ -51,9 +53,9 @@ namespace RalteVio.Client
             {
                 // A device id is generated once and saved at once, so it stays the same across
                 // launches as long as the save succeeds. A corrupt or missing file resets every
-                // field, including a fresh id.
+                // field, including a fresh id; a file that could not be read is not overwritten.
                 Data.DeviceId = Guid.NewGuid().ToString("N");
-                Save();
+                if (!readFailed) Save();
             }
         }
 
