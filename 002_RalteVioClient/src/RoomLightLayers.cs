@@ -71,13 +71,20 @@ namespace RalteVio.Client {
 
         private void Rebuild() {
             builtRevision = ApartmentRuntime.Revision;
+            foreach (KeyValuePair<Renderer, Static> pair in statics)
+                if (pair.Key != null && pair.Key.renderingLayerMask == pair.Value.Mask) pair.Key.renderingLayerMask = DefaultBit;
+            foreach (Light light in ownLights) {
+                if (light == null || light.type == LightType.Directional) continue;
+                UniversalAdditionalLightData lightData = light.GetUniversalAdditionalLightData();
+                if (lightData != null) SetLightMask(light, lightData, DefaultBit);
+            }
             roomIds.Clear(); roomBits.Clear(); lampMasks.Clear(); fixedMasks.Clear();
             statics.Clear(); ignored.Clear(); ownLights.Clear(); tracked.Clear();
             floor = ApartmentRuntime.Floor;
             ApartmentTemplate template = ApartmentRuntime.Template;
             ApartmentBuilder builder = ApartmentBuilder.Instance;
-            // With no floor, template or builder, the component stays inactive and leaves every
-            // mask untouched.
+            // With no floor, template or builder, the component stays inactive and labels
+            // nothing further.
             Active = floor != null && floor.Count > 0 && template != null && builder != null;
             LabeledRenderers = 0; LabeledLights = 0;
             if (!Active) return;
