@@ -289,6 +289,8 @@ namespace RalteVio.Client
 
             backend.PutAppearance(next, r =>
             {
+                // A save that was cancelled or replaced while the request was in flight is dropped.
+                if (!saving || !ReferenceEquals(pendingDone, done)) return;
                 if (!r.Ok)
                 {
                     string text = r.ErrorCode == "appearance_locked"

@@ -51,6 +51,15 @@ namespace RalteVio.Tests.Home
             Assert.Equal("top_hoodie_01", PlayerAvatar.Local.Appearance.Value.Top.ToString());
             Assert.Equal("top_hoodie_01", Service<AppearanceDto>(run, "/me/appearance").Top);
 
+            // Cancelled while the service still saves it, the look stays as it was.
+            run.Step(11, Time.maximumDeltaTime);                                                    // past the server's appearance cooldown
+            Assert.True(run.Input(() => ServerRun.Shows("Гардероб"), "key E", "click свитер"));
+            WardrobeWindow.Instance.Wear();
+            WardrobeWindow.Instance.Close(revert: true);
+            Assert.True(run.Until(() => Service<AppearanceDto>(run, "/me/appearance").Top == "top_sweater_01"));
+            run.Step(30);
+            Assert.Equal("top_hoodie_01", PlayerAvatar.Local.Appearance.Value.Top.ToString());
+
             Visit(run, "wardrobe_01 6.2 2 270");                                                   // behind her by the kitchen door
             Assert.Single(PlacedFurniture.All);                                                     // hers went with her home
             Assert.True(run.Input(() => ServerRun.Shows(WardrobeInteraction.GuestText), "key E"));
