@@ -173,7 +173,7 @@ namespace RalteVio.Net
                 if (ch != '<' || i + 1 >= text.Length) continue;
                 // Both "<x" and "</x" are checked: the letter after an optional slash decides.
                 int tag = text[i + 1] == '/' ? i + 2 : i + 1;
-                if (tag < text.Length && "bisScCmMqQBI".IndexOf(text[tag]) >= 0) sb.Append('\u200B');
+                if (tag < text.Length && char.IsLetter(text[tag])) sb.Append('\u200B');
             }
             return sb.ToString();
         }

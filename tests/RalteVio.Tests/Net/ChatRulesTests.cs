@@ -46,6 +46,7 @@ namespace RalteVio.Tests.Net
             Assert.Equal("short", ChatRules.BubbleText("short"));
 
             Assert.Equal("<\u200Bb>x<\u200B/b> <3 <\u200BColor>", ChatRules.EscapeRichText("<b>x</b> <3 <Color>"));
+            Assert.Equal("<\u200Bu>x<\u200B/u> <\u200Blink=a>", ChatRules.EscapeRichText("<u>x</u> <link=a>"));
             Assert.Equal(ChatRules.NameColor("Аня"), ChatRules.NameColor("АНЯ"));
             Assert.Equal("#FFB38A", ChatRules.ColorHex(0xFFB38AFFu));
             Assert.Contains(ChatRules.NameColor("кто-то"), ChatRules.NamePalette);
