@@ -18,6 +18,7 @@ namespace RalteVio.Net.Interactables
     {
         static readonly System.Collections.Generic.List<Transform> scratch = new System.Collections.Generic.List<Transform>();
         static readonly System.Collections.Generic.HashSet<string> warned = new System.Collections.Generic.HashSet<string>();
+        static readonly System.Collections.Generic.HashSet<Interactable> attached = new System.Collections.Generic.HashSet<Interactable>();
 
         public static int Tick()
         {
@@ -39,8 +40,10 @@ namespace RalteVio.Net.Interactables
             var marker = item.GetComponent<InteractablesBound>();
             // Already bound for this id: Bind runs only once per spawned object.
             if (marker != null && marker.ObjectId == id) return false;
+            var rebind = marker != null;
             if (marker == null) marker = item.gameObject.AddComponent<InteractablesBound>();
             marker.ObjectId = id;
+            attached.Clear();
 
             var root = item.transform;
             var entry = InteractCatalog.Find(cat);
@@ -105,9 +108,9 @@ namespace RalteVio.Net.Interactables
             var extra = 0;
             foreach (var it in root.GetComponentsInChildren<Interactable>(true))
             {
-                // Only unbound networked interactables are taken; Local and None stay off the
-                // network.
-                if (it.Key.IsValid || it.action == InteractAction.None || it.action == InteractAction.Local) continue;
+                // Only unbound networked interactables, or ones this item bound for an earlier id,
+                // are taken; Local and None stay off the network.
+                if (attached.Contains(it) || (it.Key.IsValid && !(rebind && it.ownerRoot == root)) || it.action == InteractAction.None || it.action == InteractAction.Local) continue;
                 it.ownerRoot = root;
                 // Extra interactables use indices from 8 upward so they never collide with the
                 // tap, flush or lamp indices.
@@ -140,6 +143,7 @@ namespace RalteVio.Net.Interactables
 
             let.ownerRoot = root;
             let.Bind(key);
+            attached.Add(let);
         }
 
         static void Collect(Transform root, System.Func<string, bool> match, System.Collections.Generic.List<Transform> into)
