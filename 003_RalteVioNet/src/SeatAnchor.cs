@@ -85,9 +85,9 @@ namespace RalteVio.Net
             {
                 int index = System.Array.IndexOf(NetworkObject.GetComponentsInChildren<SeatAnchor>(true), this);
                 // Seats nested under a network object get an id unique per object: for example,
-                // object id 7, index 2 gives 100000 + 70 + 2 = 100072. Ids repeat once object ids
-                // differ by a multiple of 200000.
-                runtimeId = 100000 + (int)(NetworkObjectId % 200000UL) * 10 + Mathf.Max(0, index);
+                // object id 7, index 2 gives 100000 + 7000 + 2 = 107002. Holds for up to 1000 seats
+                // per object; ids repeat once object ids differ by a multiple of 200000.
+                runtimeId = 100000 + (int)(NetworkObjectId % 200000UL) * 1000 + Mathf.Max(0, index);
             }
             if (!all.Contains(this))
             {
