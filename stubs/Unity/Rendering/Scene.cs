@@ -1,4 +1,4 @@
-// Stand-in for Unity's engine: the rendering members the client (002) calls beyond Renderers.cs and Rendering003.cs:
+// Stand-in for Unity's engine: the rendering members the client (002) calls beyond Renderers.cs and Materials.cs:
 // mesh data (vertices, normals, uv, colours, triangles per submesh, bounds), property blocks, material textures and
 // tags, light, reflection-probe and render settings, primitives, particle systems and gradients. They keep what is
 // set on them and compute what the code reads back (bounds, triangles); nothing is rendered.
