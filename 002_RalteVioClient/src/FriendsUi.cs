@@ -4,7 +4,6 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
-using MEAvatar = RalteVio.Net.PlayerAvatar;
 
 namespace RalteVio.Client
 {
@@ -118,7 +117,7 @@ namespace RalteVio.Client
             get
             {
                 return connection.State == ClientConnectionState.Connected &&
-                       MEAvatar.Local != null && !screen.MenuVisible;
+                       PlayerAvatar.Local != null && !screen.MenuVisible;
             }
         }
 

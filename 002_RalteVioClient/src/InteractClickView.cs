@@ -1,7 +1,6 @@
 using RalteVio.Net.Interactables;
 using RalteVio.Shared;
 using UnityEngine;
-using MEPlayer = RalteVio.Net.PlayerAvatar;
 
 namespace RalteVio.Client
 {

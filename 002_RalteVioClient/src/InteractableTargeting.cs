@@ -4,7 +4,6 @@ using RalteVio.Net.Interactables;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.UI;
-using MEPlayer = RalteVio.Net.PlayerAvatar;
 
 namespace RalteVio.Client
 {
@@ -32,7 +31,7 @@ namespace RalteVio.Client
         /// </summary>
         public static void Track()
         {
-            MEPlayer avatar = MEPlayer.Local;
+            PlayerAvatar avatar = PlayerAvatar.Local;
             if (avatar == null || !avatar.IsSpawned || !avatar.IsSeated)
                 return;
             // Records the seated furniture and the time on every frame while seated, so the 20 s
@@ -75,7 +74,7 @@ namespace RalteVio.Client
         }
 
         /// <summary>Выбор цели и подсказка; по нажатию — запрос к серверу. Если сиденье ближе — уступаем ему.</summary>
-        public static bool HandlePrompt(MEPlayer avatar, SeatAnchor seat, bool ePressed,
+        public static bool HandlePrompt(PlayerAvatar avatar, SeatAnchor seat, bool ePressed,
                                         Text label)
         {
             Current = null;
@@ -107,7 +106,7 @@ namespace RalteVio.Client
         /// Лучший предмет в досягаемости и на виду: при прицеливании — по
         /// лучу взгляда, иначе — по расстоянию и направлению взгляда.
         /// </summary>
-        public static Interactable Pick(MEPlayer avatar, out float bestScore)
+        public static Interactable Pick(PlayerAvatar avatar, out float bestScore)
         {
             bestScore = float.MaxValue;
             if (avatar == null)
@@ -155,7 +154,7 @@ namespace RalteVio.Client
             return best;
         }
 
-        public static float SeatScore(MEPlayer avatar, SeatAnchor seat)
+        public static float SeatScore(PlayerAvatar avatar, SeatAnchor seat)
         {
             Vector3 seatPoint = seat.transform.position;
             if (LookTargeting.Active)
@@ -183,7 +182,7 @@ namespace RalteVio.Client
             return d * (1.6f - 0.6f * forward);
         }
 
-        private static Vector3 Facing(MEPlayer avatar)
+        private static Vector3 Facing(PlayerAvatar avatar)
         {
             // Body and camera forward are averaged on the ground plane; if they cancel, facing is
             // zero and direction is ignored.

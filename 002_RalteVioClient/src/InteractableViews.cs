@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using RalteVio.Net.Interactables;
 using RalteVio.Shared;
 using UnityEngine;
-using MEPlayer = RalteVio.Net.PlayerAvatar;
 
 namespace RalteVio.Client
 {

@@ -1,5 +1,5 @@
 using UnityEngine;
-using PA = RalteVio.Net.PlayerAvatar;
+using RalteVio.Net;
 
 namespace RalteVio.Client
 {
@@ -42,10 +42,10 @@ namespace RalteVio.Client
             hit = default;
             Ray ray;
             if (!TryGetRay(out ray)) return false;
-            var own = PA.Local; // попадания в собственный аватар пропускаются
+            var own = PlayerAvatar.Local; // попадания в собственный аватар пропускаются
             // Hits beyond the 16-entry buffer are dropped; RaycastNonAlloc results are not sorted,
             // hence the loop for the nearest hit.
-            int n = Physics.RaycastNonAlloc(ray, rayHits, maxDistance, ~0, QueryTriggerInteraction.Ignore);
+            int n = Physics.RaycastNonAlloc(ray, rayHits, maxDistance, Physics.AllLayers, QueryTriggerInteraction.Ignore);
             float best = float.MaxValue;
             bool found = false;
             for (int i = 0; i < n; i++)
