@@ -5,7 +5,7 @@ using UnityEngine;
 namespace RalteVio.Client
 {
     /// <summary>
-    /// Photo-mode mechanic #3: freeze the local character's pose. Every Animator under the avatar
+    /// Photo mode: freeze the local character's pose. Every Animator under the avatar
     /// gets speed 0, which stops the state machines and their root motion together — the figure
     /// holds the exact pose it had on the frame the button was pressed.
     ///
