@@ -40,7 +40,7 @@ namespace RalteVio.Client
 
             public static Section Accessories()
             {
-                return new Section { Title = "Аксессуары (до " + 3 + ")", Kind = Kind.Toggles, Options = AppearanceCatalog.Accessories, Columns = 2 };
+                return new Section { Title = "Аксессуары (до " + AppearanceCatalog.MaxAccessories + ")", Kind = Kind.Toggles, Options = AppearanceCatalog.Accessories, Columns = 2 };
             }
         }
 
@@ -337,7 +337,7 @@ namespace RalteVio.Client
                 {
                     dto.Accessories.Remove(view.Id);
                 }
-                else if (dto.Accessories.Count < 3)
+                else if (dto.Accessories.Count < AppearanceCatalog.MaxAccessories)
                 {
                     dto.Accessories.Add(view.Id);
                 }
@@ -345,7 +345,7 @@ namespace RalteVio.Client
                 {
                     if (message != null)
                     {
-                        message("Не больше " + 3 + " аксессуаров");
+                        message("Не больше " + AppearanceCatalog.MaxAccessories + " аксессуаров");
                     }
 
                     // A refused fourth accessory returns before the click sound, Refresh and the
@@ -461,8 +461,7 @@ namespace RalteVio.Client
                 // colour square has no text of its own.
                 if (view.Section.Kind == Kind.Swatches)
                 {
-                    string chosen = view.Section.Title;
-                    view.Title.text = chosen + ": " + AppearanceCatalog.Label(view.Section.Get(dto));
+                    view.Title.text = view.Section.Title + ": " + AppearanceCatalog.Label(view.Section.Get(dto));
                 }
             }
         }

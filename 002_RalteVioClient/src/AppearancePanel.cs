@@ -55,7 +55,7 @@ public sealed class AppearancePanel : MonoBehaviour
 
         // Only a wardrobe within 1.2 units can be opened; otherwise a hint toast explains where to
         // go.
-        var wardrobeItem = WardrobeRules.Nearest(local.transform.position, 1.2f, out _);
+        var wardrobeItem = WardrobeRules.Nearest(local.transform.position, WardrobeRules.PromptDistance, out _);
         if (wardrobeItem != null && wardrobe != null)
         {
             wardrobe.TryOpen(wardrobeItem);
@@ -64,7 +64,7 @@ public sealed class AppearancePanel : MonoBehaviour
 
         if (toast != null)
         {
-            toast.Show("Переодеться можно у шкафа: подойди к нему и нажми E.", 3f);
+            toast.Show("Переодеться можно у шкафа: подойди к нему и нажми E.", Toast.DefaultSeconds);
         }
     }
 

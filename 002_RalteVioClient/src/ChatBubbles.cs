@@ -89,7 +89,7 @@ namespace RalteVio.Client
             bubble.Line = line;
             // Bubbles stay for 5 s of unscaled time, and the last FadeOutSeconds of that is the
             // fade. A new line from the same sender replaces the text and restarts the timer.
-            bubble.Until = Time.unscaledTime + 5f;
+            bubble.Until = Time.unscaledTime + ChatRules.BubbleSeconds;
             bubble.Root.gameObject.SetActive(true);
             Fill(bubble, ChatSettings.Filter);
         }
@@ -146,7 +146,7 @@ namespace RalteVio.Client
         private static void Fill(Bubble bubble, bool filter)
         {
             bubble.Filter = filter;
-            bubble.Text.text = bubble.Line != null ? ChatRules.BubbleText(bubble.Line.DisplayText(filter), 100) : string.Empty;
+            bubble.Text.text = bubble.Line != null ? ChatRules.BubbleText(bubble.Line.DisplayText(filter), ChatRules.BubbleMaxChars) : string.Empty;
             var textWidth = MaxWidth - 2f * PadX;
             var textRect = bubble.Text.rectTransform;
             // The text is first given the full available width so that preferredWidth measures the
@@ -184,7 +184,7 @@ namespace RalteVio.Client
                 if (visible)
                 {
                     // The anchor sits 2.05 world units above the avatar's pivot, roughly overhead.
-                    screen = camera.WorldToScreenPoint(avatar.transform.position + Vector3.up * 2.05f);
+                    screen = camera.WorldToScreenPoint(avatar.transform.position + Vector3.up * NameplateOverlay.HeadHeight);
                     // A z at or below 0.1 means the point is behind or nearly on the camera plane,
                     // where the screen x and y are meaningless.
                     visible = screen.z > 0.1f;

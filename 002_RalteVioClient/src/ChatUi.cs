@@ -136,7 +136,7 @@ namespace RalteVio.Client
 
             input = UiKit.Input("Input", window, "Сообщение… Enter — отправить, Esc — отмена", string.Empty);
             // Input is one line of at most 200 characters.
-            input.characterLimit = 200;
+            input.characterLimit = ChatRules.MaxChars;
             input.lineType = InputField.LineType.SingleLine;
             var it = (RectTransform)input.transform;
             it.anchorMin = new Vector2(0f, 0f);

@@ -91,7 +91,7 @@ namespace RalteVio.Client
             string host;
             int parsedPort;
             // 7777 is the fallback port passed to the parser.
-            if (!LaunchOptions.TryParseEndpoint(address + ":" + port, 7777, out host, out parsedPort))
+            if (!LaunchOptions.TryParseEndpoint(address + ":" + port, CozyConstants.DefaultPort, out host, out parsedPort))
             {
                 error = "Неверный адрес сервера.";
                 return false;

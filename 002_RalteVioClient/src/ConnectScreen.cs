@@ -346,7 +346,7 @@ namespace RalteVio.Client
                 ? options.ServerAddress + ":" + options.ServerPort
                 : !string.IsNullOrEmpty(backend.Profile.Data.LastServer)
                     ? backend.Profile.Data.LastServer
-                    : "127.0.0.1:" + 7777;
+                    : "127.0.0.1:" + CozyConstants.DefaultPort;
 
             RectTransform devPanel = UiFactory.CreateRect("DevPanel", host);
             UiFactory.Place(devPanel, new Vector2(0, 0), new Vector2(130, 24), new Vector2(980, 56));
@@ -356,8 +356,7 @@ namespace RalteVio.Client
             UiFactory.Place(addressField.transform as RectTransform, new Vector2(0, 0), Vector2.zero, new Vector2(260, 52));
 
             directButton = UiKit.Button("DirectButton", devPanel, "Подключиться напрямую (dev)", false, OnDirect);
-            Text directLabel = directButton.GetComponentInChildren<Text>();
-            directLabel.fontSize = 22;
+            directButton.GetComponentInChildren<Text>().fontSize = 22;
             UiFactory.Place(directButton.transform as RectTransform, new Vector2(0, 0), new Vector2(272, 0), new Vector2(340, 52));
 
             // Direct connect shows only without a backend or when a server was given at launch.
@@ -772,8 +771,8 @@ namespace RalteVio.Client
 
             // Validation runs on the normalized code, while the hint is built from the raw text so
             // it can point at what the player typed.
-            string raw = InviteCode.Normalize(codeField.text);
-            if (!InviteCode.IsValid(raw))
+            string code = InviteCode.Normalize(codeField.text);
+            if (!InviteCode.IsValid(code))
             {
                 SetBusy(false, InviteCode.InvalidHint(codeField.text));
                 return;
@@ -794,7 +793,7 @@ namespace RalteVio.Client
 
                 SetBusy(true, "Ищем квартиру по коду…");
 
-                backend.JoinInvite(raw, r =>
+                backend.JoinInvite(code, r =>
                 {
                     if (!r.Ok)
                     {
@@ -824,7 +823,7 @@ namespace RalteVio.Client
 
             string address;
             int port;
-            if (!LaunchOptions.TryParseEndpoint(addressField.text, 7777, out address, out port))
+            if (!LaunchOptions.TryParseEndpoint(addressField.text, CozyConstants.DefaultPort, out address, out port))
             {
                 SetBusy(false, "Адрес в формате 127.0.0.1:7777");
                 return;
@@ -1099,7 +1098,7 @@ namespace RalteVio.Client
                         break;
                     }
 
-                    if (LaunchOptions.TryParseEndpoint(address, 7777, out string host, out int port)
+                    if (LaunchOptions.TryParseEndpoint(address, CozyConstants.DefaultPort, out string host, out int port)
                         && connection.Connect(host, port, null, PlayerName, out _))
                     {
                         requested = true;

@@ -127,8 +127,7 @@ namespace RalteVio.Client
             NetworkManager net = NetworkManager.Singleton;
             if (net == null || !net.IsConnectedClient) return false;
             DurakTable table = DurakTable.ForParticipant(net.LocalClientId);
-            // Phase 1 is taken as the playing phase.
-            return table != null && table.State.Value.Phase == 1;
+            return table != null && table.State.Value.PhaseValue == DurakTablePhase.Playing;
         }
     }
 }

@@ -456,9 +456,9 @@ namespace RalteVio.Client
             var colors = new System.Collections.Generic.List<Color>();
 
             // Градиент снизу вверх: тёплый персик → розоватый → прохладная лаванда.
-            Color hi = new Color(0.99f, 0.84f, 0.74f);
-            Color bo = new Color(0.96f, 0.8f, 0.8f);
-            Color lo = new Color(0.66f, 0.62f, 0.82f);
+            Color bottomColor = new Color(0.99f, 0.84f, 0.74f);
+            Color middleColor = new Color(0.96f, 0.8f, 0.8f);
+            Color topColor = new Color(0.66f, 0.62f, 0.82f);
             for (int ri = 0; ri <= rings; ri++)
             {
                 float v = ri / (float)rings;
@@ -469,7 +469,7 @@ namespace RalteVio.Client
                 float height = v * CycHeight;
                 // The colour goes from the first colour to the second over the bottom 35% of the
                 // height, then to the lavender at the top.
-                Color c = v < 0.35f ? Color.Lerp(hi, bo, v / 0.35f) : Color.Lerp(bo, lo, (v - 0.35f) / 0.65f);
+                Color c = v < 0.35f ? Color.Lerp(bottomColor, middleColor, v / 0.35f) : Color.Lerp(middleColor, topColor, (v - 0.35f) / 0.65f);
                 for (int s = 0; s <= segments; s++)
                 {
                     // The arc covers ±110° around +Z, behind the model, and leaves the -Z side

@@ -239,8 +239,7 @@ namespace RalteVio.Client
 
                 // The clip plane never moves further out than the original, so close table cards
                 // are not clipped.
-                float near = Mathf.Lerp(savedNear, Mathf.Min(savedNear, nearClip), weight);
-                cam.nearClipPlane = near;
+                cam.nearClipPlane = Mathf.Lerp(savedNear, Mathf.Min(savedNear, nearClip), weight);
             }
 
             HideSelf(me, weight > 0.35f);

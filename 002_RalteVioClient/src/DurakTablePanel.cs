@@ -514,8 +514,7 @@ namespace RalteVio.Client
             }
             if (s.PhaseValue == DurakTablePhase.Ended) { BuildResult(s, other, opponentHere, oppName); return; }
             model.Playing = true;
-            bool myTurn = s.TurnSeat >= 0 && s.TurnSeat == mySeat;
-            model.MyTurn = myTurn;
+            model.MyTurn = s.TurnSeat >= 0 && s.TurnSeat == mySeat;
             model.TurnRemaining = current.TurnRemaining;
             // Table text is rebuilt only when the public state, seat or opponent name changes,
             // which avoids parsing the table string and allocating strings every frame.

@@ -176,9 +176,8 @@ public sealed class EmoteWheel : MonoBehaviour
 
         var keyboard = Keyboard.current;
         var mouse = Mouse.current;
-        var typing = UiFactory.IsTyping();
         // While a text field has focus, T and Esc belong to the text, so the wheel ignores them.
-        if (keyboard == null || typing)
+        if (keyboard == null || UiFactory.IsTyping())
         {
             return;
         }

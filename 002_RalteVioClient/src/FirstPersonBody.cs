@@ -214,8 +214,7 @@ namespace RalteVio.Client
                 // Disabled renderers are not hidden and not recorded, so enabling one later
                 // changes the count and triggers a rebuild.
                 if (r == null || IsClone(r) || !r.enabled) continue;
-                bool head = IsHead(r);
-                if (!head) continue;
+                if (!IsHead(r)) continue;
                 count++;
                 Entry e = new Entry { Original = r, OriginalLayer = r.gameObject.layer, OriginalShadows = r.shadowCastingMode };
                 if (layer >= 0)
@@ -250,15 +249,15 @@ namespace RalteVio.Client
             if (body != null)
             {
                 headlessSource = body.sharedMesh;
-                Mesh striped = ModularAvatarView.WithoutRegions(body.sharedMesh, HiddenRegions);
+                Mesh stripped = ModularAvatarView.WithoutRegions(body.sharedMesh, HiddenRegions);
                 // Getting back the same mesh or null means no region was removed, so a clone would
                 // only show the full head again.
-                if (striped != null && striped != body.sharedMesh)
+                if (stripped != null && stripped != body.sharedMesh)
                 {
                     // Once moved, the body's live layer is the first-person one, so the clone
                     // takes the layer recorded before the move.
                     int origLayer = layer >= 0 ? EntryFor(body).OriginalLayer : body.gameObject.layer;
-                    headless = (SkinnedMeshRenderer)MakeClone(body, HeadlessSuffix, origLayer, ShadowCastingMode.Off, striped);
+                    headless = (SkinnedMeshRenderer)MakeClone(body, HeadlessSuffix, origLayer, ShadowCastingMode.Off, stripped);
                 }
                 else if (!warnedHeadless)
                 {

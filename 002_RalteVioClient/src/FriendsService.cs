@@ -126,15 +126,14 @@ namespace RalteVio.Client
                 if (presenceDue)
                 {
                     nextPresence = now + PresencePeriod;
-                    // Captured now so the callback records the home that was actually sent, not
+                    // The callback records the local home, the one that was actually sent, not
                     // whatever is current when the reply lands.
-                    string sent = home;
                     // The callback clears notificationsBusy and sets sentPresenceHome, so no
                     // second presence post starts while this one is in flight.
                     backend.PostPresence(home, result =>
                     {
                         notificationsBusy = false;
-                        sentPresenceHome = sent;
+                        sentPresenceHome = home;
                         if (result.Ok) PresenceStatus = result.Data.Status;
                         else nextPresence = Time.unscaledTime + NotificationsPeriod;
                         HandleNotifications(result);
@@ -207,13 +206,12 @@ namespace RalteVio.Client
             string wanted = LaunchOptions.SanitizeDisplayName(backend.Profile.Data.DisplayName);
             if (wanted == null || wanted == serverName) return;
             nameBusy = true;
-            // Copy kept for the callback; on failure serverName is still set to the wanted name,
-            // so a failed rename is not retried every frame.
-            string wanted2 = wanted;
+            // On failure serverName is still set to the wanted name, so a failed rename is not
+            // retried every frame.
             backend.PatchDisplayName(wanted, result =>
             {
                 nameBusy = false;
-                serverName = result.Ok ? result.Data.DisplayName : wanted2;
+                serverName = result.Ok ? result.Data.DisplayName : wanted;
                 if (result.Ok) Debug.Log("[Cozy] friends: display name synced");
             });
         }

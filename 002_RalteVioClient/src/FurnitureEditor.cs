@@ -122,10 +122,10 @@ namespace RalteVio.Client
                 18, new Color(1f, 0.85f, 0.7f, 1f), alignment: TextAnchor.UpperLeft);
             UiFactory.Place(hintText.rectTransform, new Vector2(0.5f, 1f), new Vector2(0f, -62f), new Vector2(330f, 116f));
 
-            Button grid = UiFactory.CreateButton("GridToggle", card.transform, string.Empty, ToggleGrid);
-            UiFactory.Place(grid.transform as RectTransform, new Vector2(0.5f, 1f),
+            Button gridButton = UiFactory.CreateButton("GridToggle", card.transform, string.Empty, ToggleGrid);
+            UiFactory.Place(gridButton.transform as RectTransform, new Vector2(0.5f, 1f),
                 new Vector2(0f, -184f), new Vector2(320f, 44f));
-            gridButtonLabel = grid.GetComponentInChildren<Text>();
+            gridButtonLabel = gridButton.GetComponentInChildren<Text>();
 
             inventoryTitle = UiFactory.CreateText("InvTitle", card.transform, "Инвентарь", 22,
                 UiFactory.TextLight, alignment: TextAnchor.MiddleLeft);
@@ -151,7 +151,7 @@ namespace RalteVio.Client
             }
 
             listRoot = UiFactory.CreateRect("List", card.transform);
-            UiFactory.Place(listRoot, new Vector2(0.5f, 1f), new Vector2(0f, -348f), new Vector2(330f, 7f * 42f));
+            UiFactory.Place(listRoot, new Vector2(0.5f, 1f), new Vector2(0f, -348f), new Vector2(330f, RowsPerPage * RowStep));
 
             prevPageButton = UiFactory.CreateButton("PrevPage", card.transform, "◄",
                 () => ChangePage(-1));

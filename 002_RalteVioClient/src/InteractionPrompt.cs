@@ -162,7 +162,7 @@ namespace RalteVio.Client
             // The look ray reaches 3.5 units, but seats are still limited to PromptRadius around
             // the avatar.
             var hasHit = LookTargeting.TryHit(3.5f, out var hit);
-            SeatAnchor lookedFree = null;
+            SeatAnchor lookedAny = null;
             SeatAnchor nearestFree = null;
             var lookedBest = float.MaxValue;
             var freeBest = float.MaxValue;
@@ -185,7 +185,7 @@ namespace RalteVio.Client
                 if (score < lookedBest)
                 {
                     lookedBest = score;
-                    lookedFree = anchor;
+                    lookedAny = anchor;
                 }
                 if (!anchor.Occupied.Value && score < freeBest)
                 {
@@ -194,7 +194,7 @@ namespace RalteVio.Client
                 }
             }
             // A free seat with any valid look score beats a better-scored occupied seat.
-            return nearestFree != null ? nearestFree : lookedFree;
+            return nearestFree != null ? nearestFree : lookedAny;
         }
 
         /// <summary>Ближайшее место в радиусе PromptRadius; свободное важнее занятого.</summary>

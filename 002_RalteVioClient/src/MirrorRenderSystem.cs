@@ -63,13 +63,13 @@ namespace RalteVio.Client
         /// settings exist.
         /// </summary>
         public static bool EnabledBySettings
-            => GameSettings.Current is { Mirrors: true, Quality: not 0 };
+            => GameSettings.Current is { Mirrors: true, Quality: not SettingsData.QualityLow };
 
         /// <summary>
         /// Quality 2 and above gives 1024-pixel textures, two active mirrors and shadows in the
         /// reflection.
         /// </summary>
-        static bool High => GameSettings.Current is SettingsData { Quality: >= 2 };
+        static bool High => GameSettings.Current is SettingsData { Quality: >= SettingsData.QualityHigh };
 
         public static int Resolution => High ? ResolutionHigh : ResolutionMedium;
 

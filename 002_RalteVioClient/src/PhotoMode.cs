@@ -1120,7 +1120,7 @@ namespace RalteVio.Client
             {
                 var delta = mouse.delta.ReadValue();
                 if (GameSettings.InvertY) delta.y = -delta.y;
-                float sensitivity = rig != null ? rig.sensitivity : 0.15f;
+                float sensitivity = rig != null ? rig.sensitivity : GameSettings.BaseCameraSensitivity;
                 // Slower look when zoomed in.
                 sensitivity *= Mathf.Lerp(0.35f, 1f, Mathf.InverseLerp(MinFov, MaxFov, fov));
                 // Repeat keeps yaw in [0, 360) so it cannot grow without bound over a long

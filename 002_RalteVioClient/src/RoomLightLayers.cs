@@ -364,13 +364,13 @@ namespace RalteVio.Client {
             if (l.type == LightType.Directional) {
                 // A directional light is taken over only from the default or all-bits mask; any
                 // other mask is treated as deliberately set elsewhere.
-                if (!owned && (uint)data.renderingLayers != DefaultBit && (uint)data.renderingLayers != AllBits) return false;
+                if (!owned && data.renderingLayers != DefaultBit && data.renderingLayers != AllBits) return false;
                 SetLightMask(l, data, AllBits);
                 ownLights.Add(l);
                 return true;
             }
             // Architecture baked into a room prefab behaves as fixed; a changed mask therefore means user authorship.
-            if (!owned && (uint)data.renderingLayers != DefaultBit) return false;
+            if (!owned && data.renderingLayers != DefaultBit) return false;
             uint mask = LampMaskAt(l.transform.position);
             if (mask == 0) mask = DefaultBit;
             SetLightMask(l, data, mask);
@@ -380,7 +380,7 @@ namespace RalteVio.Client {
         }
 
         private static void SetLightMask(Light l, UniversalAdditionalLightData data, uint mask) {
-            if ((uint)data.renderingLayers != mask) data.renderingLayers = mask;
+            if (data.renderingLayers != mask) data.renderingLayers = mask;
             // Both the URP light data and the Light's own mask are written so that either one the
             // pipeline reads agrees.
             if (l.renderingLayerMask != (int)mask) l.renderingLayerMask = (int)mask;
@@ -409,7 +409,7 @@ namespace RalteVio.Client {
                     // neither its own room nor one joined by a doorway.
                     if (other < 0 || other == room || (lampMasks[room] & roomBits[other]) != 0) continue;
                     pairs++;
-                    if (((uint)data.renderingLayers & receiver.renderingLayerMask) != 0) leaks++;
+                    if ((data.renderingLayers & receiver.renderingLayerMask) != 0) leaks++;
                 }
             }
             report = "rooms=" + roomIds.Count + " lamp/floor pairs=" + pairs + " leaks=" + leaks + " defaultOnArchitecture=" + architecture +

@@ -147,7 +147,7 @@ namespace RalteVio.Client
             // At quality 0 the label says mirrors are off, whatever the stored flag; toggling
             // still flips the flag.
             Selector(p, "Отражения в зеркалах", ref y, () =>
-                draft.Quality == 0 ? "Выкл (низкое качество)" : (draft.Mirrors ? "Вкл" : "Выкл"),
+                draft.Quality == SettingsData.QualityLow ? "Выкл (низкое качество)" : (draft.Mirrors ? "Вкл" : "Выкл"),
                 _ => draft.Mirrors = !draft.Mirrors);
             if (GameSettings.HasRenderScale)
                 SliderRow(p, "Масштаб рендера", ref y, 0.5f, 1f,

@@ -230,8 +230,8 @@ namespace RalteVio.Client
                 Dictionary<string, float[]> dict = CozyJson.TryDeserialize<Dictionary<string, float[]>>(means.text);
                 if (dict != null)
                 {
-                    meanTop = V(dict, "top"); meanBottom = V(dict, "bottom");
-                    meanShoes = V(dict, "shoes"); meanSkin = V(dict, "skin");
+                    meanTop = ReadMean(dict, "top"); meanBottom = ReadMean(dict, "bottom");
+                    meanShoes = ReadMean(dict, "shoes"); meanSkin = ReadMean(dict, "skin");
                 }
             }
             available = true;
@@ -242,7 +242,7 @@ namespace RalteVio.Client
         /// A key that is missing or has fewer than three values gives Vector3.one for that slot
         /// only.
         /// </summary>
-        static Vector3 V(Dictionary<string, float[]> d, string k)
+        static Vector3 ReadMean(Dictionary<string, float[]> d, string k)
         { float[] a; return (d.TryGetValue(k, out a) && a != null && a.Length >= 3)
             ? new Vector3(a[0], a[1], a[2]) : Vector3.one; }
     }

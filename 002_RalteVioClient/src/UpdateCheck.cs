@@ -1,7 +1,6 @@
 using RalteVio.Shared;
 using RalteVio.Shared.Protocol;
 using UnityEngine;
-using UnityEngine.Events;
 using UnityEngine.UI;
 
 namespace RalteVio.Client
@@ -143,11 +142,11 @@ namespace RalteVio.Client
                 new Vector2(680f, 150f));
 
             var download = UiKit.Button("Download", card.transform, "Скачать", true,
-                new UnityAction(OpenDownload));
+                OpenDownload);
             UiFactory.Place(download.transform as RectTransform, new Vector2(0.5f, 0f), new Vector2(-130f, 40f),
                 new Vector2(300f, 76f));
 
-            var quit = UiKit.Button("Quit", card.transform, "Выход", false, new UnityAction(Quit));
+            var quit = UiKit.Button("Quit", card.transform, "Выход", false, Quit);
             UiFactory.Place(quit.transform as RectTransform, new Vector2(0.5f, 0f), new Vector2(170f, 40f),
                 new Vector2(220f, 76f));
         }
@@ -173,12 +172,12 @@ namespace RalteVio.Client
             UiFactory.Place(row, new Vector2(0.5f, 1f), new Vector2(0f, -18f), new Vector2(640f, 60f));
             bannerRoot = row.gameObject;
             var latest = Info != null ? Info.Latest : "?";
-            var link = UiKit.Button("BannerLink", row, "Доступна версия " + latest + " — скачать", false, new UnityAction(OpenDownload));
+            var link = UiKit.Button("BannerLink", row, "Доступна версия " + latest + " — скачать", false, OpenDownload);
             UiFactory.Place(link.transform as RectTransform, new Vector2(0f, 0.5f), Vector2.zero, new Vector2(572f, 56f));
             link.GetComponentInChildren<Text>().fontSize = 24;
             // Dismissing the banner lasts for this component's lifetime. Only the flag keeps
             // Update from showing it again.
-            var close = UiKit.Button("BannerClose", row, "×", false, new UnityAction(() => { bannerDismissed = true; bannerRoot.SetActive(false); }));
+            var close = UiKit.Button("BannerClose", row, "×", false, () => { bannerDismissed = true; bannerRoot.SetActive(false); });
             UiFactory.Place(close.transform as RectTransform, new Vector2(1f, 0.5f), Vector2.zero, new Vector2(56f, 56f));
             UiKit.Appear(bannerRoot, 0.2f, new Vector2(0f, 20f), 1f, 0.45f);
             UpdateBannerVisibility();

@@ -55,7 +55,7 @@ internal sealed class WallFader
 
         // This is the alpha step per tick. For example, dt 0.016 with fadeSeconds 0.2 moves alpha
         // by 0.08 each tick. Durations of 0.01 or less snap the change in one step.
-        float safeSeconds = fadeSeconds > 0.01f ? dt / fadeSeconds : 1f;
+        float alphaStep = fadeSeconds > 0.01f ? dt / fadeSeconds : 1f;
         scratch.Clear();
         foreach (KeyValuePair<Renderer, State> pair in states)
         {
@@ -71,7 +71,7 @@ internal sealed class WallFader
 
             bool held = now < state.HoldUntil;
             float target = held ? targetAlpha : 1f;
-            state.Alpha = Mathf.MoveTowards(state.Alpha, target, safeSeconds);
+            state.Alpha = Mathf.MoveTowards(state.Alpha, target, alphaStep);
             if (state.Transparent)
             {
                 ApplyAlpha(r, state);
@@ -276,7 +276,7 @@ internal sealed class WallFader
             }
             copy.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");
             copy.DisableKeyword("_ALPHATEST_ON");
-            copy.renderQueue = 3000;
+            copy.renderQueue = (int)RenderQueue.Transparent;
         }
 
         // A null result is cached too, so unsupported materials are not tested again on every

@@ -5,7 +5,7 @@ using UnityEngine.UI;
 namespace RalteVio.Client
 {
     /// <summary>
-    /// Шкаф в комнате (UST-023): подсказка и открытие окна.
+    /// Шкаф в комнате: подсказка и открытие окна.
     /// Хозяин — переодевается в своей комнате; гость — видит только подсказку.
     /// </summary>
     public static class WardrobeInteraction
@@ -33,23 +33,23 @@ namespace RalteVio.Client
         public static bool Handle(PlayerAvatar avatar, Text label, bool ePressed)
         {
             if (avatar == null || label == null) return false;
-            WardrobeWindow open = WardrobeWindow.Instance;
+            WardrobeWindow window = WardrobeWindow.Instance;
             // While the window is open the prompt is cleared but input is still claimed, so other
             // interactions stay blocked.
-            if (open != null && open.Visible) { label.text = string.Empty; return true; }
+            if (window != null && window.Visible) { label.text = string.Empty; return true; }
             if (avatar.IsMovementLocked) return false;
             float distance;
-            PlacedFurniture wardrobe = WardrobeRules.Nearest(avatar.transform.position, 1.2f, out distance);
+            PlacedFurniture wardrobe = WardrobeRules.Nearest(avatar.transform.position, WardrobeRules.PromptDistance, out distance);
             if (wardrobe == null) return false;
             // A free seat at least as close as the wardrobe takes priority, and its own prompt is
             // handled elsewhere.
             if (FreeSeatCloser(avatar.transform.position, distance)) return false;
-            if (LookTargeting.Active && LookTargeting.AngleTo(wardrobe.transform.position + Vector3.up * 0.8f) > 60f) return false; // за спиной — не подсказка (UST-035)
+            if (LookTargeting.Active && LookTargeting.AngleTo(wardrobe.transform.position + Vector3.up * 0.8f) > 60f) return false; // за спиной — не подсказка
             // Guests only see the hint text; pressing E is ignored for them.
             if (!avatar.IsHomeOwner.Value) { label.text = GuestText; return true; }
             label.text = PromptText;
             // Opens only when the window instance exists; without it the prompt still shows.
-            if (ePressed && open != null) open.TryOpen(wardrobe);
+            if (ePressed && window != null) window.TryOpen(wardrobe);
             return true;
         }
     }

@@ -223,7 +223,7 @@ namespace RalteVio.Client
 
         private void Say(string message)
         {
-            if (toast != null) toast.Show(message, 3f);
+            if (toast != null) toast.Show(message, Toast.DefaultSeconds);
             Debug.Log("[Cozy] wardrobe: " + message);
         }
 
@@ -438,7 +438,7 @@ namespace RalteVio.Client
 
         private float FreeDistance(Vector3 from, Vector3 dir, float max)
         {
-            int n = Physics.SphereCastNonAlloc(from, 0.12f, dir, hits, max, ~0, QueryTriggerInteraction.Ignore);
+            int n = Physics.SphereCastNonAlloc(from, 0.12f, dir, hits, max, Physics.AllLayers, QueryTriggerInteraction.Ignore);
             float free = max;
             for (int i = 0; i < n; i++)
             {
@@ -476,12 +476,12 @@ namespace RalteVio.Client
             float want = Mathf.Lerp(height * 2.2f, height * 1.15f, Ease.InOutSine(focus)) * zoom;
             var dir = Direction(camYaw, camPitch);
 
-            // Walls take the camera in, never its near plane.
+            // Walls take the camera in, never past minDistance.
             float free = FreeDistance(target, dir, want);
-            const float nearPlane = 0.35f;
+            const float minDistance = 0.35f;
             // The 6 cm gap keeps the camera off the wall, and the 0.35 floor keeps it from closing
             // in on the target even when the wall is nearer.
-            float wanted = Mathf.Max(nearPlane, Mathf.Min(want, free - 0.06f));
+            float wanted = Mathf.Max(minDistance, Mathf.Min(want, free - 0.06f));
 
             distanceSmoothed = distanceSmoothed < 0f ? wanted : Mathf.Lerp(distanceSmoothed, wanted, 1f - Mathf.Exp(-10f * delta));
             // Moving in happens at once and moving out eases, so the camera never sits inside a

@@ -194,10 +194,10 @@ namespace RalteVio.Client
                 m.SetOverrideTag("RenderType", "Transparent");
                 // These are the UnityEngine.Rendering.BlendMode values SrcAlpha (5) and
                 // OneMinusSrcAlpha (10), i.e. standard alpha blending.
-                m.SetInt("_SrcBlend", 5);
-                m.SetInt("_DstBlend", 10);
-                if (m.HasProperty("_SrcBlendAlpha")) m.SetInt("_SrcBlendAlpha", 1);
-                if (m.HasProperty("_DstBlendAlpha")) m.SetInt("_DstBlendAlpha", 10);
+                m.SetInt("_SrcBlend", (int)BlendMode.SrcAlpha);
+                m.SetInt("_DstBlend", (int)BlendMode.OneMinusSrcAlpha);
+                if (m.HasProperty("_SrcBlendAlpha")) m.SetInt("_SrcBlendAlpha", (int)BlendMode.One);
+                if (m.HasProperty("_DstBlendAlpha")) m.SetInt("_DstBlendAlpha", (int)BlendMode.OneMinusSrcAlpha);
                 // Transparent water must not write depth, or it would hide whatever is drawn
                 // behind it later.
                 m.SetInt("_ZWrite", 0);

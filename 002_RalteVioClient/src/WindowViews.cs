@@ -214,11 +214,11 @@ namespace RalteVio.Client
         GameObject BuildView(Transform parent, Transform space, Vector2 center, Vector2 outward, float width, string name)
         {
             float half = width * 0.5f;
-            Vector3 localCorner = space.TransformPoint(new Vector3(center.x, centerHeight, center.y));
+            Vector3 worldCenter = space.TransformPoint(new Vector3(center.x, centerHeight, center.y));
             Vector3 viewForward = -space.TransformDirection(new Vector3(outward.x, 0f, outward.y)).normalized;
             GameObject root = new GameObject(name);
             root.transform.SetParent(parent, false);
-            root.transform.SetPositionAndRotation(localCorner, Quaternion.LookRotation(-viewForward, Vector3.up));
+            root.transform.SetPositionAndRotation(worldCenter, Quaternion.LookRotation(-viewForward, Vector3.up));
             // Height of the central band is half the width: a 9.2 m quad is 4.6 m tall.
             float vHalf = half * 0.5f;
             List<Vector3> vertices = new List<Vector3>();

@@ -14,7 +14,7 @@ namespace RalteVio.Client.Cards
         /// <summary>
         /// Face and back sit at plus and minus this value, so the card is 0.7 mm thick.
         /// </summary>
-        private const float LayerT = 0.00035f;  // m half-thickness (0.7 mm full)
+        private const float HalfThickness = 0.00035f;  // m half-thickness (0.7 mm full)
 
         /// <summary>Top-right corner arc, from the top edge down to the right edge.</summary>
         private static readonly Vector2[] corner = {
@@ -77,16 +77,16 @@ namespace RalteVio.Client.Cards
             // always uses BackRect.
             Rect face = CardAtlas.UvRect(cardId);
             Rect back = CardAtlas.BackRect;
-            float z = LayerT;
-            float w = CardAtlas.Size.x, hh = CardAtlas.Size.y;
+            float z = HalfThickness;
+            float w = CardAtlas.Size.x, h = CardAtlas.Size.y;
 
             // ---- Face. Flat fan from the centre.
             int faceStart = vertices.Count;
             AddVertex(vertices, normals, uvs, new Vector3(0, 0, z), Vector3.forward,
-                Uv(face, 0, 0, w, hh));
+                Uv(face, 0, 0, w, h));
             for (int i = 0; i < n; i++)
                 AddVertex(vertices, normals, uvs, new Vector3(pts[i].x, pts[i].y, z),
-                    Vector3.forward, Uv(face, pts[i].x, pts[i].y, w, hh));
+                    Vector3.forward, Uv(face, pts[i].x, pts[i].y, w, h));
             // The modulo closes the fan: the last triangle joins point n-1 back to point 0.
             for (int i = 0; i < n; i++)
                 AddTriangle(vertices, triangles, faceStart, faceStart + 1 + i,
@@ -95,10 +95,10 @@ namespace RalteVio.Client.Cards
             // ---- Back, a fan at -Z mapped to the shared back cell.
             int backStart = vertices.Count;
             AddVertex(vertices, normals, uvs, new Vector3(0, 0, -z), Vector3.back,
-                Uv(back, 0, 0, w, hh));
+                Uv(back, 0, 0, w, h));
             for (int i = 0; i < n; i++)
                 AddVertex(vertices, normals, uvs, new Vector3(pts[i].x, pts[i].y, -z),
-                    Vector3.back, Uv(back, pts[i].x, pts[i].y, w, hh));
+                    Vector3.back, Uv(back, pts[i].x, pts[i].y, w, h));
             for (int i = 0; i < n; i++)
                 AddTriangle(vertices, triangles, backStart, backStart + 1 + i,
                     backStart + 1 + ((i + 1) % n), Vector3.back);
@@ -119,10 +119,10 @@ namespace RalteVio.Client.Cards
                 // the faces.
                 int s = vertices.Count;
                 // The edge band reuses the back cell's UVs at the outline points.
-                AddVertex(vertices, normals, uvs, new Vector3(p.x, p.y, -z), nrm, Uv(back, p.x, p.y, w, hh));
-                AddVertex(vertices, normals, uvs, new Vector3(p.x, p.y, z), nrm, Uv(back, p.x, p.y, w, hh));
-                AddVertex(vertices, normals, uvs, new Vector3(q.x, q.y, z), nrm, Uv(back, q.x, q.y, w, hh));
-                AddVertex(vertices, normals, uvs, new Vector3(q.x, q.y, -z), nrm, Uv(back, q.x, q.y, w, hh));
+                AddVertex(vertices, normals, uvs, new Vector3(p.x, p.y, -z), nrm, Uv(back, p.x, p.y, w, h));
+                AddVertex(vertices, normals, uvs, new Vector3(p.x, p.y, z), nrm, Uv(back, p.x, p.y, w, h));
+                AddVertex(vertices, normals, uvs, new Vector3(q.x, q.y, z), nrm, Uv(back, q.x, q.y, w, h));
+                AddVertex(vertices, normals, uvs, new Vector3(q.x, q.y, -z), nrm, Uv(back, q.x, q.y, w, h));
                 AddTriangle(vertices, triangles, s, s + 1, s + 2, nrm);
                 AddTriangle(vertices, triangles, s, s + 2, s + 3, nrm);
             }
