@@ -294,9 +294,8 @@ namespace RalteVio.Net
                 // The idle is entered at 97% so the pose never holds the lie-down's last frame.
                 if (isLieDown && info.shortNameHash == currentHash && info.normalizedTime >= 0.97f)
                 {
-                    string idleBase = currentHash == LieDownRightHash
+                    string idleName = currentHash == LieDownRightHash
                         ? "AN_Bed_LieIdle_HeadRight" : "AN_Bed_LieIdle";
-                    var idleName = idleBase;
                     var idle = Animator.StringToHash(idleName);
                     // The head-right idle falls back to the plain idle. If neither exists, the
                     // lie-down simply stays.

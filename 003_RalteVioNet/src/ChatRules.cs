@@ -94,16 +94,16 @@ namespace RalteVio.Net
                     continue;
                 }
                 if (char.IsControl(c)) continue;        // NUL/bell/DEL and friends
-                var category2 = CharUnicodeInfo.GetUnicodeCategory(c);
-                switch (category2)
+                var charCategory = CharUnicodeInfo.GetUnicodeCategory(c);
+                switch (charCategory)
                 {
                     case UnicodeCategory.Format:            // ZWSP/ZWNJ/ZWJ/LRM/RLM/BOM...
                     case UnicodeCategory.PrivateUse:
                     case UnicodeCategory.OtherNotAssigned:
                         continue;
                 }
-                if (category2 == UnicodeCategory.NonSpacingMark
-                    || category2 == UnicodeCategory.EnclosingMark)
+                if (charCategory == UnicodeCategory.NonSpacingMark
+                    || charCategory == UnicodeCategory.EnclosingMark)
                 {
                     // A mark needs a kept character right before it; whitespace
                     // in between severs the link. Dropping keeps

@@ -163,8 +163,7 @@ namespace RalteVio.Net
 
         private static bool IsMale(PlayerAvatar avatar)
         {
-            var appearance = avatar.Appearance.Value;
-            return ChatRules.IsMaleBody(appearance.Body.ToString());
+            return ChatRules.IsMaleBody(avatar.Appearance.Value.Body.ToString());
         }
 
         private static void AnnounceJoin(PlayerAvatar avatar, float now)
@@ -299,9 +298,9 @@ namespace RalteVio.Net
             // History keeps the newest 50 lines, system lines included. Worked example: at 51
             // lines, one line is removed from the front.
             history.Add(line);
-            if (history.Count > 50)
+            if (history.Count > ChatRules.HistorySize)
             {
-                history.RemoveRange(0, history.Count - 50);
+                history.RemoveRange(0, history.Count - ChatRules.HistorySize);
             }
             var avatars = PlayerAvatar.All;
             scratch.Clear();

@@ -360,13 +360,13 @@ namespace RalteVio.Net
         /// </summary>
         public static DurakPrivateHand ParseHand(uint matchNumber, int revision, int seat, string hand, string allowed)
         {
-            DurakPrivateHand room = new DurakPrivateHand();
-            room.MatchNumber = matchNumber;
-            room.Revision = revision;
-            room.Seat = seat;
-            room.Cards.AddRange(SplitCards(hand));
-            room.Allowed.AddRange(ParseAllowed(allowed));
-            return room;
+            DurakPrivateHand result = new DurakPrivateHand();
+            result.MatchNumber = matchNumber;
+            result.Revision = revision;
+            result.Seat = seat;
+            result.Cards.AddRange(SplitCards(hand));
+            result.Allowed.AddRange(ParseAllowed(allowed));
+            return result;
         }
     }
 }

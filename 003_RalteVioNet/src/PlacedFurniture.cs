@@ -245,10 +245,9 @@ namespace RalteVio.Net
                 return "bad_input";
             }
 
-            Bounds bounds = room;
             // Position must lie inside the room box on x and z; y is ignored.
-            if (position.x < bounds.min.x || position.x > bounds.max.x
-                || position.z < bounds.min.z || position.z > bounds.max.z)
+            if (position.x < room.min.x || position.x > room.max.x
+                || position.z < room.min.z || position.z > room.max.z)
             {
                 return "out_of_bounds";
             }
@@ -364,14 +363,13 @@ namespace RalteVio.Net
         /// </summary>
         public static Bounds RoomBoundsFromFloor(Bounds floor)
         {
-            // Despite the name this holds the full size; 0.2 is taken off each of x and z, with a
-            // 0.5 minimum.
-            Vector3 halfSize = floor.size;
-            halfSize.x = Mathf.Max(0.5f, halfSize.x - 0.2f);
-            halfSize.z = Mathf.Max(0.5f, halfSize.z - 0.2f);
+            // 0.2 is taken off each of x and z, with a 0.5 minimum.
+            Vector3 size = floor.size;
+            size.x = Mathf.Max(0.5f, size.x - 0.2f);
+            size.z = Mathf.Max(0.5f, size.z - 0.2f);
             // Full height 3 centred at 1.5, matching ServerRoomBounds.
-            halfSize.y = 3f;
-            return new Bounds(new Vector3(floor.center.x, 1.5f, floor.center.z), halfSize);
+            size.y = 3f;
+            return new Bounds(new Vector3(floor.center.x, 1.5f, floor.center.z), size);
         }
 
         /// <summary>

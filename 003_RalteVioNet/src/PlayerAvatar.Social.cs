@@ -278,7 +278,7 @@ namespace RalteVio.Net
             {
                 jumpRequested = false;
                 lastJumpTime = now;
-                verticalVelocity = SocialRules.JumpVelocity(Gravity, 0.7f);
+                verticalVelocity = SocialRules.JumpVelocity(Gravity, SocialRules.JumpHeight);
                 ungroundedTime = 0f;
                 // JumpSeq changes on every jump, so clients can detect a new jump even while
                 // Airborne is still true.
@@ -634,7 +634,7 @@ namespace RalteVio.Net
         {
             // The role is read before PairPlay is reset to zero.
             bool wasInitiator = PairActions.UnpackRole(Social.Value.PairPlay) == PairRole.A;
-            PairKind was = pairKind;
+            PairKind formerKind = pairKind;
             PlayerAvatar formerPartner = pairPartner;
             pairPartner = null;
             pairKind = PairKind.None;
@@ -653,7 +653,7 @@ namespace RalteVio.Net
             if (wasInitiator)
             {
                 // The initiator is told the pair has ended.
-                PairStatusRpc((int)PairStatus.Ended, (int)was, formerPartner != null ? formerPartner.DisplayName.Value : new FixedString64Bytes(), RpcTarget.Single(OwnerClientId, RpcTargetUse.Temp));
+                PairStatusRpc((int)PairStatus.Ended, (int)formerKind, formerPartner != null ? formerPartner.DisplayName.Value : new FixedString64Bytes(), RpcTarget.Single(OwnerClientId, RpcTargetUse.Temp));
             }
         }
 

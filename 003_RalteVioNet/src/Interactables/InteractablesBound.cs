@@ -130,20 +130,20 @@ namespace RalteVio.Net.Interactables
 
         static void Attach(Transform marker, Transform root, InteractAction action, InteractKey key)
         {
-            Interactable let = null;
+            Interactable interactable = null;
             // An existing Interactable with the same action is reused, so running Bind again adds
             // no duplicates.
             foreach (var existing in marker.GetComponents<Interactable>())
-                if (existing.action == action) { let = existing; break; }
-            if (let == null)
+                if (existing.action == action) { interactable = existing; break; }
+            if (interactable == null)
             {
-                let = marker.gameObject.AddComponent<Interactable>();
-                let.action = action;
+                interactable = marker.gameObject.AddComponent<Interactable>();
+                interactable.action = action;
             }
 
-            let.ownerRoot = root;
-            let.Bind(key);
-            attached.Add(let);
+            interactable.ownerRoot = root;
+            interactable.Bind(key);
+            attached.Add(interactable);
         }
 
         static void Collect(Transform root, System.Func<string, bool> match, System.Collections.Generic.List<Transform> into)

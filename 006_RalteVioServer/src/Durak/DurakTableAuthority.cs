@@ -44,7 +44,7 @@ namespace RalteVio.Server.Durak
         private MatchLog log;
         private uint matchNumber;
         private DurakTableFinish finish;
-        private readonly string[] players = new string[2];
+        private readonly string[] players = new string[DurakState.PlayerCount];
         /// <summary>Unscaled time the decision seat's clock runs out; -1 while no clock runs.</summary>
         private float turnDeadline = -1f;
         private double turnEndsAt;
@@ -146,7 +146,7 @@ namespace RalteVio.Server.Durak
         /// </summary>
         public void Tick(float now)
         {
-            for (int i = 0; i < 2; i++)
+            for (int i = 0; i < DurakState.PlayerCount; i++)
             {
                 var s = seats[i];
                 if (!s.Taken) continue;
@@ -199,7 +199,7 @@ namespace RalteVio.Server.Durak
             matchNumber++;
             phase = DurakTablePhase.Playing;
             finish = DurakTableFinish.None;
-            for (int i = 0; i < 2; i++)
+            for (int i = 0; i < DurakState.PlayerCount; i++)
             {
                 seats[i].Ready = false;
                 players[i] = seats[i].UserId;
@@ -284,7 +284,7 @@ namespace RalteVio.Server.Durak
 
         private int SeatOf(ulong client)
         {
-            for (int i = 0; i < 2; i++) if (seats[i].Taken && seats[i].Client == client) return i;
+            for (int i = 0; i < DurakState.PlayerCount; i++) if (seats[i].Taken && seats[i].Client == client) return i;
             return -1;
         }
 
@@ -356,7 +356,7 @@ namespace RalteVio.Server.Durak
 
         private void SendHands()
         {
-            for (int i = 0; i < 2; i++) if (seats[i].Taken && !seats[i].Away) SendHand(i);
+            for (int i = 0; i < DurakState.PlayerCount; i++) if (seats[i].Taken && !seats[i].Away) SendHand(i);
         }
 
         private void SendHand(int seat)
