@@ -59,7 +59,7 @@ namespace RalteVio.Rules
 
     public static class Deck
     {
-        public const int Size = 36;
+        public const int Size = Card.DeckSize;
 
         /// <summary>Canonical ordered deck: index = suit * 9 + (rank - 6).</summary>
         public static List<Card> CreateOrdered()

@@ -255,7 +255,7 @@ namespace RalteVio.Rules
     {
         public const int TurnSeconds = 45;
 
-        /// <summary>Deal a new Round 1 match deterministically from the seed.</summary>
+        /// <summary>Deal a new match deterministically from the seed.</summary>
         public static DurakState NewMatch(long seed)
         {
             // -1 is neither 0 nor 1, so the dealt lowest-trump rule decides the first attacker.
@@ -302,9 +302,9 @@ namespace RalteVio.Rules
             int index = 0;
             // Cards alternate seat 0, seat 1, six times, so seat 0 gets deck[0], deck[2] ... and
             // seat 1 gets deck[1], deck[3] ...; index ends at 12.
-            for (int round = 0; round < 6; round++)
+            for (int round = 0; round < DurakState.HandSize; round++)
             {
-                for (int seat = 0; seat < 2; seat++)
+                for (int seat = 0; seat < DurakState.PlayerCount; seat++)
                 {
                     state.HandList(seat).Add(deck[index]);
                     index++;
@@ -353,7 +353,7 @@ namespace RalteVio.Rules
             Suit trump = state.TrumpSuit;
             int best = -1;
             int bestRank = int.MaxValue;
-            for (int seat = 0; seat < 2; seat++)
+            for (int seat = 0; seat < DurakState.PlayerCount; seat++)
             {
                 IReadOnlyList<Card> hand = state.GetHand(seat);
                 for (int i = 0; i < hand.Count; i++)
@@ -476,7 +476,7 @@ namespace RalteVio.Rules
             }
             // Worked example: a defender holding 4 cards caps the bout at 4, and one holding 9
             // cards at 6.
-            return Math.Min(6, state.HandCount(state.Defender));
+            return Math.Min(DurakState.MaxBoutCards, state.HandCount(state.Defender));
         }
 
         /// <summary>Apply a command by a seat. Returns a new state (input untouched) or a rejection.</summary>
@@ -710,7 +710,7 @@ namespace RalteVio.Rules
                 case DurakCommandType.Attack:
                 {
                     // Bout limit = min(6, defender hand size at the moment the bout is opened).
-                    s.BoutLimit = Math.Min(6, s.HandCount(s.Defender));
+                    s.BoutLimit = Math.Min(DurakState.MaxBoutCards, s.HandCount(s.Defender));
                     s.HandList(seat).Remove(card);
                     s.TableList.Add(new TablePair(card));
                     events.Add(new DurakEvent(DurakEventType.Attacked, seat, card.Id, null, 0));
@@ -870,7 +870,7 @@ namespace RalteVio.Rules
             int drawn = 0;
             // Hands are refilled to 6 from the front of the stock, and a hand already holding 6 or
             // more draws nothing.
-            while (hand.Count < 6 && stock.Count > 0)
+            while (hand.Count < DurakState.HandSize && stock.Count > 0)
             {
                 hand.Add(stock[0]);
                 stock.RemoveAt(0);

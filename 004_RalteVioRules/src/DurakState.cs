@@ -160,7 +160,7 @@ namespace RalteVio.Rules {
         /// because that slot has no card.
         /// </summary>
         public List<Card> CollectAllCards() {
-            var all = new List<Card>(36);
+            var all = new List<Card>(Card.DeckSize);
             all.AddRange(_hands[0]);
             all.AddRange(_hands[1]);
             all.AddRange(_stock);
@@ -178,11 +178,11 @@ namespace RalteVio.Rules {
         /// </summary>
         public bool CheckInvariant(out string error) {
             List<Card> all = CollectAllCards();
-            if (all.Count != 36) {
+            if (all.Count != Card.DeckSize) {
                 error = "card_count=" + all.Count;
                 return false;
             }
-            bool[] seen = new bool[36];
+            bool[] seen = new bool[Card.DeckSize];
             for (int i = 0; i < all.Count; i++) {
                 Card c = all[i];
                 if (!c.IsValid) { error = "invalid_card"; return false; }
@@ -230,7 +230,7 @@ namespace RalteVio.Rules {
             var s = new DurakState();
             // One flag per card index, shared by every zone, so a card listed twice anywhere is
             // rejected.
-            var used = new bool[36];
+            var used = new bool[Card.DeckSize];
             AddParsed(setup.Hand0, s._hands[0], used);
             AddParsed(setup.Hand1, s._hands[1], used);
             AddParsed(setup.Stock, s._stock, used);
@@ -262,7 +262,7 @@ namespace RalteVio.Rules {
             // This runs after every zone has been parsed, so only cards not yet used go to the
             // discard and the total reaches 36.
             if (setup.FillDiscardWithRemaining) {
-                for (int idx = 0; idx < 36; idx++) {
+                for (int idx = 0; idx < Card.DeckSize; idx++) {
                     if (used[idx]) continue;
                     used[idx] = true;
                     s._discard.Add(Card.FromIndex(idx));

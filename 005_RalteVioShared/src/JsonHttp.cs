@@ -64,7 +64,7 @@ namespace RalteVio.Shared
                 }
 
                 // A dead or wrong address must fail fast, never hang the applet.
-                request.timeout = 5;
+                request.timeout = CozyConstants.HttpTimeoutSeconds;
 
                 UnityWebRequestAsyncOperation operation = null;
                 string sendError = null;

@@ -36,14 +36,14 @@ namespace RalteVio.Shared
         /// <summary>
         /// Set by --port or the file's port; the direct server's port comes from --server instead.
         /// </summary>
-        public int ListenPort = 7777;
+        public int ListenPort = CozyConstants.DefaultPort;
 
         public string ServerId;
 
         public string PublicAddress;
 
         /// <summary>1..16, from --capacity.</summary>
-        public int Capacity = 4;
+        public int Capacity = CozyConstants.DefaultCapacity;
 
         /// <summary>
         /// Messages about bad input; Parse never throws for it.
@@ -233,7 +233,7 @@ namespace RalteVio.Shared
                     string host;
                     int port;
                     // The default port 7777 applies when no ":port" is given.
-                    if (TryParseEndpoint(value, 7777, out host, out port))
+                    if (TryParseEndpoint(value, CozyConstants.DefaultPort, out host, out port))
                     {
                         ServerAddress = host;
                         ServerPort = port;
@@ -373,10 +373,10 @@ namespace RalteVio.Shared
             }
 
             string clean = builder.ToString().Trim();
-            if (clean.Length > 24)
+            if (clean.Length > CozyConstants.MaxDisplayNameChars)
             {
                 // Trimmed again since the cut can leave trailing spaces; 24 counts UTF-16 units.
-                clean = clean.Substring(0, 24).Trim();
+                clean = clean.Substring(0, CozyConstants.MaxDisplayNameChars).Trim();
             }
 
             return clean.Length == 0 ? null : clean;

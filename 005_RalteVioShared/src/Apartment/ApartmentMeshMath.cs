@@ -101,27 +101,27 @@ namespace RalteVio.Shared.Apartment
 		/// and top — the standard split is per-column and that leaves every column as its own shape.</summary>
 		private static List<WallRect> MergeColumns(List<WallRect> rects)
 		{
-			var out_ = new List<WallRect>();
+			var result = new List<WallRect>();
 			foreach (var r in rects)
 			{
 				bool merged = false;
-				for (int o = 0; o < out_.Count; o++)
+				for (int o = 0; o < result.Count; o++)
 				{
-					var p = out_[o];
+					var p = result[o];
 					// Rects arrive in column order, so one only merges onto a piece that ends
 					// exactly where it starts at the same bottom and top; for example 0..1 and
 					// 1..2.5, both from 0 to 0.9, become 0..2.5.
 					if (Mathf.Abs(p.U1 - r.U0) < 0.0001f && Mathf.Abs(p.V0 - r.V0) < 0.0001f && Mathf.Abs(p.V1 - r.V1) < 0.0001f)
 					{
 						p.U1 = r.U1;
-						out_[o] = p;
+						result[o] = p;
 						merged = true;
 						break;
 					}
 				}
-				if (!merged) out_.Add(r);
+				if (!merged) result.Add(r);
 			}
-			return out_;
+			return result;
 		}
 
 		/// <summary>Triangles for a simple polygon (the floor), by ear clipping so a bay's notch is

@@ -80,7 +80,7 @@ namespace RalteVio.Shared.Apartment
 					var pts = new Vector3[prism.Length];
 					// Thresholds sit 2 mm above the floor, so they lie in a different plane from
 					// the floor faces and are never compared with them.
-					for (int i = 0; i < prism.Length; i++) pts[i] = V(prism[i], 0.002f);
+					for (int i = 0; i < prism.Length; i++) pts[i] = V(prism[i], ApartmentWallFaces.ThresholdLift);
 					faces.Add(new ApartmentFace { Points = pts, Normal = Vector3.up, Label = "threshold wall " + w });
 				}
 			}

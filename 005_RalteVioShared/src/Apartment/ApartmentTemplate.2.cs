@@ -255,8 +255,8 @@ namespace RalteVio.Shared.Apartment
                     }
                     // The extension is half / sin. A perpendicular wall 0.2 thick needs 0.1; at
                     // 30° it needs 0.2. Under MinSin it is capped at 5 × half.
-                    float thetaj = Mathf.Max(MinSin, Mathf.Abs(Cross(outward, arms[i].Dir)));
-                    extension = Mathf.Max(extension, arms[i].Half / thetaj);
+                    float armSine = Mathf.Max(MinSin, Mathf.Abs(Cross(outward, arms[i].Dir)));
+                    extension = Mathf.Max(extension, arms[i].Half / armSine);
                     outerAccum += Vector2.Dot(lateral, arms[i].Dir);
                 }
                 result.Kind = WallJointKind.CornerOwner;

@@ -37,10 +37,10 @@ namespace RalteVio.Shared.Apartment
             // minDistance, and never beyond its current length. For example, distance 4, keep 0.5
             // and min 1.5 give a floor of 2.
             float floor = Mathf.Min(distance, Mathf.Max(minDistance, distance * keepFraction));
-            float minAllowed = height / sin;
-            if (minAllowed >= floor)
+            float maxUnderRoof = height / sin;
+            if (maxUnderRoof >= floor)
             {
-                distance = minAllowed; // longest boom under the roof at the preferred pitch
+                distance = maxUnderRoof; // longest boom under the roof at the preferred pitch
                 return;
             }
             distance = floor;

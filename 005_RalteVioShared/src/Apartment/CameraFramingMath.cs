@@ -329,7 +329,7 @@ namespace RalteVio.Shared.Apartment
             for (int si = 0; si < sides.Length; si++)
             {
                 int side = sides[si];
-                float side0 = 0f;
+                float shiftMeters = 0f;
                 if (side != 0)
                 {
                     if (offset < 0.05f)
@@ -343,7 +343,7 @@ namespace RalteVio.Shared.Apartment
                     {
                         continue; // not enough room on this side
                     }
-                    side0 = side * room;
+                    shiftMeters = side * room;
                 }
                 for (int i = 0; i <= steps; i++)
                 {
@@ -354,7 +354,7 @@ namespace RalteVio.Shared.Apartment
                     {
                         break;
                     }
-                    CameraFramingChoice c = Evaluate(world, input, i, lift, side, side0);
+                    CameraFramingChoice c = Evaluate(world, input, i, lift, side, shiftMeters);
                     if (c.Score > best.Score)
                     {
                         best = c;

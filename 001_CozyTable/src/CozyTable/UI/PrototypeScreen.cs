@@ -161,10 +161,10 @@ namespace CozyTable.UI
             Button(root, "?", new Vector2(1, 1), new Vector2(-70, -195), new Vector2(100, 96), () => status.text = "Выберите карту касанием. Это макет, без правил.");
             var controls = Box(root, "Controls", panel);
             Place(controls, new Vector2(.5f, 0), new Vector2(0, portrait ? 80 : 58), new Vector2(1030, portrait ? 132 : 92));
-            float gap = portrait ? 100 : 68;
-            Button(controls, "6 карт", new Vector2(0,.5f), new Vector2(75,0), new Vector2(130,gap), () => SetCount(6));
-            Button(controls, "12 карт", new Vector2(0,.5f), new Vector2(220,0), new Vector2(140,gap), () => SetCount(12));
-            Button(controls, "24 карты", new Vector2(0,.5f), new Vector2(375,0), new Vector2(150,gap), () => SetCount(24));
+            float buttonHeight = portrait ? 100 : 68;
+            Button(controls, "6 карт", new Vector2(0,.5f), new Vector2(75,0), new Vector2(130,buttonHeight), () => SetCount(6));
+            Button(controls, "12 карт", new Vector2(0,.5f), new Vector2(220,0), new Vector2(140,buttonHeight), () => SetCount(12));
+            Button(controls, "24 карты", new Vector2(0,.5f), new Vector2(375,0), new Vector2(150,buttonHeight), () => SetCount(24));
             status = Label(controls, "Status", "Макет стола · выберите карту", portrait ? 26 : 21, TextAnchor.MiddleCenter, cream);
             Place(status.rectTransform, new Vector2(1,.5f), new Vector2(-280,0), new Vector2(530,75));
             var previewGo = new GameObject("Hand preview", typeof(RectTransform), typeof(CardHandPreview));
