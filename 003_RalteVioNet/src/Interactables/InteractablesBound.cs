@@ -18,7 +18,6 @@ namespace RalteVio.Net.Interactables
     {
         static readonly System.Collections.Generic.List<Transform> scratch = new System.Collections.Generic.List<Transform>();
         static readonly System.Collections.Generic.HashSet<string> warned = new System.Collections.Generic.HashSet<string>();
-        static readonly System.Collections.Generic.HashSet<Interactable> attached = new System.Collections.Generic.HashSet<Interactable>();
 
         public static int Tick()
         {
@@ -40,10 +39,8 @@ namespace RalteVio.Net.Interactables
             var marker = item.GetComponent<InteractablesBound>();
             // Already bound for this id: Bind runs only once per spawned object.
             if (marker != null && marker.ObjectId == id) return false;
-            var rebind = marker != null;
             if (marker == null) marker = item.gameObject.AddComponent<InteractablesBound>();
             marker.ObjectId = id;
-            attached.Clear();
 
             var root = item.transform;
             var entry = InteractCatalog.Find(cat);
@@ -110,7 +107,7 @@ namespace RalteVio.Net.Interactables
             {
                 // Only unbound networked interactables, or ones this item bound for an earlier id,
                 // are taken; Local and None stay off the network.
-                if (attached.Contains(it) || (it.Key.IsValid && !(rebind && it.ownerRoot == root)) || it.action == InteractAction.None || it.action == InteractAction.Local) continue;
+                if (it.Key.IsValid && (it.ownerRoot != root || it.Key.ObjectId == id) || it.action == InteractAction.None || it.action == InteractAction.Local) continue;
                 it.ownerRoot = root;
                 // Extra interactables use indices from 8 upward so they never collide with the
                 // tap, flush or lamp indices.
@@ -143,7 +140,6 @@ namespace RalteVio.Net.Interactables
 
             interactable.ownerRoot = root;
             interactable.Bind(key);
-            attached.Add(interactable);
         }
 
         static void Collect(Transform root, System.Func<string, bool> match, System.Collections.Generic.List<Transform> into)
