@@ -155,7 +155,7 @@ namespace RalteVio.Client
             }
 
             // RestoreMenu runs last and only restores when the mode is still Closed, so a callback
-            // that reopens the screen keeps the menu hidden.
+            // that reopens the screen keeps the menu hidden until that view closes.
             RestoreMenu();
         }
 
@@ -175,9 +175,9 @@ namespace RalteVio.Client
         private void RestoreMenu()
         {
             var menu = menuHiddenOn;
-            menuHiddenOn = null;
             if (menu != null && mode == Mode.Closed)
             {
+                menuHiddenOn = null;
                 menu.RestoreMenuAfterOverlay();
             }
         }

@@ -104,6 +104,8 @@ namespace RalteVio.Tests.Client
             Assert.True(run.Input(() => Creator.IsViewing && ServerRun.Shows("Аня"), "click Мой персонаж"));
             Assert.True(ServerRun.Shows(CharacterCreatorScreen.Summary(Creator.Draft)));
             Assert.True(run.Input(() => Screen.MainMenuVisible, "click Назад"));
+            Creator.OpenView("Аня", Creator.Draft, () => Creator.OpenView("Аня", Creator.Draft, null));   // its closed callback reopens it
+            Assert.True(run.Input(() => Screen.MainMenuVisible, "click Назад", "click Назад"));
 
             Assert.True(run.Input(() => ServerRun.Shows("Настройки сохранены."), "click Настройки", "click ‹", "click ‹", "click Применить"));
             Assert.Equal((SettingsData.QualityLow, 0), (GameSettings.Current.Quality, QualitySettings.GetQualityLevel()));
