@@ -109,7 +109,7 @@ namespace RalteVio.Tests.Home
             Assert.Null(run.Other("invite"));
             Assert.True(run.Input(() => PlayerAvatar.Local != null, "click Войти по коду", "type " + OtherPlayer.Current.InviteCode, "key Enter"));
             Assert.True(run.Input(() => ServerRun.Shows("Время суток: вечер (выбирает хозяин)") && !ServerRun.Shows("Время: вечер"), "key Escape"));
-            Assert.True(run.Until(() => CozyTime.Phase == 1f, 0.25f));
+            Assert.True(run.Until(() => Mathf.Approximately(CozyTime.Phase, 1f), 0.25f));   // the swing stops within float error of the end
             Assert.True(run.Input(() => Engine.QuitRequested, "click Выйти из игры", "wait 30"));
         }
     }
